@@ -77,4 +77,8 @@ namespace TorlaTro {
  void Detach(){wheelKeys.Reset();if(script!=null){script.Tick-=OnBatmanTick;script.Aborted-=OnBatmanAborted;script=null;BatmanMenuControls.AuthorControls=null;BatmanMenuControls.AuthorInvoke=null;}QueuedCommand q,dq;IDeferredMenuAction d;lock(gate){known=false;q=pending;pending=null;d=deferred;dq=deferredCommand;deferred=null;deferredCommand=null;if(d!=null)executing=false;}if(d!=null){try{d.Cancel("BATMAN_UNLOADED");}catch(Exception){}if(dq!=null&&dq.Callback!=null)dq.Callback(BridgeResponse.Fail(dq.Request.id,"BATMAN_UNLOADED"));}if(q!=null&&q.Callback!=null)q.Callback(BridgeResponse.Fail(q.Request.id,"BATMAN_UNLOADED"));}
  public void Dispose() {stopped=true;lock(gate)loaded=false;try{wheelKeys.Restore();}catch(Exception){}wheelKeys.Reset();Detach();}
  }
+ // A menu action that finishes on later ticks of the mod; the adapter polls it and answers with Result.
+ interface IDeferredMenuAction{bool Poll();void Cancel(string code);object Result{get;}}
+ // BatmanAdapter keeps one; no member of it is read yet.
+ sealed class BatmanStateDiag{}
 }

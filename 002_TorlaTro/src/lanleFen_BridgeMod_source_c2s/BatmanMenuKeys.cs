@@ -84,6 +84,31 @@ namespace TorlaTro
             return suppress ? ApplySuppression(found,gamepad,value) : Apply(found,gamepad,value);
         }
 
+        internal static object Apply(object entry, bool gamepad, object value)
+        {
+            FieldInfo field = entry.GetType().GetField(gamepad ? "̌̉̄" : "̌̉̃", Flags);
+            MethodInfo save = entry.GetType().GetMethod("̌̈̉", Flags, null, Type.EmptyTypes, null);
+            if (field == null || save == null) throw new InvalidOperationException("BATMAN_KEYS_SCHEMA_CHANGED");
+            object next = BatmanMenuNested.NormalizeKey(field.FieldType, value);
+            object before = field.GetValue(entry);
+            NibConfigPersistence.State[] state = BatmanMenuPersistence.CaptureKeys(entry);
+            try
+            {
+                field.SetValue(entry, next);
+                save.Invoke(entry, null);
+                if (!object.Equals(field.GetValue(entry), next) || !NibConfigPersistence.Matches(state[gamepad?1:0], next))
+                    throw new InvalidOperationException("BATMAN_KEYS_UNVERIFIED");
+                return new { handled=true, value=next.ToString() };
+            }
+            catch
+            {
+                NibConfigPersistence.Rollback(state, () => field.SetValue(entry,before), () => save.Invoke(entry,null), () => {
+                    if (!object.Equals(field.GetValue(entry), before)) throw new InvalidOperationException("OPTION_ROLLBACK_FAILED");
+                });
+                throw;
+            }
+        }
+
         internal static object ApplySuppression(object entry, bool gamepad, object value)
         {
             if (!(value is bool)) throw new InvalidOperationException("OPTION_VALUE_INVALID");

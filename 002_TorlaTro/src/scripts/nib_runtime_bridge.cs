@@ -13,8 +13,6 @@ using GTA.Math;
 using GTA.Native;
 using GTA.UI;
 using System.Windows.Forms;
-using GTA.NaturalVoiceSelfApi;
-using NIBScriptManager;
 
 namespace TorlaTro
 {

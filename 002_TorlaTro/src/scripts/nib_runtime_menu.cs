@@ -112,7 +112,7 @@ namespace TorlaTro
             var wasVisible = Visible(menu, binding);
             if (!wasVisible) handler.Invoke(owner, binding.ToggleNoArgs ? new object[0] : (binding.ShowPreviousType != null ? new object[] { null } : binding.EventHandler ? new object[] { null, new KeyEventArgs(key) } : new object[] { key }));
             if (menu != Menu(script, binding) || !Visible(menu, binding)) throw new InvalidOperationException("NIB_MENU_OPEN_UNVERIFIED");
-            return new au<bool, bool, bool>(true, true, wasVisible);
+            return new { ok = true, applied = true, alreadyOpen = wasVisible };
         }
     }
 }

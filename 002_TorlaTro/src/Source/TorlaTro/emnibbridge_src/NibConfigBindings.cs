@@ -2,15 +2,13 @@ namespace TorlaTro
 {
     internal static partial class NibConfigBindings
     {
-        internal static readonly Profile Enhanced_nib_thor = new Profile(
-            "Enhanced_nib_thor",
-            "A_Nibs_Menu_Configurations|Enhanced_nib_thor",
-            "NIBSHookHelpers.WriteString(ownerID, \"Enhanced_nib_thor\", configName)");
+        internal static readonly Profile Enhanced_nib_thor = new Profile {
+            modId = EnhancedMenuProfiles.ThorModId, hash = EnhancedMenuProfiles.ThorHash,
+            scriptType = "́̎.́̍", configs = new Config[0] };
 
-        internal static readonly Profile Enhanced_nib_ironman_endgame = new Profile(
-            "Enhanced_nib_ironman_endgame",
-            "A_Nibs_Menu_Configurations|Enhanced_nib_ironman_endgame",
-            "NIBSHookHelpers.WriteString(ownerID, \"Enhanced_nib_ironman_endgame\", configName)");
+        internal static readonly Profile Enhanced_nib_ironman_endgame = new Profile {
+            modId = EnhancedMenuProfiles.IronmanModId, hash = EnhancedMenuProfiles.IronmanHash,
+            scriptType = "́̎.́̍", configs = new Config[0] };
 
         internal static readonly Profile[] Reviewed = new Profile[]
         {

@@ -1,0 +1,65 @@
+using System.Collections.Generic;
+using System.IO;
+using Xunit;
+
+namespace TorlaTro.Tests
+{
+    // The Enhanced bridge's jobs, through TorlaTroScript as the stand-in host starts it.
+    public class BridgeJobTests
+    {
+        private const int Port = 51336;
+
+        [Fact]
+        public void PingAnswersRunning()
+        {
+            using (var host = new GameHost(Port))
+            {
+                host.Start<TorlaTroScript>();
+                Dictionary<string, object> answer = host.Send(Port, "{\"id\":\"1\",\"cmd\":\"ping\"}");
+                Assert.Equal("1", answer["id"]);
+                Assert.True((bool)answer["success"]);
+                Assert.True((bool)((Dictionary<string, object>)answer["data"])["running"]);
+                Assert.Contains("initialized on port " + Port, File.ReadAllText(Path.Combine(host.Folder, "scripts", "TorlaTro.log")));
+            }
+        }
+
+        [Fact]
+        public void StatusShowsNoAttachedModUnverified()
+        {
+            using (var host = new GameHost(Port))
+            {
+                host.Start<TorlaTroScript>();
+                var data = (Dictionary<string, object>)host.Send(Port, "{\"id\":\"2\",\"cmd\":\"get_status\"}")["data"];
+                Assert.Equal(2, data["protocol_version"]);
+                Assert.Empty((object[])data["attached_power_mods"]);
+                Assert.False((bool)data["verified"]);
+                Assert.Equal(host.Folder, data["runtime_folder"]);
+            }
+        }
+
+        [Fact]
+        public void ListModsAnswersTheCatalogue()
+        {
+            using (var host = new GameHost(Port))
+            {
+                host.Start<TorlaTroScript>();
+                var data = (Dictionary<string, object>)host.Send(Port, "{\"id\":\"3\",\"cmd\":\"list_mods\"}")["data"];
+                var mods = (object[])data["mods"];
+                Assert.Equal(System.Linq.Enumerable.Count(NibModCatalog.GetAll()), mods.Length);
+                Assert.Contains(mods, m => (string)((Dictionary<string, object>)m)["id"] == "batman");
+            }
+        }
+
+        [Fact]
+        public void LineThatIsNotJsonIsRefused()
+        {
+            using (var host = new GameHost(Port))
+            {
+                host.Start<TorlaTroScript>();
+                Dictionary<string, object> answer = host.Send(Port, "not json");
+                Assert.False((bool)answer["success"]);
+                Assert.Equal("Invalid JSON request syntax.", answer["error"]);
+            }
+        }
+    }
+}
