@@ -61,5 +61,27 @@ namespace TorlaTro.Tests
                 Assert.Equal("Invalid JSON request syntax.", answer["error"]);
             }
         }
+
+        [Fact]
+        public void ProbeModelsReportsModelsAndTheHiddenPlayerAsPlayerPed()
+        {
+            using (var host = new GameHost(Port))
+            {
+                host.Start<TorlaTroScript>();
+                SHVDN.GameWorld.Get(SHVDN.GameWorld.PlayerPed).Visible = false;
+                var data = (Dictionary<string, object>)host.Send(Port, "{\"id\":\"4\",\"cmd\":\"probe_models\",\"payload\":{\"models\":[\"a_m_y_skater_01\",\"adder\",\"no_such_model\"]}}")["data"];
+                var models = (object[])data["models"];
+                var skater = (Dictionary<string, object>)models[0];
+                Assert.Equal(new GTA.Model("a_m_y_skater_01").Hash, skater["hash"]);
+                Assert.True((bool)skater["is_valid"] && (bool)skater["is_ped"]);
+                var adder = (Dictionary<string, object>)models[1];
+                Assert.True((bool)adder["is_valid"] && !(bool)adder["is_ped"]);
+                Assert.False((bool)((Dictionary<string, object>)models[2])["is_valid"]);
+                var player = (Dictionary<string, object>)data["player"];
+                Assert.True((bool)player["is_playerped"]);
+                Assert.Equal(SHVDN.GameWorld.Get(SHVDN.GameWorld.PlayerPed).PedType, player["ped_type"]);
+                Assert.Equal(12, ((object[])player["drawable_variations"]).Length);
+            }
+        }
     }
 }

@@ -139,8 +139,8 @@ namespace TorlaTro
                 player = new { 
                     handle = player.Handle, 
                     model = player.Model.Hash, 
-                    is_playerped = Function.Call<bool>((Hash)5176593366545292405L, player.Handle), 
-                    ped_type = Function.Call<int>((Hash)6505365780593284294L, player.Handle), 
+                    is_playerped = Function.Call<bool>((Hash)0x12534C348C6CB68B, player.Handle), 
+                    ped_type = Function.Call<int>((Hash)0xFF059E1E4C01E63C, player.Handle), 
                     drawable_variations = varHandles 
                 } 
             });

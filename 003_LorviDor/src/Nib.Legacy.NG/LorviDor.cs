@@ -245,7 +245,7 @@ namespace TorlaTro {
                         if (control != null && control.Action != null && control.Action.EndsWith(".sound", StringComparison.Ordinal)) schema.UpdateValue(Script, LegacyMappedOptions.Key(Script, control), LegacyMappedOptions.SoundValue(Script, control.Action));
                         if (control != null && control.Coupled != null) { FieldInfo field = Script.GetType().GetField(control.Coupled.Field, Flags); schema.UpdateValue(Script, LegacyMappedOptions.Key(Script, control.Coupled), field.GetValue(Script)); }
                     }
-                    queued.Callback(BridgeResponse.Ok(queued.Request.id, new { mod_folder = folder, mod = Snapshot() }));
+                    queued.Callback(BridgeResponse.Ok(queued.Request.id, new { mod_folder = folder, menu = Snapshot() }));
                 } catch (Exception ex) { queued.Callback(BridgeResponse.Fail(queued.Request.id, ex is InvalidOperationException ? ex.Message : "LEGACY_HANDLER_FAILED")); }
                 finally { Action done = completed; completed = null; if (done != null) done(); }
             }
