@@ -83,5 +83,35 @@ namespace TorlaTro.Tests
                 Assert.Equal(12, ((object[])player["drawable_variations"]).Length);
             }
         }
+
+        // Adapter commands and the controller's gated commands refuse while no pinned mod is attached.
+        [Theory]
+        [InlineData("set_suit", "{\"mod_id\":\"nib_batman\",\"suit_file\":\"Batman.ini\"}")]
+        [InlineData("remove_power", "{\"mod_id\":\"nib_thor\"}")]
+        [InlineData("get_menu", "{\"mod_id\":\"nib_hulk\",\"page\":1,\"view\":\"quick\"}")]
+        [InlineData("invoke_menu", "{\"mod_id\":\"nib_hulk\",\"control_id\":\"power.enabled\",\"revision\":\"r\",\"value\":true}")]
+        [InlineData("dump_author_menu", "{\"mod_id\":\"nib_batman\"}")]
+        [InlineData("spawn_enemy", "{}")]
+        public void CommandsWithoutAttachedModAnswerAdapterUnverified(string command, string payload)
+        {
+            using (var host = new GameHost(Port))
+            {
+                host.Start<TorlaTroScript>();
+                Dictionary<string, object> answer = host.Send(Port, "{\"id\":\"5\",\"cmd\":\"" + command + "\",\"payload\":" + payload + "}");
+                Assert.False((bool)answer["success"]);
+                Assert.Equal("ADAPTER_UNVERIFIED", answer["error"]);
+            }
+        }
+
+        [Fact]
+        public void MenuRequestWithBadPageIsRefusedBeforeTheAdapter()
+        {
+            using (var host = new GameHost(Port))
+            {
+                host.Start<TorlaTroScript>();
+                Assert.Equal("MENU_PAGE_INVALID", host.Send(Port, "{\"id\":\"6\",\"cmd\":\"get_menu\",\"payload\":{\"mod_id\":\"nib_hulk\",\"page\":-1}}")["error"]);
+                Assert.Equal("MENU_VIEW_INVALID", host.Send(Port, "{\"id\":\"7\",\"cmd\":\"get_menu\",\"payload\":{\"mod_id\":\"nib_hulk\",\"view\":\"all\"}}")["error"]);
+            }
+        }
     }
 }
