@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Web.Script.Serialization;
+using Xunit;
+
+namespace TorlaTro.Tests
+{
+    // The bridge's rules that need no attached mod: payload conversions, the adapter
+    // coordinator's refusals and status, probe_models' refusals.
+    public class BridgeRulesTests
+    {
+        private static BridgeRequest Request(string cmd, string payloadJson)
+        {
+            return new BridgeRequest { id = "r", cmd = cmd, payload = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(payloadJson) };
+        }
+
+        [Theory]
+        [InlineData("{}", 7)]
+        [InlineData("{\"k\":null}", 7)]
+        [InlineData("{\"k\":\"12\"}", 12)]
+        [InlineData("{\"k\":\"twelve\"}", 7)]
+        public void GetPayloadValueConvertsOrFallsBack(string payload, int expected)
+        {
+            Assert.Equal(expected, Request("x", payload).GetPayloadValue("k", 7));
+        }
+
+        [Fact]
+        public void GetPayloadValueFallsBackWithoutPayload()
+        {
+            Assert.Equal("d", new BridgeRequest { payload = null }.GetPayloadValue("k", "d"));
+        }
+
+        private static BridgeResponse Enqueue(NibAdapterCoordinator coordinator, string cmd)
+        {
+            BridgeResponse answer = null;
+            coordinator.Enqueue(new QueuedCommand { Request = Request(cmd, "{\"mod_id\":\"nib_batman\"}"), Callback = r => answer = r });
+            Assert.NotNull(answer);
+            Assert.Equal("r", answer.id);
+            Assert.False(answer.success);
+            return answer;
+        }
+
+        [Fact]
+        public void CoordinatorRefusesACommandForAModNotAttached()
+        {
+            using (var coordinator = new NibAdapterCoordinator(_ => { }))
+                Assert.Equal("ADAPTER_UNVERIFIED", Enqueue(coordinator, "set_suit").error);
+        }
+
+        [Fact]
+        public void CoordinatorRefusesACommandOnceClosed()
+        {
+            var coordinator = new NibAdapterCoordinator(_ => { });
+            coordinator.Dispose();
+            Assert.Equal("BRIDGE_CLOSED", Enqueue(coordinator, "get_menu").error);
+        }
+
+        [Fact]
+        public void CoordinatorStatusWithNoModAttachedIsUnverifiedAndOffersNothing()
+        {
+            using (var coordinator = new NibAdapterCoordinator(_ => { }))
+            {
+                var status = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(JsonHelper.Serialize(coordinator.Status("game")));
+                Assert.False((bool)status["verified"]);
+                Assert.Null(status["power_active"]);
+                Assert.Null(status["active_power_mod_id"]);
+                foreach (var list in new[] { "attached_power_mods", "loaded_power_mods", "managed_power_mods", "available_commands" })
+                    Assert.Empty((object[])status[list]);
+                Assert.Empty((Dictionary<string, object>)status["commands_by_mod"]);
+            }
+        }
+
+        public static IEnumerable<object[]> BadModels()
+        {
+            yield return new object[] { "adder" };
+            yield return new object[] { Enumerable.Repeat((object)"adder", 257).ToArray() };
+            yield return new object[] { new object[] { " " } };
+            yield return new object[] { new object[] { new string('a', 129) } };
+        }
+
+        [Theory]
+        [MemberData(nameof(BadModels))]
+        public void ProbeModelsRefusesABadModelList(object models)
+        {
+            var request = new BridgeRequest { id = "r", cmd = "probe_models", payload = new Dictionary<string, object> { { "models", models } } };
+            BridgeResponse answer = new NibController().ExecuteCommand(request);
+            Assert.False(answer.success);
+            Assert.Equal("MODELS_INVALID", answer.error);
+        }
+    }
+}
