@@ -33,6 +33,9 @@ namespace TorlaTro.Tests
                 Assert.Equal(2, data["protocol_version"]);
                 Assert.Empty((object[])data["attached_power_mods"]);
                 Assert.False((bool)data["verified"]);
+                Assert.Null(data["power_active"]);
+                Assert.Empty((object[])data["available_commands"]);
+                Assert.Empty((Dictionary<string, object>)data["commands_by_mod"]);
                 Assert.Equal(host.Folder, data["runtime_folder"]);
             }
         }

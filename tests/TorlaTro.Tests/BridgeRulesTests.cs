@@ -7,7 +7,7 @@ using Xunit;
 namespace TorlaTro.Tests
 {
     // The bridge's rules that need no attached mod: payload conversions, the adapter
-    // coordinator's refusals and status, probe_models' refusals.
+    // coordinator's refusals, probe_models' refusals (its Status: BridgeJobTests).
     public class BridgeRulesTests
     {
         private static BridgeRequest Request(string cmd, string payloadJson)
@@ -54,21 +54,6 @@ namespace TorlaTro.Tests
             var coordinator = new NibAdapterCoordinator(_ => { });
             coordinator.Dispose();
             Assert.Equal("BRIDGE_CLOSED", Enqueue(coordinator, "get_menu").error);
-        }
-
-        [Fact]
-        public void CoordinatorStatusWithNoModAttachedIsUnverifiedAndOffersNothing()
-        {
-            using (var coordinator = new NibAdapterCoordinator(_ => { }))
-            {
-                var status = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(JsonHelper.Serialize(coordinator.Status("game")));
-                Assert.False((bool)status["verified"]);
-                Assert.Null(status["power_active"]);
-                Assert.Null(status["active_power_mod_id"]);
-                foreach (var list in new[] { "attached_power_mods", "loaded_power_mods", "managed_power_mods", "available_commands" })
-                    Assert.Empty((object[])status[list]);
-                Assert.Empty((Dictionary<string, object>)status["commands_by_mod"]);
-            }
         }
 
         public static IEnumerable<object[]> BadModels()

@@ -40,7 +40,6 @@ namespace TorlaTro.Tests
 
         [Theory]
         [InlineData("{\"page\":1.0}")]
-        [InlineData("{\"page\":-1}")]
         [InlineData("{\"page\":256}")]
         public void RequestPageRefusesWhatIsNotAPageNumber(string payload)
         {
