@@ -45,8 +45,6 @@ namespace GTA
         {
             GameWorld.RequestModel(Hash);
         }
-
-        public override string ToString() => "0x" + Hash.ToString("X8");
     }
 
     public abstract class Entity

@@ -28,16 +28,10 @@ namespace GTA.Math
 
         public static Vector3 operator *(Vector3 a, float scale) => new Vector3(a.X * scale, a.Y * scale, a.Z * scale);
 
-        public static bool operator ==(Vector3 a, Vector3 b) => a.Equals(b);
-
-        public static bool operator !=(Vector3 a, Vector3 b) => !a.Equals(b);
-
         public bool Equals(Vector3 other) => X == other.X && Y == other.Y && Z == other.Z;
 
         public override bool Equals(object obj) => obj is Vector3 && Equals((Vector3)obj);
 
         public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() << 2) ^ (Z.GetHashCode() >> 2);
-
-        public override string ToString() => "X:" + X + " Y:" + Y + " Z:" + Z;
     }
 }

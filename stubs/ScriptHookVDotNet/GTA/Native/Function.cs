@@ -16,15 +16,11 @@ namespace GTA.Native
 
         public static implicit operator InputArgument(bool value) => new InputArgument(value);
         public static implicit operator InputArgument(int value) => new InputArgument(value);
-        public static implicit operator InputArgument(uint value) => new InputArgument((int)value);
-        public static implicit operator InputArgument(long value) => new InputArgument((int)value);
         public static implicit operator InputArgument(float value) => new InputArgument(value);
-        public static implicit operator InputArgument(double value) => new InputArgument((float)value);
         public static implicit operator InputArgument(string value) => new InputArgument(value);
         public static implicit operator InputArgument(Entity value) => new InputArgument(value == null ? 0 : value.Handle);
         public static implicit operator InputArgument(Player value) => new InputArgument(value.Handle);
         public static implicit operator InputArgument(Model value) => new InputArgument(value.Hash);
-        public static implicit operator InputArgument(Hash value) => new InputArgument((int)(ulong)value);
     }
 
     public static class Function
