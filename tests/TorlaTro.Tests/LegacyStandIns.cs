@@ -40,13 +40,13 @@ namespace TorlaTro.Tests
             return type;
         }
 
-        public TypeBuilder Enum(string name, params string[] names)
+        public LegacyStandIns Enum(string name, params string[] names)
         {
             TypeBuilder type = Type(name, typeof(Enum));
             type.DefineField("value__", typeof(int), FieldAttributes.Public | FieldAttributes.SpecialName | FieldAttributes.RTSpecialName);
             for (int i = 0; i < names.Length; i++)
                 type.DefineField(names[i], type, FieldAttributes.Public | FieldAttributes.Static | FieldAttributes.Literal).SetConstant(i);
-            return type;
+            return this;
         }
 
         public LegacyStandIns Fields(string type, Type fieldType, params string[] names)
