@@ -10,7 +10,7 @@ namespace TorlaTro.Tests
     // coordinator's refusals, probe_models' refusals (its Status: BridgeJobTests).
     public class BridgeRulesTests
     {
-        private static BridgeRequest Request(string cmd, string payloadJson)
+        internal static BridgeRequest Request(string cmd, string payloadJson)
         {
             return new BridgeRequest { id = "r", cmd = cmd, payload = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(payloadJson) };
         }

@@ -10,10 +10,7 @@ namespace TorlaTro.Tests
     // the partition of a menu into pages, the control an invoke must find, the digest.
     public class MenuPagingRulesTests
     {
-        private static BridgeRequest Request(string cmd, string payloadJson)
-        {
-            return new BridgeRequest { id = "r", cmd = cmd, payload = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(payloadJson) };
-        }
+        private static BridgeRequest Request(string cmd, string payloadJson) => BridgeRulesTests.Request(cmd, payloadJson);
 
         private static Dictionary<string, object> Menu(int count, int padding = 0)
         {
