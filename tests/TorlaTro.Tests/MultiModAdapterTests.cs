@@ -17,7 +17,7 @@ namespace TorlaTro.Tests
             internal readonly List<string> Log = new List<string>();
             private readonly BridgeServer _server = new BridgeServer(0);
 
-            internal Rig(bool attach = true)
+            internal Rig(bool attach = true, bool toggle = false)
             {
                 string scripts = Path.Combine(Host.Folder, "scripts");
                 Directory.CreateDirectory(Path.Combine(scripts, "StandInSuits"));
@@ -26,7 +26,7 @@ namespace TorlaTro.Tests
                 File.WriteAllText(Path.Combine(scripts, "StandIn.ENdll"), "stand-in mod");
                 File.WriteAllText(Path.Combine(Host.Folder, EnhancedBindings.RuntimeFile), "stand-in runtime");
                 string menu = typeof(StandInMod.Menu).FullName;
-                Adapter = new MultiModAdapter(new MultiModBinding {
+                var binding = new MultiModBinding {
                     ModId = "test_standin", FileName = "StandIn.ENdll", BinaryHash = Hash(Path.Combine(scripts, "StandIn.ENdll")),
                     RuntimeHash = Hash(Path.Combine(Host.Folder, EnhancedBindings.RuntimeFile)), ScriptType = typeof(StandInMod).FullName,
                     Initialize = "Initialize", Activate = "Activate", SingleSuitArgument = true, SuitType = typeof(StandInMod.Catalog.Suit).FullName,
@@ -36,7 +36,14 @@ namespace TorlaTro.Tests
                     OriginalMenus = new[] { new NibOriginalMenu.Binding { Id = "menu:open_original", Label = "Open", HandlerType = menu, HandlerName = "Show",
                         HandlerToken = typeof(StandInMod.Menu).GetMethod("Show").MetadataToken, HandlerPath = new[] { "Root" }, MenuType = menu,
                         MenuPath = new[] { "Root" }, VisiblePath = new[] { "Visible" }, ShowPreviousType = menu } }
-                }, Log.Add);
+                };
+                // A toggle power in Zombies' manner: no suit activation and no restore model, the ped kept while on.
+                if (toggle) {
+                    binding.Activate = binding.ActiveSuit = binding.RestoreModelType = binding.PreserveSuitPed = null;
+                    binding.PowerToggleMethod = "Toggle"; binding.PowerWrapperField = "Power"; binding.PowerWrapperType = typeof(StandInMod.Wrapper).FullName;
+                    binding.PowerWrapperController = "Controller"; binding.PowerPlayerFlag = "Player"; binding.PowerPreservesPed = true;
+                }
+                Adapter = new MultiModAdapter(binding, Log.Add);
                 Mod = (StandInMod)SHVDN.ScriptDomain.CurrentDomain.Instantiate(typeof(StandInMod), Path.Combine(scripts, "StandIn.ENdll"));
                 if (!attach) return;
                 Adapter.Poll(Host.Folder);
@@ -125,6 +132,25 @@ namespace TorlaTro.Tests
                 Assert.Equal(new GTA.Model("player_one").Hash, Player);
                 MultiModState state = rig.Adapter.ReadState();
                 Assert.True(state.Known && !state.Active);
+            }
+        }
+
+        [Fact]
+        public void TogglePowerKeepsThePlayerModelAsTheOriginalAndReleasesWithTheSamePed()
+        {
+            using (var rig = new Rig(toggle: true))
+            {
+                int handle = GTA.Game.Player.Character.Handle, model = Player;
+                var menu = Rig.Get<Dictionary<string, object>>(rig.Run("get_menu"), "menu");
+                Assert.True(rig.Run("invoke_menu", new Dictionary<string, object> { { "control_id", "power.enabled" }, { "value", true }, { "revision", menu["revision"] } }).success);
+                MultiModState state = rig.Adapter.ReadState();
+                Assert.True(state.Active && state.Known);
+                Assert.Equal(model, state.OriginalModelHash);
+
+                Assert.True(Rig.Get<bool>(rig.Run("release_power_keep_ped"), "pedKept"));
+                Assert.False(rig.Mod.Power.Controller.Player);
+                Assert.Equal(handle, GTA.Game.Player.Character.Handle);
+                Assert.Equal(model, Player);
             }
         }
 

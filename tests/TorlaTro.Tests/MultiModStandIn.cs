@@ -7,7 +7,8 @@ namespace TorlaTro.Tests
 {
     // A stand-in NIB mod for MultiModAdapter: a suit catalog read from scripts/StandInSuits/*.ini, an
     // activation that puts the player in the suit's model (a suit named "refused" is ignored), a removal
-    // that gives the original model back where the suit still holds the kept ped, and a menu to open.
+    // that gives the original model back where the suit still holds the kept ped, a menu to open, and a
+    // toggle power on the player's own ped.
     public class StandInMod : Script
     {
         public sealed class Catalog
@@ -26,6 +27,12 @@ namespace TorlaTro.Tests
         {
             public Ped Ped;
             public Catalog.Suit Suit;
+            public bool Player;
+        }
+
+        public sealed class Wrapper
+        {
+            public Controller Controller;
         }
 
         public sealed class Menu
@@ -42,6 +49,7 @@ namespace TorlaTro.Tests
         public Catalog.Suit Active;
         public Controller Runtime;
         public Menu Root;
+        public Wrapper Power;
 
         public void Initialize()
         {
@@ -67,6 +75,13 @@ namespace TorlaTro.Tests
             suit.Kept = Game.Player.Character;
             Active = suit;
             Runtime = new Controller { Ped = Game.Player.Character, Suit = suit };
+        }
+
+        // The toggle power: on gives the player's own ped a power controller, off clears its player flag.
+        public void Toggle()
+        {
+            if (Power != null && Power.Controller.Player) Power.Controller.Player = false;
+            else Power = new Wrapper { Controller = new Controller { Ped = Game.Player.Character, Player = true } };
         }
 
         private static void SetModel(int hash)
