@@ -25,6 +25,16 @@ namespace TorlaTro.Tests
 
     internal enum RulesMode { First, Second }
 
+    // Stand-in for a mod's ini whose read and write name the file: values under "path/section/key".
+    internal sealed class PathIni
+    {
+        public string file = "hud.ini";
+        public bool hud = true;
+        public readonly Dictionary<string, string> values = new Dictionary<string, string> { { "hud.ini/general/bDrawHUD", "true" } };
+        public string Read(string section, string key, string fallback, string path) { string v; return values.TryGetValue(path + "/" + section + "/" + key, out v) ? v : fallback; }
+        public void Write(string section, string key, bool value, string path) { values[path + "/" + section + "/" + key] = value ? "true" : "false"; }
+    }
+
     public class ConfigPersistenceRulesTests
     {
         private static readonly NibConfigPersistence.Schema Schema = new NibConfigPersistence.Schema {
@@ -122,6 +132,18 @@ namespace TorlaTro.Tests
             entry.ini.values["Suit/Speed"] = "9";
             Assert.Equal("OPTION_ROLLBACK_FAILED", Code(() => NibConfigPersistence.Rollback(state, () => { throw new InvalidOperationException("step"); })));
             Assert.Equal("3", entry.ini.values["Suit/Speed"]);
+        }
+    
+        [Fact]
+        public void IniToggleWritesToTheFileItReadsBack()
+        {
+            var ini = new PathIni();
+            var toggle = new NibIniControls.Resolved { Id = "ini:hud", Key = "bDrawHUD", Section = "general", Path = ini.file, Ini = ini,
+                Field = typeof(PathIni).GetField("hud"), PathField = typeof(PathIni).GetField("file"),
+                Read = typeof(PathIni).GetMethod("Read"), Write = typeof(PathIni).GetMethod("Write") };
+            NibIniControls.Apply(ini, toggle, false);
+            Assert.False(ini.hud);
+            Assert.Equal("false", ini.values["hud.ini/general/bDrawHUD"]);
         }
     }
 }

@@ -56,7 +56,7 @@ namespace TorlaTro.Tests
                 {
                     Tick();
                     while (stream.DataAvailable) answer.WriteByte((byte)stream.ReadByte());
-                    string text = Encoding.UTF8.GetString(answer.ToArray()).TrimStart('\uFEFF');
+                    string text = Encoding.UTF8.GetString(answer.ToArray());
                     if (text.EndsWith("\n"))
                         return (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(text);
                     Thread.Sleep(5);

@@ -194,7 +194,7 @@ namespace TorlaTro
                 _tcp = tcp;
                 _stream = tcp.GetStream();
                 _reader = new StreamReader(_stream, Encoding.UTF8);
-                _writer = new StreamWriter(_stream, Encoding.UTF8) { AutoFlush = true };
+                _writer = new StreamWriter(_stream, new UTF8Encoding(false)) { AutoFlush = true };
                 _onMessage = onMessage;
                 _onDisconnect = onDisconnect;
             }

@@ -181,7 +181,7 @@ namespace TorlaTro
             RequirePath(r);
             r.Write.Invoke(r.Ini, r.Write.GetParameters().Length == 3 ?
                 new object[] { r.Section, r.Key, value }
-                : new object[] { r.Section, r.Key, value, "" });
+                : new object[] { r.Section, r.Key, value, r.Path });
             RequirePath(r);
         }
 
