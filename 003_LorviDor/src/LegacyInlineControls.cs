@@ -38,7 +38,7 @@ namespace TorlaTro
         private static void Save(object config, string key, object value) {
             LegacyMappedOptions.RequireIniPath(config, "ᙅ");
             if (value is bool) Call(config, "WriteINIBool", new[] { typeof(string), typeof(string), typeof(bool) }, new[] { key, "general", value });
-            else Call(config, "WriteINI", new[] { typeof(string), typeof(string), typeof(string) }, new[] { key, "general", Convert.ToString(value, CultureInfo.CurrentCulture) });
+            else Call(config, "WriteINI", new[] { typeof(string), typeof(string), typeof(string) }, new[] { key, "general", value is double ? ((double)value).ToString("R", CultureInfo.CurrentCulture) : Convert.ToString(value, CultureInfo.CurrentCulture) });
             string text = Call(config, "ReadINI", new[] { typeof(string), typeof(string), typeof(string) }, new object[] { key, "general", "__LANLEFEN_ABSENT__" }) as string;
             if (value is bool) {
                 if (text != ((bool)value ? "1" : "0")) throw new InvalidOperationException("RESULT_UNVERIFIED");

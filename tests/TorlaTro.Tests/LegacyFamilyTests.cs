@@ -125,10 +125,11 @@ namespace TorlaTro.Tests
             DefineMenu(s, "ᠫ", "ᢇ", "ᡱ");
             s.Fields("ៅ", typeof(string), "\u176Dᙉ").Ctor("ៅ", new[] { typeof(string) }, (ini, a) => Set(ini, "\u176Dᙉ", a[0]))
              .Method("ៅ", "ះ", typeof(string), S3, (ini, a) => ReadIni((string)Get(ini, "\u176Dᙉ"), (string)a[0], (string)a[1], (string)a[2]))
-             .Method("ៅ", "៳", typeof(void), new[] { typeof(string), typeof(string), typeof(bool) }, (ini, a) => { WriteIni((string)Get(ini, "\u176Dᙉ"), (string)a[0], (string)a[1], a[2]); return null; });
+             .Method("ៅ", "៳", typeof(void), new[] { typeof(string), typeof(string), typeof(bool) }, (ini, a) => { WriteIni((string)Get(ini, "\u176Dᙉ"), (string)a[0], (string)a[1], a[2]); return null; })
+             .Method("ៅ", "ៗ", typeof(void), S3, (ini, a) => { WriteIni((string)Get(ini, "\u176Dᙉ"), (string)a[0], (string)a[1], a[2]); return null; });
             s.Fields("ᙉ+ᝫᙉ", typeof(object), "ᝥ").Fields("ᙉ+ᝫᙉ", typeof(int), "ឫ").Fields("ᙉ+ᝫᙉ", typeof(string), "ឳ", "ត")
              .Action("ᙉ+ᝫᙉ", "ឋ", car => File.Delete((string)Get(car, "ត")));
-            s.Fields("ᙉ", typeof(bool), "\u180Fᙉ", "ᠮᙉ").Fields("ᙉ", typeof(IList), "\u181Dᙉ", "ᡈᙉ").Fields("ᙉ", typeof(string), "᠄ᙉ")
+            s.Fields("ᙉ", typeof(bool), "\u180Fᙉ", "ᠮᙉ").Fields("ᙉ", typeof(IList), "\u181Dᙉ", "ᡈᙉ").Fields("ᙉ", typeof(string), "᠄ᙉ").Fields("ᙉ", typeof(double), "ᡚᙉ")
              .Fields("ᙉ", typeof(object), "\u181Eᙉ", "ᠩᙉ", "᠊ᙉ").Fields("ᙉ", s.Type("ᠫ"), "\u181Fᙉ", "ᙋ").Fields("Crime", typeof(string), "ᝅ")
              .Method("ᙉ", "ធᙉ", typeof(void), new[] { typeof(bool), typeof(bool) }, (script, a) => {
                  object car = Get(script, "\u181Eᙉ");
@@ -136,7 +137,7 @@ namespace TorlaTro.Tests
                  WriteIni(path, "Name", "Car", Get(car, "ឳ")); Set(car, "ត", path); return null; })
              .Action("ᙉ", "នᙉ", script => { var cars = (IList)Get(script, "\u181Dᙉ"); foreach (object car in cars.Cast<object>().ToList()) if (!File.Exists((string)Get(car, "ត"))) cars.Remove(car); })
              .Method("ᙉ", "មᙉ", typeof(void), new[] { typeof(string) }, (script, a) => { object crime = mod.New("Crime"); Set(crime, "ᝅ", a[0]); ((IList)Get(script, "ᡈᙉ")).Add(crime); return null; });
-            s.Constants("ᥝ", "OptionA", "ᥟ", "Settings", "ឍᙂ", "<0>", "តᙂ", "<1>", "ទᙂ", "<2>", "នᙂ", "<3>", "ផᙂ", "<4>", "ភᙂ", "<5>", "ឳᙂ", "<6>", "លᙂ", "<7>", "ឝᙂ", "<8>",
+            s.Constants("ᥝ", "OptionA", "ᥟ", "Settings", "ᙏᙂ", "Multiplier", "ᙑᙂ", "Settings", "ឍᙂ", "<0>", "តᙂ", "<1>", "ទᙂ", "<2>", "នᙂ", "<3>", "ផᙂ", "<4>", "ភᙂ", "<5>", "ឳᙂ", "<6>", "លᙂ", "<7>", "ឝᙂ", "<8>",
                 "សᙂ", "default", "ឡᙂ", "none", "\u17EBᙂ", "/Cars", "ឩᙂ", "/Cars/", "ឫᙂ", ".ini", "ឭᙂ", "Name", "ឯᙂ", "Car",
                 "ᙟᙂ", "car:", "᥍", "car:", "᥏", "Delete ", "ᥑ", "?", "\u196F", "crime:", "ᢝ", "Robbery");
             object criminals = s.New("ᙉ");
@@ -157,6 +158,8 @@ namespace TorlaTro.Tests
             LegacyMappedOptions.Invoke(script, option, true);
             Assert.Equal(true, Get(script, "ᠮᙉ"));
             Assert.Equal("True", ReadIni(ini, "OptionA", "Settings", null));
+            LegacyMappedOptions.Invoke(script, LegacyMappedOptions.Criminals().Single(b => b.Id == "option.multiplier"), 0.1 + 0.2);
+            Assert.Equal(0.1 + 0.2, Get(script, "ᡚᙉ"));
             File.Delete(ini);
         }
 
@@ -232,6 +235,22 @@ namespace TorlaTro.Tests
             LegacyInlineControls.Invoke(script, mod, enabled, true);
             Assert.Equal(true, Get(script, "45AAA"));
             Assert.Equal("1", ReadIni(ini, "bEnabled", "general", null));
+            File.Delete(ini);
+        }
+
+        [Fact]
+        public void InlineControlSavesOblivionsDecimalAsAsked()
+        {
+            string ini = Path.GetTempFileName();
+            var s = new LegacyStandIns();
+            s.Fields("Oblivion", typeof(double), "5HAA1").Fields("Oblivion", typeof(object), "1HAA1").Fields("Ini", typeof(string), "ᙅ")
+             .Method("Ini", "WriteINI", typeof(void), S3, (c, a) => { WriteIni(ini, (string)a[0], (string)a[1], a[2]); return null; })
+             .Method("Ini", "ReadINI", typeof(string), S3, (c, a) => ReadIni(ini, (string)a[0], (string)a[1], (string)a[2]));
+            object script = s.New("Oblivion"), config = s.New("Ini");
+            Set(config, "ᙅ", ini); Set(script, "1HAA1", config);
+            LegacyModBinding mod = LegacyBindings.Reviewed.Single(b => b.ModId == "nib_oblivion_drones");
+            LegacyInlineControls.Invoke(script, mod, mod.Controls.Single(c => c.Id == "drone.separation"), 0.1 + 0.2);
+            Assert.Equal(0.1 + 0.2, Get(script, "5HAA1"));
             File.Delete(ini);
         }
 

@@ -112,7 +112,7 @@ namespace TorlaTro {
             string key=b.LiteralConfigKey?b.ConfigKey:Constant(script,b.ConfigKey); string section=b.LiteralConfigKey?b.ConfigSection:Constant(script,b.ConfigSection);
             RequireIniPath(config,b.ConfigPath);
             if(value is bool) Call(config,b.BoolWriter,new Type[]{typeof(string),typeof(string),typeof(bool)},new object[]{key,section,value});
-            else Call(config,b.TextWriter,new Type[]{typeof(string),typeof(string),typeof(string)},new object[]{key,section,Convert.ToString(value,System.Globalization.CultureInfo.CurrentCulture)});
+            else Call(config,b.TextWriter,new Type[]{typeof(string),typeof(string),typeof(string)},new object[]{key,section,value is double?((double)value).ToString("R",System.Globalization.CultureInfo.CurrentCulture):Convert.ToString(value,System.Globalization.CultureInfo.CurrentCulture)});
             VerifyStored(config,b,key,section,value);
         }
         internal static string RequireIniPath(object config, string name) {
