@@ -169,8 +169,8 @@ namespace TorlaTro.Tests
             using (var host = new GameHost())
             {
                 LegacyStandIns s;
-                object script = Criminals(out s, host.Folder);
-                Directory.CreateDirectory(Path.Combine(host.Folder, "Cars"));
+                object script = Criminals(out s, "scripts");
+                Directory.CreateDirectory(Path.Combine(host.Folder, "scripts", "Cars"));
                 int car = SHVDN.GameWorld.Spawn(new GTA.Model("adder").Hash, GTA.Math.Vector3.Zero, 0f);
                 SHVDN.GameWorld.Get(SHVDN.GameWorld.PlayerPed).Vehicle = car;
                 string id = (string)LegacyCriminalGarage.Controls(script, "nib_criminalsv").Single()["id"];
@@ -179,7 +179,7 @@ namespace TorlaTro.Tests
                 object saved = ((IList)Get(script, "\u181Dᙉ")).Cast<object>().Single();
                 Assert.Equal("My Car", Get(saved, "ឳ"));
                 Assert.Equal(car, Get(saved, "ឫ"));
-                Assert.True(File.Exists(Path.Combine(host.Folder, "Cars", "My Car.ini")));
+                Assert.True(File.Exists(Path.Combine(host.Folder, "scripts", "Cars", "My Car.ini")));
                 Assert.Equal("MENU_CONTROL_UNAVAILABLE", Refused(() => LegacyCriminalGarage.Invoke(script, "nib_criminalsv", id, "Other")));
             }
         }

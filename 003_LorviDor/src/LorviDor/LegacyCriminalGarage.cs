@@ -210,7 +210,7 @@ namespace TorlaTro {
             name=name.Trim();
             if(name.Length==0 || name==LegacyMappedOptions.Constant(script, "សᙂ") || name==LegacyMappedOptions.Constant(script, "ឡᙂ") || name.IndexOfAny(Path.GetInvalidFileNameChars())>=0) throw new InvalidOperationException("OPTION_VALUE_INVALID");
             string path=OutputPath(script, name);
-            if(File.Exists(path) && (profile==null || !string.Equals(Read(profile, "ត") as string, path, StringComparison.OrdinalIgnoreCase))) throw new InvalidOperationException("NAME_ALREADY_EXISTS");
+            if(File.Exists(path) && (profile==null || !(Read(profile, "ត") is string stored && string.Equals(Path.GetFullPath(stored), path, StringComparison.OrdinalIgnoreCase)))) throw new InvalidOperationException("NAME_ALREADY_EXISTS");
             if(!SameVehicle(vehicle)) throw new InvalidOperationException("MENU_CONTROL_UNAVAILABLE");
             if(profile==null) {
                 var type=script.GetType().GetNestedType("ᝫᙉ", Flags);
@@ -226,7 +226,7 @@ namespace TorlaTro {
             if(!SameVehicle(vehicle) || !File.Exists(path)) throw new InvalidOperationException("RESULT_UNVERIFIED");
             VerifyDisk(script, profile, "ឭᙂ", "ឯᙂ", name);
             bool found=false;
-            foreach(var item in Profiles(script)) if(string.Equals(Read(item, "ត") as string, path, StringComparison.OrdinalIgnoreCase) && Equals(Read(item, "ឳ"), name) && Convert.ToInt32(Read(item, "ឫ"))==Operations.Handle(vehicle)) found=true;
+            foreach(var item in Profiles(script)) if(Read(item, "ត") is string listed && string.Equals(Path.GetFullPath(listed), path, StringComparison.OrdinalIgnoreCase) && Equals(Read(item, "ឳ"), name) && Convert.ToInt32(Read(item, "ឫ"))==Operations.Handle(vehicle)) found=true;
             if(!found) throw new InvalidOperationException("RESULT_UNVERIFIED");
         }
         private static void VerifyDisk(object script, object profile, string key, string section, object expected) {

@@ -316,7 +316,7 @@ namespace TorlaTro
             }
             foreach (var other in saved)
             {
-                if (string.Equals(Read(other, "ត") as string, file, StringComparison.OrdinalIgnoreCase))
+                if (Read(other, "ត") is string listed && string.Equals(Path.GetFullPath(listed), file, StringComparison.OrdinalIgnoreCase))
                 {
                     throw new InvalidOperationException("RESULT_UNVERIFIED");
                 }
