@@ -52,7 +52,7 @@ namespace TorlaTro.Tests
                 Assert.Equal("pressed", data["result"]);
             }
         }
-    
+
         [Fact]
         public void SetSuitTakesASuitModelWrittenAsAHashAsPrepareSuitDoes()
         {

@@ -133,7 +133,7 @@ namespace TorlaTro.Tests
             Assert.Equal("OPTION_ROLLBACK_FAILED", Code(() => NibConfigPersistence.Rollback(state, () => { throw new InvalidOperationException("step"); })));
             Assert.Equal("3", entry.ini.values["Suit/Speed"]);
         }
-    
+
         [Fact]
         public void IniToggleWritesToTheFileItReadsBack()
         {
