@@ -625,18 +625,18 @@ namespace TorlaTro {
             HashSet<string> labels = new HashSet<string>();
             IList pages = found.M[l.Pages].GetValue(c.Ref.Menu) as IList;
             if (pages == null) return;
-            for (int pi_ = 0; pi_ < pages.Count && pi_ < MaxPages; pi_++) {
-                object p = pages[pi_];
+            for (int pageIndex = 0; pageIndex < pages.Count && pageIndex < MaxPages; pageIndex++) {
+                object p = pages[pageIndex];
                 if (p == null) continue;
                 IList items = found.P[l.PageItems].GetValue(p) as IList;
                 if (items == null) continue;
                 for (int i = 0; i < items.Count && i < MaxItems; i++) {
                     object item = items[i];
                     if (item == null) continue;
-                    ItemRow row = new ItemRow { Menu = c.Ref.Index, Page = pi_, Index = i, Item = item };
+                    ItemRow row = new ItemRow { Menu = c.Ref.Index, Page = pageIndex, Index = i, Item = item };
                     try { Fill(found, row, item, script != null); }
                     catch (Exception) { continue; }
-                    shapeBuf.Append(pi_).Append(':').Append(row.Header ? 'H' : 'I').Append(row.CycleBase).Append('|');
+                    shapeBuf.Append(pageIndex).Append(':').Append(row.Header ? 'H' : 'I').Append(row.CycleBase).Append('|');
                     if (!row.Header && !string.IsNullOrEmpty(row.Base)) labels.Add(row.Base.Trim().TrimEnd(':').Trim());
                     if (!row.Header && (KindOf(row) != null || row.TrailingText != null)) valueRows++;
                 }
@@ -653,15 +653,15 @@ namespace TorlaTro {
             int hits = 0;
             IList pages = found.M[l.Pages].GetValue(c.Ref.Menu) as IList;
             if (pages == null) return 0;
-            for (int pi_ = 0; pi_ < pages.Count && pi_ < MaxPages; pi_++) {
-                object p = pages[pi_];
+            for (int pageIndex = 0; pageIndex < pages.Count && pageIndex < MaxPages; pageIndex++) {
+                object p = pages[pageIndex];
                 if (p == null) continue;
                 IList items = found.P[l.PageItems].GetValue(p) as IList;
                 if (items == null) continue;
                 for (int i = 0; i < items.Count && i < MaxItems; i++) {
                     object item = items[i];
                     if (item == null) continue;
-                    ItemRow row = new ItemRow { Menu = c.Ref.Index, Page = pi_, Index = i, Item = item };
+                    ItemRow row = new ItemRow { Menu = c.Ref.Index, Page = pageIndex, Index = i, Item = item };
                     try { Fill(found, row, item, true); } catch (Exception) { continue; }
                     if (row.Header || row.Filtered) continue;
                     string kind = KindOf(row);
@@ -716,8 +716,8 @@ namespace TorlaTro {
                 string menuKey = Digest(modId + "|" + pin.Hash + "|" + m.Index + "|" + menuTitle, 8);
                 IList pages = found.M[l.Pages].GetValue(m.Menu) as IList;
                 if (pages == null) continue;
-                for (int pi_ = 0; pi_ < pages.Count && pi_ < MaxPages; pi_++) {
-                    object p = pages[pi_];
+                for (int pageIndex = 0; pageIndex < pages.Count && pageIndex < MaxPages; pageIndex++) {
+                    object p = pages[pageIndex];
                     if (p == null) continue;
                     string pageTitle = Text(found.P[l.PageTitle], p);
                     IList items = found.P[l.PageItems].GetValue(p) as IList;
@@ -726,12 +726,12 @@ namespace TorlaTro {
                     for (int i = 0; i < items.Count && i < MaxItems; i++) {
                         object item = items[i];
                         if (item == null) continue;
-                        ItemRow row = new ItemRow { Menu = m.Index, Page = pi_, Index = i, MenuTitle = menuTitle, PageTitle = pageTitle, Item = item };
+                        ItemRow row = new ItemRow { Menu = m.Index, Page = pageIndex, Index = i, MenuTitle = menuTitle, PageTitle = pageTitle, Item = item };
                         try {
                             Fill(found, row, item, invokeLabels);
                         } catch (Exception ex) {
                             readSkipped++;
-                            if (readSkipDetail == null) readSkipDetail = "item " + m.Index + "/" + pi_ + "/" + i + ": " + ex.GetType().Name + ": " + Clean(ex.Message);
+                            if (readSkipDetail == null) readSkipDetail = "item " + m.Index + "/" + pageIndex + "/" + i + ": " + ex.GetType().Name + ": " + Clean(ex.Message);
                             continue;
                         }
                         if (row.Header) {
@@ -741,7 +741,7 @@ namespace TorlaTro {
                             row.Section = section;
                         }
                         string identity = string.IsNullOrEmpty(row.Key) ? "L:" + row.CycleBase : "K:" + row.Key;
-                        string slot = menuKey + "|" + pi_ + "|" + (row.Header ? "H" : "I") + "|" + identity;
+                        string slot = menuKey + "|" + pageIndex + "|" + (row.Header ? "H" : "I") + "|" + identity;
                         int occurrence;
                         seen.TryGetValue(slot, out occurrence);
                         seen[slot] = occurrence + 1;
@@ -1031,12 +1031,12 @@ namespace TorlaTro {
             foreach (MenuRef m in menus) {
                 List<object> pageList = new List<object>();
                 IList pages = found.M[l.Pages].GetValue(m.Menu) as IList;
-                if (pages != null) for (int pi_ = 0; pi_ < pages.Count && pi_ < MaxPages; pi_++) {
-                    object p = pages[pi_];
+                if (pages != null) for (int pageIndex = 0; pageIndex < pages.Count && pageIndex < MaxPages; pageIndex++) {
+                    object p = pages[pageIndex];
                     if (p == null) { pageList.Add(null); continue; }
                     List<object> itemList = new List<object>();
                     foreach (ItemRow row in rows) {
-                        if (row.Menu != m.Index || row.Page != pi_) continue;
+                        if (row.Menu != m.Index || row.Page != pageIndex) continue;
                         Dictionary<string, object> e = new Dictionary<string, object> {
                             { "index", row.Index }, { "id", row.Id }, { "header", row.Header }, { "filtered", row.Filtered },
                             { "flagA", row.FlagA }, { "flagB", row.FlagB }, { "numeric", row.Numeric }, { "real", row.Real },
@@ -1064,7 +1064,7 @@ namespace TorlaTro {
                         itemList.Add(e);
                     }
                     pageList.Add(new Dictionary<string, object> {
-                        { "index", pi_ }, { "title", Text(found.P[l.PageTitle], p) },
+                        { "index", pageIndex }, { "title", Text(found.P[l.PageTitle], p) },
                         { "selected", found.P[l.PageSelected].GetValue(p) }, { "items", itemList }
                     });
                 }
@@ -1134,8 +1134,8 @@ namespace TorlaTro {
                     try { pages = mf.GetValue(m.Menu) as IList; } catch (Exception) { continue; }
                     if (pages == null || pages.Count == 0 || pages[0] == null || !found.Page.IsInstanceOfType(pages[0])) continue;
                     entry["pages"] = pages.Count;
-                    for (int pi_ = 0; pi_ < pages.Count && pi_ < 8; pi_++) {
-                        object p = pages[pi_];
+                    for (int pageIndex = 0; pageIndex < pages.Count && pageIndex < 8; pageIndex++) {
+                        object p = pages[pageIndex];
                         if (p == null) continue;
                         List<object> lists = new List<object>();
                         for (int k = 0; k < found.P.Length; k++) {
@@ -1145,7 +1145,7 @@ namespace TorlaTro {
                             int n = items == null ? 0 : items.Count;
                             itemCount += n;
                             lists.Add(k + ":" + n);
-                            if (n > 0 && sampled < 4 && pi_ == 0) {
+                            if (n > 0 && sampled < 4 && pageIndex == 0) {
                                 bool titled = false;
                                 foreach (object s in strings) if (OptionsTitle.IsMatch(Convert.ToString(s))) titled = true;
                                 if (titled) {
@@ -1156,7 +1156,7 @@ namespace TorlaTro {
                                 }
                             }
                         }
-                        pageSummaries.Add(new Dictionary<string, object> { { "page", pi_ }, { "strings", Strings(found.P, p, 3) }, { "lists", lists } });
+                        pageSummaries.Add(new Dictionary<string, object> { { "page", pageIndex }, { "strings", Strings(found.P, p, 3) }, { "lists", lists } });
                     }
                 }
                 entry["items"] = itemCount;
