@@ -973,8 +973,7 @@ namespace TorlaTro {
             if (row.Config != null) {
                 NibConfigControls.Resolved r = row.Config;
                 if (r.ReadOnly) throw new InvalidOperationException("OPTION_READ_ONLY");
-                object ov = value;
-                object normalized = NibConfigControls.Normalize(ov, r.Field.FieldType, kind, row.Numeric ? (double?)row.Min : null, row.Numeric ? (double?)row.Max : null, row.Numeric ? (double?)row.Step : null);
+                object normalized = NibConfigControls.Normalize(value, r.Field.FieldType, kind, row.Numeric ? (double?)row.Min : null, row.Numeric ? (double?)row.Max : null, row.Numeric ? (double?)row.Step : null);
                 object before = r.Field.GetValue(r.Owner);
                 NibConfigControls.Apply(script, r, normalized);
                 bool confirmed = false;
@@ -1056,9 +1055,9 @@ namespace TorlaTro {
                             e["min"] = row.Numeric ? Finite(row.Min) : null;
                             e["max"] = row.Numeric ? Finite(row.Max) : null;
                             e["step"] = row.Numeric ? Finite(row.Step) : null;
-                            e["mapped"] = (object)(row.Config != null
+                            e["mapped"] = row.Config != null
                                 ? new { source = "config", id = row.Config.Id, kind = row.Config.Kind, key = row.Config.Key }
-                                : row.IniId != null ? new { source = "ini", id = row.IniId, kind = "bool", key = (string)null } : null);
+                                : row.IniId != null ? new { source = "ini", id = row.IniId, kind = "bool", key = (string)null } : null;
                         }
                         e["fields"] = Primitives(found.I, row.Item, !row.Filtered);
                         itemList.Add(e);
