@@ -349,9 +349,9 @@ namespace TorlaTro
 		}
 		internal static object PlayerController(object script)
 		{
-			object menu = Read(script, "̒̈");
-			if (menu == null) return null; if (menu.GetType().FullName != "́̎.́̍+̄̏̇") return null;
-			Ped owner = Read(menu, "̘̄̏") as Ped; if (owner == null || !owner.Exists() || owner.Handle != Game.Player.Character.Handle || Read(menu, "̘̄̍") != Read(script, "̆̓")) return null; return menu;
+			object controller = Read(script, "̒̈");
+			if (controller == null) return null; if (controller.GetType().FullName != "́̎.́̍+̄̏̇") return null;
+			Ped owner = Read(controller, "̘̄̏") as Ped; if (owner == null || !owner.Exists() || owner.Handle != Game.Player.Character.Handle || Read(controller, "̘̄̍") != Read(script, "̆̓")) return null; return controller;
 		}
 		static readonly BindingFlags Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 		internal static bool SafeText(object value) { string s = value as string; if (s == null || s.Length > 512) return false; foreach (char c in s) if (char.IsControl(c)) return false; return true; }
@@ -448,8 +448,8 @@ namespace TorlaTro
 		internal static object Invoke(object script, string id, object value)
 		{ var r=Resolve(script).Find(e=>e.Id==id); if(r==null)throw new InvalidOperationException("CONTROL_NOT_SUPPORTED"); if(r.Kind=="text"&&!r.TextWritable)throw new InvalidOperationException("CONTROL_NOT_SUPPORTED"); return Apply(r,Normalize(r,value)); }
 		internal static object Component(object vector, string axis)
-		{ var name=vector.GetType().GetProperty(axis,Flags); if(name!=null)return name.GetValue(vector,null); var field=vector.GetType().GetField(axis,Flags); if(field==null)throw new InvalidOperationException("BATMAN_NESTED_SCHEMA_CHANGED"); return field.GetValue(vector); }
+		{ var property=vector.GetType().GetProperty(axis,Flags); if(property!=null)return property.GetValue(vector,null); var field=vector.GetType().GetField(axis,Flags); if(field==null)throw new InvalidOperationException("BATMAN_NESTED_SCHEMA_CHANGED"); return field.GetValue(vector); }
 		internal static void SetComponent(object vector, string axis, object value)
-		{ var name=vector.GetType().GetProperty(axis,Flags); if(name!=null&&name.CanWrite){name.SetValue(vector,value,null);return;} var field=vector.GetType().GetField(axis,Flags); if(field==null)throw new InvalidOperationException("BATMAN_NESTED_SCHEMA_CHANGED"); field.SetValue(vector,value); }
+		{ var property=vector.GetType().GetProperty(axis,Flags); if(property!=null&&property.CanWrite){property.SetValue(vector,value,null);return;} var field=vector.GetType().GetField(axis,Flags); if(field==null)throw new InvalidOperationException("BATMAN_NESTED_SCHEMA_CHANGED"); field.SetValue(vector,value); }
 	}
 }
