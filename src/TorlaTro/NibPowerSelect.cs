@@ -178,9 +178,9 @@ namespace TorlaTro
         private sealed class MenuView
         {
             internal object Menu;
-            internal FieldInfo[] M;
-            internal FieldInfo[] C;
-            internal FieldInfo[] I;
+            internal FieldInfo[] MenuFields;
+            internal FieldInfo[] CategoryFields;
+            internal FieldInfo[] ItemFields;
             internal MenuLayout Layout;
             internal readonly List<MenuItemRef> Items = new List<MenuItemRef>();
         }
@@ -238,9 +238,9 @@ namespace TorlaTro
                             || (menuFields[also].FieldType != typeof(object) && menuFields[also].FieldType != itemType)) return null;
             }
             view.Menu = menu;
-            view.M = menuFields;
-            view.C = categoryFields;
-            view.I = itemFields;
+            view.MenuFields = menuFields;
+            view.CategoryFields = categoryFields;
+            view.ItemFields = itemFields;
             List<object> categories = new List<object>();
             List<int> categoryIndex = new List<int>();
             Action<object, int> addCategory = delegate (object category, int at)
@@ -296,7 +296,7 @@ namespace TorlaTro
         private static object MenuCurrent(Entry e, MenuView view, Type enumType)
         {
             if (view == null || view.Menu == null) return null;
-            object itemObject = view.M[MarkerSlot(e)].GetValue(view.Menu);
+            object itemObject = view.MenuFields[MarkerSlot(e)].GetValue(view.Menu);
             if (itemObject == null) return null;
             foreach (MenuItemRef entry in view.Items) if (entry.Item == itemObject) return entry.Member;
             return null;
@@ -425,13 +425,13 @@ namespace TorlaTro
                 if (t == null) { d["reason"] = "POWER_NOT_FOUND"; return d; }
                 MenuView view = MenuScan(e, script, controller, t.Enum);
                 if (view == null) { d["reason"] = "POWER_SCHEMA_CHANGED"; return d; }
-                Func<object, object> cache = delegate (object item)
+                Func<object, object> describeItem = delegate (object item)
                 {
                     if (item == null) return null;
                     Dictionary<string, object> c = new Dictionary<string, object>();
                     try
                     {
-                        long id = Convert.ToInt64(view.I[view.Layout.ItemId].GetValue(item), CultureInfo.InvariantCulture);
+                        long id = Convert.ToInt64(view.ItemFields[view.Layout.ItemId].GetValue(item), CultureInfo.InvariantCulture);
                         c["id"] = id;
                         object m = Member(t.Enum, id);
                         c["label"] = m == null ? null : MenuLabel(m);
@@ -442,11 +442,11 @@ namespace TorlaTro
                     return c;
                 };
                 Dictionary<string, object> menu = new Dictionary<string, object>();
-                menu["category"] = view.M[e.SelCategory].GetValue(view.Menu);
-                menu["item"] = view.M[e.SelItem].GetValue(view.Menu);
-                menu["cached"] = cache(view.M[e.SelCurrent].GetValue(view.Menu));
+                menu["category"] = view.MenuFields[e.SelCategory].GetValue(view.Menu);
+                menu["item"] = view.MenuFields[e.SelItem].GetValue(view.Menu);
+                menu["cached"] = describeItem(view.MenuFields[e.SelCurrent].GetValue(view.Menu));
                 List<object> pend = new List<object>();
-                if (e.SelAlso != null) foreach (int i in e.SelAlso) pend.Add(cache(view.M[i].GetValue(view.Menu)));
+                if (e.SelAlso != null) foreach (int i in e.SelAlso) pend.Add(describeItem(view.MenuFields[i].GetValue(view.Menu)));
                 menu["pending"] = pend;
                 menu["displayedItems"] = view.Items.Count;
                 d["menu"] = menu;
@@ -602,17 +602,17 @@ namespace TorlaTro
             internal SelectWait(Entry e, MenuView view, MenuItemRef pick, FieldInfo powerField, object powerOwner, object member)
             {
                 menu = view.Menu;
-                cat = view.M[e.SelCategory];
-                idx = view.M[e.SelItem];
-                cur = view.M[e.SelCurrent];
-                idField = view.I[view.Layout.ItemId];
+                cat = view.MenuFields[e.SelCategory];
+                idx = view.MenuFields[e.SelItem];
+                cur = view.MenuFields[e.SelCurrent];
+                idField = view.ItemFields[view.Layout.ItemId];
                 this.pick = pick;
                 this.powerField = powerField;
                 this.powerOwner = powerOwner;
                 this.member = member;
                 pend = new FieldInfo[e.SelAlso == null ? 0 : e.SelAlso.Length];
                 prevPend = new object[pend.Length];
-                for (int i = 0; i < pend.Length; i++) { pend[i] = view.M[e.SelAlso[i]]; prevPend[i] = pend[i].GetValue(menu); }
+                for (int i = 0; i < pend.Length; i++) { pend[i] = view.MenuFields[e.SelAlso[i]]; prevPend[i] = pend[i].GetValue(menu); }
                 prevCat = cat.GetValue(menu);
                 prevIdx = idx.GetValue(menu);
                 prevCur = cur.GetValue(menu);
