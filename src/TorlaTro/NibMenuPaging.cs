@@ -67,10 +67,10 @@ namespace TorlaTro
             var result = new Dictionary<string, object>(StringComparer.Ordinal);
             var typed = value as IDictionary<string, object>;
             if (typed != null) { foreach (var item in typed) result.Add(item.Key, item.Value); return result; }
-            var rows = value as IDictionary;
-            if (rows != null)
+            var untyped = value as IDictionary;
+            if (untyped != null)
             {
-                foreach (DictionaryEntry item in rows) { if (!(item.Key is string)) throw new InvalidOperationException("MENU_SCHEMA_INVALID"); result.Add((string)item.Key, item.Value); }
+                foreach (DictionaryEntry item in untyped) { if (!(item.Key is string)) throw new InvalidOperationException("MENU_SCHEMA_INVALID"); result.Add((string)item.Key, item.Value); }
                 return result;
             }
             if (value == null) throw new InvalidOperationException("MENU_SCHEMA_INVALID");
