@@ -27,7 +27,7 @@ namespace TorlaTro
             object raw;
             if (request.payload == null || !request.payload.TryGetValue("page", out raw)) return 0;
             var number = raw as int? ?? raw as long?; if (number == null) throw new InvalidOperationException("MENU_PAGE_INVALID");
-            var page = Convert.ToInt64(number.Value); if (page < 0 || page >= MaxPages) throw new InvalidOperationException("MENU_PAGE_INVALID");
+            var page = number.Value; if (page < 0 || page >= MaxPages) throw new InvalidOperationException("MENU_PAGE_INVALID");
             return (int)page;
         }
         internal static string RequestView(BridgeRequest request)
