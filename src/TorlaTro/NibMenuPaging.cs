@@ -27,7 +27,7 @@ namespace TorlaTro
             object raw;
             if (request.payload == null || !request.payload.TryGetValue("page", out raw)) return 0;
             var number = raw as int? ?? raw as long?; if (number == null) throw new InvalidOperationException("MENU_PAGE_INVALID");
-            var page = Convert.ToInt64(number.Value); if (page < 0 || page >= MaxPages) throw new InvalidOperationException("MENU_PAGE_INVALID");
+            var page = number.Value; if (page < 0 || page >= MaxPages) throw new InvalidOperationException("MENU_PAGE_INVALID");
             return (int)page;
         }
         internal static string RequestView(BridgeRequest request)
@@ -67,10 +67,10 @@ namespace TorlaTro
             var result = new Dictionary<string, object>(StringComparer.Ordinal);
             var typed = value as IDictionary<string, object>;
             if (typed != null) { foreach (var item in typed) result.Add(item.Key, item.Value); return result; }
-            var rows = value as IDictionary;
-            if (rows != null)
+            var untyped = value as IDictionary;
+            if (untyped != null)
             {
-                foreach (DictionaryEntry item in rows) { if (!(item.Key is string)) throw new InvalidOperationException("MENU_SCHEMA_INVALID"); result.Add((string)item.Key, item.Value); }
+                foreach (DictionaryEntry item in untyped) { if (!(item.Key is string)) throw new InvalidOperationException("MENU_SCHEMA_INVALID"); result.Add((string)item.Key, item.Value); }
                 return result;
             }
             if (value == null) throw new InvalidOperationException("MENU_SCHEMA_INVALID");
