@@ -26,7 +26,7 @@ namespace TorlaTro {
         }
         internal static InvalidOperationException Schema(string check, string detail) {
             RecordFailure("OPTION_SCHEMA_CHANGED at " + check + (string.IsNullOrEmpty(detail) ? "" : " (" + detail + ")"));
-            try { var l2 = Log; if (l2 != null) l2("NIB options " + (diagMod ?? "?") + ": OPTION_SCHEMA_CHANGED at " + check + (string.IsNullOrEmpty(detail) ? "" : " (" + detail + ")")); } catch (Exception) { }
+            try { var l = Log; if (l != null) l("NIB options " + (diagMod ?? "?") + ": OPTION_SCHEMA_CHANGED at " + check + (string.IsNullOrEmpty(detail) ? "" : " (" + detail + ")")); } catch (Exception) { }
             return new InvalidOperationException("OPTION_SCHEMA_CHANGED");
         }
         internal static string ReflectionName(string profileTypeName) { return profileTypeName == null ? null : profileTypeName.Replace('/', '+'); }
@@ -83,10 +83,10 @@ namespace TorlaTro {
         internal static string Decode(Assembly assembly, NibConfigBindings.Decoder spec) {
             // Never invoke a decoder against a different salt; a mismatched binary is unsupported.
             var type = assembly.GetType(spec.decoderType, false); var constants = assembly.GetType(spec.constantsType, false);
-            var method = type == null ? null : type.GetField(spec.decoderField, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance);
-            var mask = constants == null ? null : constants.GetField(spec.constantsField, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance);
-            if (method == null || mask == null || !method.IsStatic || !mask.IsStatic) throw Schema("decoder-missing", "decoder=" + Code(spec.decoderType) + "." + Code(spec.decoderField));
-            var deleg = method.GetValue(null) as Delegate; var constsRaw = mask.GetValue(null);
+            var decoderField = type == null ? null : type.GetField(spec.decoderField, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance);
+            var constantsField = constants == null ? null : constants.GetField(spec.constantsField, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance);
+            if (decoderField == null || constantsField == null || !decoderField.IsStatic || !constantsField.IsStatic) throw Schema("decoder-missing", "decoder=" + Code(spec.decoderType) + "." + Code(spec.decoderField));
+            var deleg = decoderField.GetValue(null) as Delegate; var constsRaw = constantsField.GetValue(null);
             if (deleg == null || constsRaw == null || deleg.Method.ReturnType != typeof(string)) throw new InvalidOperationException("OPTION_STRINGS_NOT_READY");
             var cur = Convert.ToInt32(Read(constsRaw, spec.maskField));
             return deleg.DynamicInvoke(new object[] { spec.mask ^ cur }) as string;
