@@ -83,8 +83,8 @@ namespace TorlaTro {
         internal static string Decode(Assembly assembly, NibConfigBindings.Decoder spec) {
             // Never invoke a decoder against a different salt; a mismatched binary is unsupported.
             var type = assembly.GetType(spec.decoderType, false); var constants = assembly.GetType(spec.constantsType, false);
-            var decoderField = type == null ? null : type.GetField(spec.decoderField, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance);
-            var constantsField = constants == null ? null : constants.GetField(spec.constantsField, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance);
+            var decoderField = type == null ? null : type.GetField(spec.decoderField, All);
+            var constantsField = constants == null ? null : constants.GetField(spec.constantsField, All);
             if (decoderField == null || constantsField == null || !decoderField.IsStatic || !constantsField.IsStatic) throw Schema("decoder-missing", "decoder=" + Code(spec.decoderType) + "." + Code(spec.decoderField));
             var deleg = decoderField.GetValue(null) as Delegate; var constsRaw = constantsField.GetValue(null);
             if (deleg == null || constsRaw == null || deleg.Method.ReturnType != typeof(string)) throw new InvalidOperationException("OPTION_STRINGS_NOT_READY");
