@@ -140,35 +140,35 @@ namespace TorlaTro {
             diagMod = modId;
             if (script == null || script.GetType().FullName != p.scriptType) throw Schema("script-type", "seen=" + T(script) + " expected=" + p.scriptType);
             var scriptAssembly = script.GetType().Assembly;
-            foreach (var item in p.configs) {
-                var separator = item.sectionSeparator == null ? null : Decode(scriptAssembly, item.sectionSeparator);
-                foreach (var ownerContext in OwnerContexts(script, item, separator)) {
+            foreach (var schema in p.configs) {
+                var separator = schema.sectionSeparator == null ? null : Decode(scriptAssembly, schema.sectionSeparator);
+                foreach (var ownerContext in OwnerContexts(script, schema, separator)) {
                     var owner = ownerContext.Owner;
-                    if (item.ownerType != null && owner.GetType().FullName != item.ownerType) {
+                    if (schema.ownerType != null && owner.GetType().FullName != schema.ownerType) {
                         // A derived collection element is accepted against a base-type
                         // owner only when it is itself the element; an unrelated type
                         // is never accepted.
-                        if (item.ownerCollection == null || ownerContext.Element == null || owner != ownerContext.Element || !DerivesFrom(owner.GetType(), item.ownerType)) throw Schema("owner-type", "seen=" + T(owner) + " expected=" + item.ownerType);
+                        if (schema.ownerCollection == null || ownerContext.Element == null || owner != ownerContext.Element || !DerivesFrom(owner.GetType(), schema.ownerType)) throw Schema("owner-type", "seen=" + T(owner) + " expected=" + schema.ownerType);
                     }
-                    var configOwner = item.configOwnerPath == null ? owner : Walk(script, item.configOwnerPath);
+                    var configOwner = schema.configOwnerPath == null ? owner : Walk(script, schema.configOwnerPath);
                     if (configOwner == null) continue;
-                    if (item.configOwnerType != null && configOwner.GetType().FullName != item.configOwnerType) throw Schema("config-owner-type", "seen=" + T(configOwner) + " expected=" + item.configOwnerType);
+                    if (schema.configOwnerType != null && configOwner.GetType().FullName != schema.configOwnerType) throw Schema("config-owner-type", "seen=" + T(configOwner) + " expected=" + schema.configOwnerType);
                     // Master/construction edge: element configs must point back at this
                     // exact master. The global configs intentionally have no edge.
-                    if (item.backReference != null) {
-                        var linked = Read(owner, item.backReference);
+                    if (schema.backReference != null) {
+                        var linked = Read(owner, schema.backReference);
                         if (linked != configOwner) throw Schema("back-reference", "owner=" + T(owner) + " backRef=" + T(linked) + " configOwner=" + T(configOwner));
                     }
                     // reload belongs to its master, not an element.
-                    var reloadOwner = item.reload == null ? null : Walk(script, item.reloadPath ?? item.ownerPath);
-                    if (reloadOwner != null && item.reloadType != null && reloadOwner.GetType().FullName != item.reloadType) throw Schema("reload-type", "seen=" + T(reloadOwner) + " expected=" + item.reloadType);
-                    var config = Read(configOwner, item.configField);
-                    if (config == null) throw NotReady("config field " + Code(item.configField) + " is null on " + T(configOwner));
-                    if (config.GetType().FullName != item.configType) throw Schema("config-type", "seen=" + T(config) + " expected=" + item.configType);
+                    var reloadOwner = schema.reload == null ? null : Walk(script, schema.reloadPath ?? schema.ownerPath);
+                    if (reloadOwner != null && schema.reloadType != null && reloadOwner.GetType().FullName != schema.reloadType) throw Schema("reload-type", "seen=" + T(reloadOwner) + " expected=" + schema.reloadType);
+                    var config = Read(configOwner, schema.configField);
+                    if (config == null) throw NotReady("config field " + Code(schema.configField) + " is null on " + T(configOwner));
+                    if (config.GetType().FullName != schema.configType) throw Schema("config-type", "seen=" + T(config) + " expected=" + schema.configType);
                     // The getter takes exactly three string arguments.
-                    var getMethod = config.GetType().GetMethod(item.get, All, null, new[] { typeof(string), typeof(string), typeof(string) }, null);
+                    var getMethod = config.GetType().GetMethod(schema.get, All, null, new[] { typeof(string), typeof(string), typeof(string) }, null);
                     if (getMethod == null) throw Schema("config-getter-missing", "config=" + T(config));
-                    foreach (var spec in item.entries) {
+                    foreach (var spec in schema.entries) {
                         var key = Decode(scriptAssembly, spec.key); var label = Decode(scriptAssembly, spec.label);
                         var section = OriginalSection(ownerContext.Section, spec.section == null ? null : Decode(scriptAssembly, spec.section));
                         if (string.IsNullOrWhiteSpace(key) || string.IsNullOrWhiteSpace(label) || label.Length > 240) throw Schema("entry-key-label", "field=" + Code(spec.field));
@@ -178,30 +178,30 @@ namespace TorlaTro {
                         if (field.FieldType.FullName != ReflectionName(spec.fieldType)) throw Schema("field-type", "field=" + Code(spec.field) + " seen=" + field.FieldType.FullName + " expected=" + spec.fieldType);
                         var entry = getMethod.Invoke(config, new object[] { key, section, "" });
                         if (entry == null) continue;
-                        if (entry.GetType().FullName != item.entryType) throw Schema("entry-type", "seen=" + T(entry) + " expected=" + item.entryType);
+                        if (entry.GetType().FullName != schema.entryType) throw Schema("entry-type", "seen=" + T(entry) + " expected=" + schema.entryType);
                         // NIB stores metadata beside value (value object). No constructed fallback exists:
                         // a null or differently typed object cannot carry the required range evidence.
-                        object stored = item.itemField == null ? null : Read(entry, item.itemField);
-                        if (stored != null && stored.GetType().FullName != item.itemType) throw Schema("item-type", "seen=" + T(stored) + " expected=" + item.itemType);
+                        object stored = schema.itemField == null ? null : Read(entry, schema.itemField);
+                        if (stored != null && stored.GetType().FullName != schema.itemType) throw Schema("item-type", "seen=" + T(stored) + " expected=" + schema.itemType);
                         var kind = Kind(spec); if (kind == null) { SkipEntry(modId, spec, "entry-kind", null); continue; }
                         if (kind == "enum" && !field.FieldType.IsEnum) { SkipEntry(modId, spec, "enum-field", field.FieldType.FullName); continue; }
                         // A vector with an unsupported delimiter remains visible but
                         // refuses writes before the setter or save is called.
                         var vectorCodec = kind != "vector"
-                                          || ((item.vectorSeparator0 == null && item.vectorSeparator1 == null)
-                                              || (item.vectorSeparator0 != null
-                                                  && item.vectorSeparator1 != null
-                                                  && SupportedVectorDelimiter(Decode(scriptAssembly, item.vectorSeparator0),
-                                                                              Decode(scriptAssembly, item.vectorSeparator1))));
+                                          || ((schema.vectorSeparator0 == null && schema.vectorSeparator1 == null)
+                                              || (schema.vectorSeparator0 != null
+                                                  && schema.vectorSeparator1 != null
+                                                  && SupportedVectorDelimiter(Decode(scriptAssembly, schema.vectorSeparator0),
+                                                                              Decode(scriptAssembly, schema.vectorSeparator1))));
                         // The owner type and element identity keep entries of
                         // different owners and repeated elements distinct.
-                        var stable = "option:" + Code(item.configField) + ":"
-                                     + (item.configOwnerPath == null ? "" : Code(item.ownerType) + ":")
+                        var stable = "option:" + Code(schema.configField) + ":"
+                                     + (schema.configOwnerPath == null ? "" : Code(schema.ownerType) + ":")
                                      + (ownerContext.Identity == "" ? "" : ownerContext.Identity + ":")
                                      + Code(spec.field);
                         foreach (var axis in kind == "vector" ? new[] { "X", "Y", "Z" } : new string[] { null }) result.Add(new Resolved {
                             Id = stable + (axis == null ? "" : ":" + axis.ToLowerInvariant()), Key = key, Label = label + (axis == null ? "" : " " + axis), Kind = kind == "vector" ? "float" : kind, Axis = axis, Field = field, Config = config,
-                            Entry = entry, Item = stored, Schema = item, Owner = owner, ReloadOwner = reloadOwner, ConfigOwner = configOwner,
+                            Entry = entry, Item = stored, Schema = schema, Owner = owner, ReloadOwner = reloadOwner, ConfigOwner = configOwner,
                             ReadOnly = spec.readOnly || !vectorCodec, ReadOnlyReason = !vectorCodec ? "OPTION_FORMAT_NOT_REVIEWED" : "OPTION_RESOURCE_NOT_REVIEWED", Section = section
                         });
                     }
