@@ -228,10 +228,10 @@ namespace TorlaTro
             {
                 VisitStatics(scan, asm, seen);
             }
-            foreach (Node owner in scan.Entries)
+            foreach (Node entry in scan.Entries)
             {
-                object o = ReadObject(owner.Value, OwnerField);
-                if (o != null) scan.Owners.Add(o);
+                object owner = ReadObject(entry.Value, OwnerField);
+                if (owner != null) scan.Owners.Add(owner);
             }
             foreach (object owner in scan.Owners) AddRegistry(scan, asm, owner);
             return scan;
