@@ -112,7 +112,7 @@ namespace TorlaTro
             scan.Controls.Add(new ControlField
             {
                 Path = path, Kind = kind, EnumName = Enum.GetName(f.FieldType, value),
-                Value = iv, Static = isStatic, IsV = kind == "Keys" ? iv == 86 : iv == 0
+                Value = iv, Static = isStatic, IsV = kind == "Keys" ? iv == (int)Keys.V : iv == 0
             });
         }
         private static List<FieldInfo> StaticFieldsOf(Assembly asm, Scan scan)
