@@ -112,7 +112,7 @@ namespace TorlaTro
             scan.Controls.Add(new ControlField
             {
                 Path = path, Kind = kind, EnumName = Enum.GetName(f.FieldType, value),
-                Value = iv, Static = isStatic, IsV = kind == "Keys" ? iv == 86 : iv == 0
+                Value = iv, Static = isStatic, IsV = kind == "Keys" ? iv == (int)Keys.V : iv == 0
             });
         }
         private static List<FieldInfo> StaticFieldsOf(Assembly asm, Scan scan)
@@ -228,10 +228,10 @@ namespace TorlaTro
             {
                 VisitStatics(scan, asm, seen);
             }
-            foreach (Node owner in scan.Entries)
+            foreach (Node entry in scan.Entries)
             {
-                object o = ReadObject(owner.Value, OwnerField);
-                if (o != null) scan.Owners.Add(o);
+                object owner = ReadObject(entry.Value, OwnerField);
+                if (owner != null) scan.Owners.Add(owner);
             }
             foreach (object owner in scan.Owners) AddRegistry(scan, asm, owner);
             return scan;
