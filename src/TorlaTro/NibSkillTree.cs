@@ -40,7 +40,7 @@ namespace TorlaTro
                 string id = e.ContainsKey("id") ? e["id"] as string : null;
                 if (!IsSkill(id))
                     continue;
-                string[] sp = e.ContainsKey("path") ? e["path"] as string[] : null;
+                string[] path = e.ContainsKey("path") ? e["path"] as string[] : null;
                 if (id == "skill:special")
                 {
                     e["slot"] = Root;
@@ -48,12 +48,12 @@ namespace TorlaTro
                 }
 
                 // A row is selected only when its value is known and true.
-                bool seen = e.ContainsKey("valueKnown") && e["valueKnown"] is bool && (bool)e["valueKnown"];
-                e["selected"] = seen && e.ContainsKey("value") && (e["value"] is bool) && (bool)e["value"];
+                bool known = e.ContainsKey("valueKnown") && e["valueKnown"] is bool && (bool)e["valueKnown"];
+                e["selected"] = known && e.ContainsKey("value") && (e["value"] is bool) && (bool)e["value"];
 
-                string slot = (sp != null && sp.Length > 1) ? sp[1] : null;
+                string slot = (path != null && path.Length > 1) ? path[1] : null;
                 if (id.StartsWith("wpower:", StringComparison.Ordinal)
-                    && (sp == null || sp.Length == 1))
+                    && (path == null || path.Length == 1))
                 {
                     slot = PowerSlot;
                     e["path"] = new string[] { Root, slot };
