@@ -364,9 +364,9 @@ namespace TorlaTro
                     object value;
                     try { value = f.GetValue(owner); } catch (Exception) { continue; }
                     if (value == null || !HasAnchor(value.GetType())) continue;
-                    bool also = false;
-                    foreach (object c in candidates) if (c == value) also = true;
-                    if (!also) candidates.Add(value);
+                    bool listed = false;
+                    foreach (object c in candidates) if (c == value) listed = true;
+                    if (!listed) candidates.Add(value);
                 }
             }
         }
@@ -475,7 +475,7 @@ namespace TorlaTro
                 string path = Get(r.C, r.L.CatName, category) as string;
                 for (int j = 0; j < items.Count; j++)
                 {
-                    if (result.Count >= MaxRows) return Mark(result, counts);
+                    if (result.Count >= MaxRows) return KeepUnique(result, counts);
                     object item = items[j];
                     if (item == null) continue;
                     if (((bool)Get(r.I, r.L.ItemFlag, item) || Get(r.I, r.L.ItemCallback, item) != null) || groupCallback) continue;
@@ -509,14 +509,14 @@ namespace TorlaTro
                         AuthorId = authorId, Label = label, Path = Clean(path),
                         Selected = current == g && currentItem == j
                     };
-                    string labelKey = g.ToString() + ":" + authorId.ToString();
-                    int priorLabelCount;
-                    counts.TryGetValue(labelKey, out priorLabelCount);
-                    counts[labelKey] = priorLabelCount + 1;
+                    string rowKey = g.ToString() + ":" + authorId.ToString();
+                    int priorCount;
+                    counts.TryGetValue(rowKey, out priorCount);
+                    counts[rowKey] = priorCount + 1;
                     result.Add(choice);
                 }
             }
-            return Mark(result, counts);
+            return KeepUnique(result, counts);
         }
 
         private static string Stem(string text)
@@ -565,7 +565,7 @@ namespace TorlaTro
             foreach (Choice c in all) c.Selected = selected.Contains(c);
         }
 
-        private static List<Choice> Mark(List<Choice> all, Dictionary<string, int> counts)
+        private static List<Choice> KeepUnique(List<Choice> all, Dictionary<string, int> counts)
         {
             var good = new List<Choice>();
             foreach (Choice c in all)
