@@ -72,7 +72,7 @@ namespace TorlaTro
                         // makes 'the first key field' canonical.
                         declared.Sort(delegate(FieldInfo a, FieldInfo b)
                                       { return a.MetadataToken.CompareTo(b.MetadataToken); });
-                        FieldInfo first = null, second = null;
+                        FieldInfo firstKeyboard = null, firstPad = null;
                         List<FieldInfo> objects = new List<FieldInfo>();
                         List<FieldInfo> keyboards = new List<FieldInfo>();
                         List<FieldInfo> pads = new List<FieldInfo>();
@@ -82,25 +82,25 @@ namespace TorlaTro
                             if (IsEnumNamed(f.FieldType, "controls"))
                             {
                                 keyboards.Add(f);
-                                if (first == null) first = f;
+                                if (firstKeyboard == null) firstKeyboard = f;
                             }
                             else if (IsEnumNamed(f.FieldType, "controllerControls"))
                             {
                                 pads.Add(f);
-                                if (second == null) second = f;
+                                if (firstPad == null) firstPad = f;
                             }
                             else if (f.FieldType == typeof(object) && !f.IsStatic)
                                 objects.Add(f);
                         }
-                        if (first != null && second != null && !first.IsStatic && !second.IsStatic)
+                        if (firstKeyboard != null && firstPad != null && !firstKeyboard.IsStatic && !firstPad.IsStatic)
                         {
-                            object kNone = BatmanWheelHotkeys.NoneOf(first.FieldType);
-                            object pNone = BatmanWheelHotkeys.NoneOf(second.FieldType);
+                            object kNone = BatmanWheelHotkeys.NoneOf(firstKeyboard.FieldType);
+                            object pNone = BatmanWheelHotkeys.NoneOf(firstPad.FieldType);
                             if (kNone != null && pNone != null)
                             {
                                 found = new Shape();
-                                found.Keyboard = first;
-                                found.Pad = second;
+                                found.Keyboard = firstKeyboard;
+                                found.Pad = firstPad;
                                 found.KeyboardNone = kNone;
                                 found.PadNone = pNone;
                                 found.AllKeyboard = keyboards.ToArray();
@@ -519,9 +519,9 @@ namespace TorlaTro
                     if (n.ViaOwner) continue;
                     // Only a writable field or a writable list outside the owners'
                     // registries is a position that can be swapped.
-                    bool readable = n.Field != null || n.List != null;
+                    bool hasPosition = n.Field != null || n.List != null;
                     bool init = n.Field != null && n.Field.IsInitOnly;
-                    if (!readable || init) continue;
+                    if (!hasPosition || init) continue;
                     if (n.List != null && (scan.Registry.Contains(n.List) || n.List.IsReadOnly)) continue;
                     if (IsOurClone(n.Value)) continue;
                     int k, pad;
@@ -659,8 +659,8 @@ namespace TorlaTro
                 foreach (object entry in order)
                 {
                     Dictionary<string, object> r = byEntry[entry];
-                    bool isRow = (bool)r["reactsToV"];
-                    if (isRow != reactive) continue;
+                    bool reacts = (bool)r["reactsToV"];
+                    if (reacts != reactive) continue;
                     if (reactive) reactiveShown++;
                     if (entries.Count < MaxListed)
                         entries.Add(r);
