@@ -67,23 +67,23 @@ namespace TorlaTro
             var list = new List<object>();
             for (var i = 0; i < slots.Length; i++)
             {
-                var entry = new Dictionary<string, object>();
-                entry["slot"] = i;
-                entry["field"] = BatmanHotkeyGuard.Escape(WheelFields[i]);
+                var row = new Dictionary<string, object>();
+                row["slot"] = i;
+                row["field"] = BatmanHotkeyGuard.Escape(WheelFields[i]);
                 object wheel = null;
-                object holder = null;
+                object entry = null;
                 try
                 {
                     var wf = script?.GetType().GetField(WheelFields[i], Flags);
                     wheel = wf?.GetValue(script);
                     var ef = wheel?.GetType().GetField(EntryField, Flags);
-                    holder = ef?.GetValue(wheel);
+                    entry = ef?.GetValue(wheel);
                 }
                 catch (Exception) { }
-                entry["wheelPresent"] = wheel != null;
-                entry["slotMasked"] = slots[i].Mask != null && holder == slots[i].Mask;
-                entry["entry"] = holder == null ? null : BatmanHotkeyGuard.DescribeEntry(holder);
-                list.Add(entry);
+                row["wheelPresent"] = wheel != null;
+                row["slotMasked"] = slots[i].Mask != null && entry == slots[i].Mask;
+                row["entry"] = entry == null ? null : BatmanHotkeyGuard.DescribeEntry(entry);
+                list.Add(row);
             }
             return list;
         }
@@ -141,16 +141,16 @@ namespace TorlaTro
                 var ef = wheel.GetType().GetField(EntryField, Flags);
                 if (ef == null || ef.FieldType != typeof(object)) { Fail("wheel entry field " + w); return; }
 
-                var holder = ef.GetValue(wheel);
-                if (holder == null) continue;
+                var entry = ef.GetValue(wheel);
+                if (entry == null) continue;
                 // A masked copy we placed is left alone; only a different record is masked.
-                if (slot.Mask != null && holder == slot.Mask) continue;
-                if (holder.GetType().FullName != EntryType) { Fail("entry type " + w); return; }
+                if (slot.Mask != null && entry == slot.Mask) continue;
+                if (entry.GetType().FullName != EntryType) { Fail("entry type " + w); return; }
 
-                var kf = holder.GetType().GetField(KeyboardField, Flags);
-                var cf = holder.GetType().GetField(ControllerField, Flags);
-                var ks = holder.GetType().GetField(KeyboardSuppress, Flags);
-                var cs = holder.GetType().GetField(ControllerSuppress, Flags);
+                var kf = entry.GetType().GetField(KeyboardField, Flags);
+                var cf = entry.GetType().GetField(ControllerField, Flags);
+                var ks = entry.GetType().GetField(KeyboardSuppress, Flags);
+                var cs = entry.GetType().GetField(ControllerSuppress, Flags);
                 if (kf == null || cf == null || ks == null || cs == null
                     || ks.FieldType != typeof(bool) || cs.FieldType != typeof(bool)) { Fail("entry fields " + w); return; }
 
@@ -158,7 +158,7 @@ namespace TorlaTro
                 var cNone = NoneOf(cf.FieldType);
                 if (kNone == null || cNone == null) { Fail("entry None value " + w); return; }
 
-                var mask = typeof(object).GetMethod("MemberwiseClone", Flags).Invoke(holder, null);
+                var mask = typeof(object).GetMethod("MemberwiseClone", Flags).Invoke(entry, null);
                 kf.SetValue(mask, kNone);
                 cf.SetValue(mask, cNone);
                 ks.SetValue(mask, false);
@@ -169,12 +169,12 @@ namespace TorlaTro
                     || !Equals(kf.GetValue(mask), kNone)
                     || !Equals(cf.GetValue(mask), cNone))
                 {
-                    ef.SetValue(wheel, holder);
+                    ef.SetValue(wheel, entry);
                     Fail("readback " + w);
                     return;
                 }
 
-                slot.Original = holder;
+                slot.Original = entry;
                 slot.Mask = mask;
                 log("Batman wheel hotkeys: wheel " + w + " opening hotkey masked while Batman is inactive");
             }
