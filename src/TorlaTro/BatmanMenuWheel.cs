@@ -71,7 +71,7 @@ namespace TorlaTro
                 BindingFlags.NonPublic, null, new[] { key.GetType(), typeof(bool) }, null);
             if (method == null)
                 throw new InvalidOperationException("BATMAN_WHEEL_SCHEMA_CHANGED");
-            return method.Invoke(null, new[] { key, (object)false }) as string;
+            return method.Invoke(null, new[] { key, false }) as string;
         }
 
         internal static List<object> OriginalControls(object script)
