@@ -139,8 +139,8 @@ namespace TorlaTro
                 player = new { 
                     handle = player.Handle, 
                     model = player.Model.Hash, 
-                    is_playerped = Function.Call<bool>((Hash)0x12534C348C6CB68B, player.Handle), 
-                    ped_type = Function.Call<int>((Hash)0xFF059E1E4C01E63C, player.Handle), 
+                    is_playerped = Function.Call<bool>(Hash.IS_PED_A_PLAYER, player.Handle), 
+                    ped_type = Function.Call<int>(Hash.GET_PED_TYPE, player.Handle), 
                     drawable_variations = varHandles 
                 } 
             });
@@ -240,10 +240,10 @@ namespace TorlaTro
             Ped player = GTA.Game.Player.Character;
             if (player != null && Function.Call<bool>(Hash.DOES_ENTITY_EXIST, player.Handle))
             {
-                Function.Call(unchecked((Hash)(-6150985209841770344L)), player.Handle);
+                Function.Call(Hash.CLEAR_PED_TASKS_IMMEDIATELY, player.Handle);
                 Function.Call(unchecked((Hash)(-7630569688679760035L)), player.Handle, true, true);
-                Function.Call((Hash)4071836030646819540L, player.Handle, false);
-                Function.Call(unchecked((Hash)(-5681229974298341846L)), player.Handle, true);
+                Function.Call(Hash.SET_ENTITY_INVINCIBLE, player.Handle, false);
+                Function.Call(Hash.SET_PED_CAN_RAGDOLL, player.Handle, true);
             }
 
             // Reset AI pawns
