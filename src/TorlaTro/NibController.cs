@@ -114,23 +114,23 @@ namespace TorlaTro
             var results = new List<object>();
             foreach (var item in modelsList)
             {
-                string ms = item as string;
-                if (string.IsNullOrWhiteSpace(ms) || ms.Length > 128)
+                string modelName = item as string;
+                if (string.IsNullOrWhiteSpace(modelName) || modelName.Length > 128)
                 {
                     return BridgeResponse.Fail(req.id, "MODELS_INVALID");
                 }
 
-                GTA.Model gm = new GTA.Model(ms);
-                bool isValid = Function.Call<bool>(Hash.IS_MODEL_IN_CDIMAGE, gm.Hash);
-                bool isPed = Function.Call<bool>(Hash.IS_MODEL_A_PED, gm.Hash);
-                results.Add(new { request = ms, hash = gm.Hash, is_valid = isValid, is_ped = isPed });
+                GTA.Model model = new GTA.Model(modelName);
+                bool isValid = Function.Call<bool>(Hash.IS_MODEL_IN_CDIMAGE, model.Hash);
+                bool isPed = Function.Call<bool>(Hash.IS_MODEL_A_PED, model.Hash);
+                results.Add(new { request = modelName, hash = model.Hash, is_valid = isValid, is_ped = isPed });
             }
 
             Ped player = GTA.Game.Player.Character;
-            var varHandles = new List<int>();
+            var drawableVariations = new List<int>();
             for (int i = 0; i < 12; i++)
             {
-                varHandles.Add(Function.Call<int>(Hash.GET_NUMBER_OF_PED_DRAWABLE_VARIATIONS, player.Handle, i));
+                drawableVariations.Add(Function.Call<int>(Hash.GET_NUMBER_OF_PED_DRAWABLE_VARIATIONS, player.Handle, i));
             }
 
             return BridgeResponse.Ok(req.id, new { 
@@ -141,7 +141,7 @@ namespace TorlaTro
                     model = player.Model.Hash, 
                     is_playerped = Function.Call<bool>(Hash.IS_PED_A_PLAYER, player.Handle), 
                     ped_type = Function.Call<int>(Hash.GET_PED_TYPE, player.Handle), 
-                    drawable_variations = varHandles 
+                    drawable_variations = drawableVariations 
                 } 
             });
         }
