@@ -358,7 +358,7 @@ namespace TorlaTro
             int modelHash = Game.Player.Character.Model.Hash;
             object created = method.Invoke(script, args);
             HashSet<object> final = Owned(script, binding);
-            if (binding.AiReturnsVoid) foreach (object o in final) { var controller = o; if (!baseline.Contains(controller)) { if (created != null) throw new InvalidOperationException("NIB_AI_AMBIGUOUS"); created = controller; } }
+            if (binding.AiReturnsVoid) foreach (object controller in final) { if (!baseline.Contains(controller)) { if (created != null) throw new InvalidOperationException("NIB_AI_AMBIGUOUS"); created = controller; } }
             if (created == null) throw new InvalidOperationException("NIB_AI_REFUSED");
             if (created.GetType().FullName != binding.ControllerType) throw new InvalidOperationException("NIB_AI_UNVERIFIED");
             Ped npc = Read(created, binding.ControllerPed) as Ped;
