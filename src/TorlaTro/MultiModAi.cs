@@ -405,7 +405,7 @@ namespace TorlaTro
                 if (ped != null && ped.Handle == Game.Player.Character.Handle)
                     throw new InvalidOperationException("NIB_AI_UNVERIFIED");
                 if (ped == null || !ped.Exists() || ped.IsDead) continue;
-                bool ally;
+                bool inRole;
                 if (!string.IsNullOrEmpty(binding.AiRoleConfig))
                 {
                     object config = Read(controller, binding.AiRoleConfig);
@@ -416,7 +416,7 @@ namespace TorlaTro
                         throw new InvalidOperationException("AI_BINDING_MISMATCH");
                     int value = Convert.ToInt32(roleField.GetValue(config));
                     if (value < 1 || value > 3) throw new InvalidOperationException("NIB_AI_UNVERIFIED");
-                    ally = value == (role == "clear_allies" ? 1 : role == "clear_enemies" ? 2 : 3);
+                    inRole = value == (role == "clear_allies" ? 1 : role == "clear_enemies" ? 2 : 3);
                 }
                 else if (!string.IsNullOrEmpty(binding.AiWrapperAllyFlag))
                 {
@@ -424,15 +424,15 @@ namespace TorlaTro
                         binding.AiWrapperAllyFlag, Flags);
                     if (allyField == null || allyField.FieldType != typeof(bool))
                         throw new InvalidOperationException("AI_BINDING_MISMATCH");
-                    ally = (bool)allyField.GetValue(wrapper) == (role == "clear_allies");
+                    inRole = (bool)allyField.GetValue(wrapper) == (role == "clear_allies");
                 }
                 else
                 {
-                    ally = string.IsNullOrEmpty(binding.AiWrapperRole) ?
+                    inRole = string.IsNullOrEmpty(binding.AiWrapperRole) ?
                         (bool)Read(controller, binding.AiAllyFlag) == (role == "clear_allies") :
                         Convert.ToInt32(Read(wrapper, binding.AiWrapperRole)) == (role == "clear_allies" ? 1 : role == "clear_enemies" ? 2 : 3);
                 }
-                if (ally) ++total;
+                if (inRole) ++total;
             }
             return total;
         }
