@@ -69,7 +69,7 @@ namespace TorlaTro
                 ControllerPed = "̗̃̅",
                 ControllerSuit = "̗̃̃",
                 RootMenu = "̅̃",
-                RuntimeHash = "DBF8FC318730D7101E945D0F4B6552E34C8559BEEE6978826D5067329358CB71"
+                RuntimeHash = EnhancedBindings.RuntimeHash
             };
         }
 
@@ -173,7 +173,7 @@ namespace TorlaTro
                 ControllerPed = "̅́̎",
                 ControllerSuit = "̅́̌",
                 RootMenu = "̆̑",
-                RuntimeHash = "DBF8FC318730D7101E945D0F4B6552E34C8559BEEE6978826D5067329358CB71"
+                RuntimeHash = EnhancedBindings.RuntimeHash
             };
         }
 
@@ -265,7 +265,7 @@ namespace TorlaTro
                 ControllerType = "́̎.́̍+̃́̇",
                 ControllerPed = "̃̃̀",
                 RootMenu = "̄̂",
-                RuntimeHash = "DBF8FC318730D7101E945D0F4B6552E34C8559BEEE6978826D5067329358CB71"
+                RuntimeHash = EnhancedBindings.RuntimeHash
             };
         }
 
@@ -361,7 +361,7 @@ namespace TorlaTro
                 ControllerConfigType = "́̎.́̍+̖̄̐",
                 RootMenu = "̄̒",
                 SingleSuitArgument = false,
-                RuntimeHash = "DBF8FC318730D7101E945D0F4B6552E34C8559BEEE6978826D5067329358CB71"
+                RuntimeHash = EnhancedBindings.RuntimeHash
             };
         }
 
@@ -460,7 +460,7 @@ namespace TorlaTro
                 ControllerPed = "̄̃̔",
                 ControllerSuit = "̄̃̑",
                 RootMenu = "̆̆",
-                RuntimeHash = "DBF8FC318730D7101E945D0F4B6552E34C8559BEEE6978826D5067329358CB71"
+                RuntimeHash = EnhancedBindings.RuntimeHash
             };
         }
 
@@ -548,7 +548,7 @@ namespace TorlaTro
                 ControllerPed = "̄̍̅",
                 ControllerSuit = "̄̍̃",
                 RootMenu = "̅̏",
-                RuntimeHash = "DBF8FC318730D7101E945D0F4B6552E34C8559BEEE6978826D5067329358CB71"
+                RuntimeHash = EnhancedBindings.RuntimeHash
             };
         }
 
@@ -596,7 +596,7 @@ namespace TorlaTro
         internal static MultiModBinding Create()
         {
             return new MultiModBinding {
-                OriginalMenus=MainMenu("̂̍̅.̂̍̄","̄̅","̗̂̍",100665607,"̂̐̐"), PreserveSuitPed="̘̇̍", RestoreModelType="̂̒̍.̂̒̌",RestoreModelField="̖̂̒", AiFactory="̂̊", AiReturnsVoid=true, AiEnumType="́̎.́̍+̃̋̕+̈̊̉+AIType",AiLists=new[]{"̇̅"}, AiWrapperList="̇̅", AiRoleConfig="̃̔̆", AiRoleConfigType="́̎.́̍+̃̋̕+̈̊̉", AiRoleConfigField="̈̌̂", AiClearAllies="̂̓",AiClearEnemies="̂̔",AiClearKillers="̂̕",ModId=ModId,FileName=FileName,BinaryHash=BinaryHash,ScriptType="́̎.́̍",Initialize="̗́",Activate="̂̉",SuitType="̂̒̍.̂̒̌+̖̇̌",Container="̄̂",Suits="̂̒̕",SuitPath="̇̎̉",ActiveSuit="̄̃",Controller="̇̄",ControllerType="́̎.́̍+̃̋̕",ControllerPed="̖̃̓",ControllerSuit="̗̃̂",ControllerConfig="̗̃̓",ControllerConfigType="́̎.́̍+̃̂̓",RootMenu="̄̅",SingleSuitArgument=true,RuntimeHash="DBF8FC318730D7101E945D0F4B6552E34C8559BEEE6978826D5067329358CB71" };
+                OriginalMenus=MainMenu("̂̍̅.̂̍̄","̄̅","̗̂̍",100665607,"̂̐̐"), PreserveSuitPed="̘̇̍", RestoreModelType="̂̒̍.̂̒̌",RestoreModelField="̖̂̒", AiFactory="̂̊", AiReturnsVoid=true, AiEnumType="́̎.́̍+̃̋̕+̈̊̉+AIType",AiLists=new[]{"̇̅"}, AiWrapperList="̇̅", AiRoleConfig="̃̔̆", AiRoleConfigType="́̎.́̍+̃̋̕+̈̊̉", AiRoleConfigField="̈̌̂", AiClearAllies="̂̓",AiClearEnemies="̂̔",AiClearKillers="̂̕",ModId=ModId,FileName=FileName,BinaryHash=BinaryHash,ScriptType="́̎.́̍",Initialize="̗́",Activate="̂̉",SuitType="̂̒̍.̂̒̌+̖̇̌",Container="̄̂",Suits="̂̒̕",SuitPath="̇̎̉",ActiveSuit="̄̃",Controller="̇̄",ControllerType="́̎.́̍+̃̋̕",ControllerPed="̖̃̓",ControllerSuit="̗̃̂",ControllerConfig="̗̃̓",ControllerConfigType="́̎.́̍+̃̂̓",RootMenu="̄̅",SingleSuitArgument=true,RuntimeHash=EnhancedBindings.RuntimeHash };
         }
     }
     internal static class KingKongEnhancedBindings
@@ -616,7 +616,7 @@ namespace TorlaTro
         internal static MultiModBinding Create()
         {
             RegisterRuntime();
-            return new MultiModBinding { OriginalMenus=MainMenu("̗̂̕.̖̂̕","̆̄","̖̂̐",100666022,"̃̀̉"), AiWrapperList="̍̍", AiWrapperController="̘̄̌", AiAllyFlag="̄̄̍", AiClearEnemies="̄̀", AiClearAllies="̄́", PreserveSuitPed="̈̐̍", RestoreModelType="̃̂̆.̃̂̅", RestoreModelField="̃̂̏", AiFactory="̂̕", AiExtraBoolean=true,AiLists=new[]{"̗̉","̘̉"},TransitionPhase="̊̋",ModId=ModId,FileName=FileName,BinaryHash=BinaryHash,ScriptType="́̎.́̍",Initialize="́̔",Activate="̂̑",SuitType="̃̂̆.̃̂̅+̈̏̋",Container="̆́",Suits="̃̂̎",SuitPath="̗̈̐",ActiveSuit="̆̂",Controller="̍̋",ControllerType="́̎.́̍+̃̓̓",ControllerPed="̄̃̃",ControllerSuit="̄̃̀",RootMenu="̆̄",RuntimeHash="DBF8FC318730D7101E945D0F4B6552E34C8559BEEE6978826D5067329358CB71"}; }
+            return new MultiModBinding { OriginalMenus=MainMenu("̗̂̕.̖̂̕","̆̄","̖̂̐",100666022,"̃̀̉"), AiWrapperList="̍̍", AiWrapperController="̘̄̌", AiAllyFlag="̄̄̍", AiClearEnemies="̄̀", AiClearAllies="̄́", PreserveSuitPed="̈̐̍", RestoreModelType="̃̂̆.̃̂̅", RestoreModelField="̃̂̏", AiFactory="̂̕", AiExtraBoolean=true,AiLists=new[]{"̗̉","̘̉"},TransitionPhase="̊̋",ModId=ModId,FileName=FileName,BinaryHash=BinaryHash,ScriptType="́̎.́̍",Initialize="́̔",Activate="̂̑",SuitType="̃̂̆.̃̂̅+̈̏̋",Container="̆́",Suits="̃̂̎",SuitPath="̗̈̐",ActiveSuit="̆̂",Controller="̍̋",ControllerType="́̎.́̍+̃̓̓",ControllerPed="̄̃̃",ControllerSuit="̄̃̀",RootMenu="̆̄",RuntimeHash=EnhancedBindings.RuntimeHash}; }
 
         internal static bool RegisterRuntime()
         {
@@ -641,7 +641,7 @@ namespace TorlaTro
         internal static MultiModBinding Create()
         {
             RegisterRuntime();
-            return new MultiModBinding { OriginalMenus=MainMenu("̂̎̀.̘̂̍","̗̏","̂̎̒",100665379,"̂̑̋"), PreserveSuitPed="̇̃̌", RestoreModelType="̂̓̈.̂̓̇", RestoreModelField="̂̓̑", AiWrapperList="̒̔", AiWrapperController="̗̄̀", AiAllyFlag="̃̎̀", AiClearEnemies="̎̋", AiClearAllies="̎̌", AiFactory="̎̄", AiReturnsVoid=true, AiExtraBoolean=false, AiLists=new[]{"̒̂","̒̃"},ModId=ModId,FileName=FileName,BinaryHash=BinaryHash,ScriptType="̖̌.̌̕",Initialize="̍̒",Activate="̎̀",SuitType="̂̓̈.̂̓̇+̇̂̊",Container="̏̔",Suits="̂̓̐",SuitPath="̖̇̃",ActiveSuit="̏̕",Controller="̒̓",ControllerType="̖̌.̌̕+̘̃̇",ControllerPed="̃̍̐",ControllerSuit="̄̂̔",ControllerConfig="̃̍̏",ControllerConfigType="̖̌.̌̕+̄̂̓",RootMenu="̗̏",SingleSuitArgument=true,RuntimeHash="DBF8FC318730D7101E945D0F4B6552E34C8559BEEE6978826D5067329358CB71"}; }
+            return new MultiModBinding { OriginalMenus=MainMenu("̂̎̀.̘̂̍","̗̏","̂̎̒",100665379,"̂̑̋"), PreserveSuitPed="̇̃̌", RestoreModelType="̂̓̈.̂̓̇", RestoreModelField="̂̓̑", AiWrapperList="̒̔", AiWrapperController="̗̄̀", AiAllyFlag="̃̎̀", AiClearEnemies="̎̋", AiClearAllies="̎̌", AiFactory="̎̄", AiReturnsVoid=true, AiExtraBoolean=false, AiLists=new[]{"̒̂","̒̃"},ModId=ModId,FileName=FileName,BinaryHash=BinaryHash,ScriptType="̖̌.̌̕",Initialize="̍̒",Activate="̎̀",SuitType="̂̓̈.̂̓̇+̇̂̊",Container="̏̔",Suits="̂̓̐",SuitPath="̖̇̃",ActiveSuit="̏̕",Controller="̒̓",ControllerType="̖̌.̌̕+̘̃̇",ControllerPed="̃̍̐",ControllerSuit="̄̂̔",ControllerConfig="̃̍̏",ControllerConfigType="̖̌.̌̕+̄̂̓",RootMenu="̗̏",SingleSuitArgument=true,RuntimeHash=EnhancedBindings.RuntimeHash}; }
         internal static bool RegisterRuntime()
         {
             lock (registerGate) { if (registered) return true; registered=true; }
@@ -665,7 +665,7 @@ namespace TorlaTro
         }
         internal static MultiModBinding Create()
         {
-            return new MultiModBinding { OriginalMenus=MainMenu("̖̂́.̖̂̀","̅̑","̖̂̓",100666093,"̃̀̌"), AiExtraBoolean=false, PreserveSuitPed="̈̋̀", RestoreModelType="̃̂̉.̃̂̈", RestoreModelField="̃̂̒", AiFactory="̂̐", AiLists=new[]{"̊̒","̊̓"}, AiWrapperList="̎̊", AiWrapperController="̖̄̇", AiAllyFlag="̄̇̌", AiClearEnemies="̃̔", AiClearAllies="̃̕",TransitionPhase="̋̆",ModId=ModId,FileName=FileName,BinaryHash=BinaryHash,ScriptType="́̎.́̍",Initialize="́̕",Activate="̂̌",SuitType="̃̂̉.̃̂̈+̗̈̉",Container="̅̎",Suits="̃̂̑",SuitPath="̈̋̊",ActiveSuit="̅̏",Controller="̎̇",ControllerType="́̎.́̍+̘̃̎",ControllerPed="̄̆̈",ControllerSuit="̄̆̆",RootMenu="̅̑",RuntimeHash="DBF8FC318730D7101E945D0F4B6552E34C8559BEEE6978826D5067329358CB71"}; }
+            return new MultiModBinding { OriginalMenus=MainMenu("̖̂́.̖̂̀","̅̑","̖̂̓",100666093,"̃̀̌"), AiExtraBoolean=false, PreserveSuitPed="̈̋̀", RestoreModelType="̃̂̉.̃̂̈", RestoreModelField="̃̂̒", AiFactory="̂̐", AiLists=new[]{"̊̒","̊̓"}, AiWrapperList="̎̊", AiWrapperController="̖̄̇", AiAllyFlag="̄̇̌", AiClearEnemies="̃̔", AiClearAllies="̃̕",TransitionPhase="̋̆",ModId=ModId,FileName=FileName,BinaryHash=BinaryHash,ScriptType="́̎.́̍",Initialize="́̕",Activate="̂̌",SuitType="̃̂̉.̃̂̈+̗̈̉",Container="̅̎",Suits="̃̂̑",SuitPath="̈̋̊",ActiveSuit="̅̏",Controller="̎̇",ControllerType="́̎.́̍+̘̃̎",ControllerPed="̄̆̈",ControllerSuit="̄̆̆",RootMenu="̅̑",RuntimeHash=EnhancedBindings.RuntimeHash}; }
     }
 
     internal static class SpidermanEnhancedBindings
@@ -686,7 +686,7 @@ namespace TorlaTro
         internal static MultiModBinding Create()
         {
             RegisterRuntime();
-            return new MultiModBinding { OriginalMenus=MainMenu("̂̑́.̂̑̀","̗̄","̂̑̓",100665687,"̂̔̌"), AiWrapperList="̈́", AiWrapperController="̗̄̐", AiAllyFlag="̃̐̃", AiClearEnemies="̂̔", AiClearAllies="̂̕", PreserveSuitPed="̈̂̓", RestoreModelType="̖̂̉.̖̂̈", RestoreModelField="̖̂̒", AiFactory="̂̎", AiReturnsVoid=true, AiExtraBoolean=false, AiLists=new[]{"̇̄","̇̅"}, InitializeReturnsBoolean=true,ModId=ModId,FileName=FileName,BinaryHash=BinaryHash,ScriptType="́̔.́̓",Initialize="̂́",Activate="̂̉",SuitType="̖̂̉.̖̂̈+̈́̑",Container="̄̔",Suits="̖̂̑",SuitPath="̈̃̄",ActiveSuit="̄̕",Controller="̈̀",ControllerType="́̔.́̓+̘̃̅",ControllerPed="̗̃̏",ControllerSuit="̄̓̎",ControllerConfig="̖̃̏",ControllerConfigType="́̔.́̓+̄̓̍",RootMenu="̗̄",SingleSuitArgument=true,RuntimeHash="DBF8FC318730D7101E945D0F4B6552E34C8559BEEE6978826D5067329358CB71"}; }
+            return new MultiModBinding { OriginalMenus=MainMenu("̂̑́.̂̑̀","̗̄","̂̑̓",100665687,"̂̔̌"), AiWrapperList="̈́", AiWrapperController="̗̄̐", AiAllyFlag="̃̐̃", AiClearEnemies="̂̔", AiClearAllies="̂̕", PreserveSuitPed="̈̂̓", RestoreModelType="̖̂̉.̖̂̈", RestoreModelField="̖̂̒", AiFactory="̂̎", AiReturnsVoid=true, AiExtraBoolean=false, AiLists=new[]{"̇̄","̇̅"}, InitializeReturnsBoolean=true,ModId=ModId,FileName=FileName,BinaryHash=BinaryHash,ScriptType="́̔.́̓",Initialize="̂́",Activate="̂̉",SuitType="̖̂̉.̖̂̈+̈́̑",Container="̄̔",Suits="̖̂̑",SuitPath="̈̃̄",ActiveSuit="̄̕",Controller="̈̀",ControllerType="́̔.́̓+̘̃̅",ControllerPed="̗̃̏",ControllerSuit="̄̓̎",ControllerConfig="̖̃̏",ControllerConfigType="́̔.́̓+̄̓̍",RootMenu="̗̄",SingleSuitArgument=true,RuntimeHash=EnhancedBindings.RuntimeHash}; }
         internal static bool RegisterRuntime()
         {
             lock (registerGate) { if (registered) return true; registered=true; }
@@ -706,7 +706,7 @@ namespace TorlaTro
         internal const string BinaryHash = "3D3C35E9DFEE952875BDF18EAFD1C55F4A0CB33895E7E9047126436D52865E4C";
 
         internal static readonly MultiModBinding Binding = new MultiModBinding {
-            ModId=ModId, FileName=FileName, BinaryHash=BinaryHash, RuntimeHash="DBF8FC318730D7101E945D0F4B6552E34C8559BEEE6978826D5067329358CB71",
+            ModId=ModId, FileName=FileName, BinaryHash=BinaryHash, RuntimeHash=EnhancedBindings.RuntimeHash,
             OriginalMenus=new[]{ new NibOriginalMenu.Binding { Id="menu:open_original", Label="Mở menu mod", HandlerType="́̅̓.́̅̒", HandlerName="́̆̌", HandlerToken=100665457, HandlerPath=new[]{"̅̓"}, MenuType="́̅̓.́̅̒", MenuPath=new[]{"̅̓"}, VisiblePath=new[]{"́̉̅"}, ShowPreviousType="́̅̓.́̅̒" } },
             ScriptType="́̎.́̍", Initialize="̘́", Activate="̂̌", SuitType="́̋̂.́̋́+̇̃̒", Container="̅̐", Suits="́̋̊", SuitPath="̇̅̅", ActiveSuit="̅̑", Controller="̏̃", ControllerType="́̎.́̍+̃̂̕", ControllerPed="̄̆̑", ControllerSuit="̄̆̏", RootMenu="̅̓",
             TransitionPhase="̋̏", PreserveSuitPed="̇̄̔", RestoreModelType="́̋̂.́̋́", RestoreModelField="́̋̋", AiFactory="̂̑", AiExtraBoolean=false, AiLists=new[]{"̊̐","̊̑"}, AiWrapperList="̏̆", AiWrapperController="̅̊́", AiAllyFlag="̄̉̇", AiClearEnemies="̗̃", AiClearAllies="̘̃"
@@ -736,7 +736,7 @@ namespace TorlaTro
         internal static MultiModBinding Create()
         {
             RegisterRuntime();
-            return new MultiModBinding { OriginalMenus=MainMenu("̂̐̄.̂̐̃","̅̀","̖̂̐",100666233,"̂̓̏"), PreserveSuitPed="̖̘̇", RestoreModelType="̂̌̕.̂̋̕",RestoreModelField="̂̕̕", AiFactory="̂̊", AiReturnsVoid=true, AiEnumFirstRefSuit=true, AiEnumType="́̎.́̍+AIType", AiLists=new[]{"̖̇"}, AiOwnedWrapperController="̃̆̒", AiWrapperList="̖̇", AiWrapperController="̃̆̒", AiWrapperRole="̃̆̕", AiClearAllies="removeAllies", AiClearEnemies="removeEnemies", AiClearKillers="removeKillers",ModId=ModId,FileName=FileName,BinaryHash=BinaryHash,ScriptType="́̎.́̍",Initialize="́̕",Activate="̂̉",SuitType="̂̌̕.̂̋̕+̖̇̕",Container="̖̄",Suits="̂̔̕",SuitPath="̗̇̉",ActiveSuit="̗̄",Controller="̉̇",ControllerType="́̎.́̍+̃̏̓",ControllerPed="̄̀̈",ControllerSuit="̃̈̎",ControllerConfig="̄́́",ControllerConfigType="́̎.́̍+̃̈̍",RootMenu="̅̀",SingleSuitArgument=true,RuntimeHash="DBF8FC318730D7101E945D0F4B6552E34C8559BEEE6978826D5067329358CB71"}; }
+            return new MultiModBinding { OriginalMenus=MainMenu("̂̐̄.̂̐̃","̅̀","̖̂̐",100666233,"̂̓̏"), PreserveSuitPed="̖̘̇", RestoreModelType="̂̌̕.̂̋̕",RestoreModelField="̂̕̕", AiFactory="̂̊", AiReturnsVoid=true, AiEnumFirstRefSuit=true, AiEnumType="́̎.́̍+AIType", AiLists=new[]{"̖̇"}, AiOwnedWrapperController="̃̆̒", AiWrapperList="̖̇", AiWrapperController="̃̆̒", AiWrapperRole="̃̆̕", AiClearAllies="removeAllies", AiClearEnemies="removeEnemies", AiClearKillers="removeKillers",ModId=ModId,FileName=FileName,BinaryHash=BinaryHash,ScriptType="́̎.́̍",Initialize="́̕",Activate="̂̉",SuitType="̂̌̕.̂̋̕+̖̇̕",Container="̖̄",Suits="̂̔̕",SuitPath="̗̇̉",ActiveSuit="̗̄",Controller="̉̇",ControllerType="́̎.́̍+̃̏̓",ControllerPed="̄̀̈",ControllerSuit="̃̈̎",ControllerConfig="̄́́",ControllerConfigType="́̎.́̍+̃̈̍",RootMenu="̅̀",SingleSuitArgument=true,RuntimeHash=EnhancedBindings.RuntimeHash}; }
         internal static bool RegisterRuntime()
         {
             lock (registerGate) { if (registered) return true; registered=true; }
@@ -766,7 +766,7 @@ namespace TorlaTro
         internal static MultiModBinding Create()
         {
             RegisterRuntime();
-            return new MultiModBinding { OriginalMenus=MainMenu("̖̂́.̖̂̀","̗̊","̖̂̓",100665259,"̃̀̌"), PreserveSuitPed="̘̃̔", RestoreModelType="̂̄.̂̃",RestoreModelField="̂̍", ModId=ModId,FileName=FileName,BinaryHash=BinaryHash,ScriptType="̂̔.̂̓",Initialize="̆̓",Activate="̃̅",RemoveMethod="̆̏",SuitType="̂̄.̂̃+̗̃̒",Container="̔̔",Suits="̂̌",SuitPath="̄̀̅",ActiveSuit="̔̕",Controller="̔̕",ControllerType="̂̄.̂̃+̗̃̒",ControllerPed="̘̃̔",LoadSuit="̂̊",SuitIndexField="̘̃̐",RootMenu="̗̊",SingleSuitArgument=true,ControllerHasNoSuitReference=true,FreshInstanceOnReactivate=true,RuntimeHash="DBF8FC318730D7101E945D0F4B6552E34C8559BEEE6978826D5067329358CB71"}; }
+            return new MultiModBinding { OriginalMenus=MainMenu("̖̂́.̖̂̀","̗̊","̖̂̓",100665259,"̃̀̌"), PreserveSuitPed="̘̃̔", RestoreModelType="̂̄.̂̃",RestoreModelField="̂̍", ModId=ModId,FileName=FileName,BinaryHash=BinaryHash,ScriptType="̂̔.̂̓",Initialize="̆̓",Activate="̃̅",RemoveMethod="̆̏",SuitType="̂̄.̂̃+̗̃̒",Container="̔̔",Suits="̂̌",SuitPath="̄̀̅",ActiveSuit="̔̕",Controller="̔̕",ControllerType="̂̄.̂̃+̗̃̒",ControllerPed="̘̃̔",LoadSuit="̂̊",SuitIndexField="̘̃̐",RootMenu="̗̊",SingleSuitArgument=true,ControllerHasNoSuitReference=true,FreshInstanceOnReactivate=true,RuntimeHash=EnhancedBindings.RuntimeHash}; }
         internal static bool RegisterRuntime()
         {
             lock (registerGate) { if (registered) return true; registered=true; }
