@@ -11,7 +11,7 @@ using GTA;
 using GTA.Math;
 using GTA.Native;
 namespace TorlaTro {
- sealed class BatmanAdapter: IDisposable{ internal const string ModId="nib_batman";internal const string BinaryHash="693CB7A04998A5F09B682AA1217AD5EA18537552A80B0544CD6940ACF6E89B1B";const string RuntimeHash="DBF8FC318730D7101E945D0F4B6552E34C8559BEEE6978826D5067329358CB71";
+ sealed class BatmanAdapter: IDisposable{ internal const string ModId="nib_batman";internal const string BinaryHash="693CB7A04998A5F09B682AA1217AD5EA18537552A80B0544CD6940ACF6E89B1B";const string RuntimeHash=EnhancedBindings.RuntimeHash;
  const string ScriptType="̖́̒.́̒̕";const string SuitType="̃̉̍.̃̉̌+̉̒̄";
  const BindingFlags Fields=BindingFlags.Instance|BindingFlags.Public|BindingFlags.NonPublic;
  readonly Action<string> log;Script script;MethodInfo initialize,activate;FieldInfo container,suits,suitPath,activeSuit,controller,controllerSuit,controllerPed,transitioning,menu,powerMenu;
@@ -22,7 +22,7 @@ namespace TorlaTro {
  static FieldInfo Field(Type type,string name){FieldInfo f=type.GetField(name,Fields);if(f==null)throw new MissingFieldException();return f;}
  internal void Poll(string gameFolder){this.gameFolder=gameFolder;if(stopped||DateTime.UtcNow<nextFind||string.IsNullOrEmpty(gameFolder))return;nextFind=DateTime.UtcNow.AddSeconds(2);List<Script> scripts=NibReflectionHelper.GetRunningScripts();bool isLoaded=false;string exact=Path.GetFullPath(Path.Combine(gameFolder,"scripts","Batman.ENdll"));foreach(Script s in scripts){if(s==null||string.IsNullOrEmpty(s.Filename))continue;try{if(string.Equals(Path.GetFullPath(s.Filename),exact,StringComparison.OrdinalIgnoreCase))isLoaded=true;}catch(ArgumentException){}catch(NotSupportedException){}catch(PathTooLongException){}}lock(gate)loaded=isLoaded;
   if(script!=null&&scripts.Contains(script))return;Detach();try{foreach(Script s in scripts){if(s==null||s.GetType().FullName!=ScriptType||!string.Equals(Path.GetFullPath(s.Filename),Path.Combine(gameFolder,"scripts","Batman.ENdll"),StringComparison.OrdinalIgnoreCase))continue;
-   if(Hash(s.Filename)!=BinaryHash||Hash(Path.Combine(gameFolder,"NIBScriptHookVDotNet2.dll"))!=RuntimeHash){log("Batman adapter: unsupported binary/runtime");return;}
+   if(Hash(s.Filename)!=BinaryHash||Hash(Path.Combine(gameFolder,EnhancedBindings.RuntimeFile))!=RuntimeHash){log("Batman adapter: unsupported binary/runtime");return;}
    Type t=s.GetType();Type suit=t.Assembly.GetType(SuitType,true);initialize=t.GetMethod("́̓̇",Fields,null,Type.EmptyTypes,null);activate=t.GetMethod("́̓̔",Fields,null,new[]{suit,typeof(bool),typeof(int)},null);if(initialize==null||activate==null||activate.ReturnType!=typeof(void))throw new MissingMethodException();
    container=Field(t,"̘́́");restoreModel=suit.DeclaringType.GetField("̖̃̉",BindingFlags.Static|BindingFlags.Public|BindingFlags.NonPublic);if(restoreModel==null||restoreModel.FieldType!=typeof(Model))throw new MissingFieldException();
    suits=Field(t.Assembly.GetType("̃̉̍.̃̉̌",true),"̃̉̕");suitPath=Field(suit,"̉̓̐");activeSuit=Field(t,"̘́̂");controller=Field(t,"̂̊̐");Type ctrl=t.Assembly.GetType("̖́̒.́̒̕+̇́̆",true);controllerSuit=Field(ctrl,"̇̊̌");controllerPed=Field(ctrl,"̇̊̎");transitioning=Field(t,"̂̆̎");if(transitioning.FieldType!=typeof(byte))throw new MissingFieldException();menu=Field(t,"̘́̄");powerMenu=Field(t,"̂̋̌");script=s;
