@@ -159,12 +159,12 @@ namespace TorlaTro
 
         private bool ManagesPlayerPower(string modId)
         {
-            return modId == "nib_batman" || (mods.ContainsKey(modId) && mods[modId].ManagesPlayerPower);
+            return modId == BatmanAdapter.ModId || (mods.ContainsKey(modId) && mods[modId].ManagesPlayerPower);
         }
 
         private bool HasCapability(string modId, string capability)
         {
-            if (modId == "nib_batman")
+            if (modId == BatmanAdapter.ModId)
                 return capability == "set_suit" || capability == "release_power_keep_ped";
             return mods.ContainsKey(modId) &&
                    Array.IndexOf(mods[modId].Capabilities, capability) >= 0;
@@ -273,7 +273,7 @@ namespace TorlaTro
                     if (s.Attached && s.Known && s.Active) { if (active != null) verified = false; else active = s; }
                 }
                 if (s.Attached && s.Known) {
-                    string[] c = s.ModId == "nib_batman"
+                    string[] c = s.ModId == BatmanAdapter.ModId
                         ? new[] { "set_suit", "remove_power", "get_menu", "invoke_menu" }
                         : Array.FindAll(mods[s.ModId].Capabilities,
                                         item => item != "release_power_keep_ped");
@@ -476,7 +476,7 @@ namespace TorlaTro
         {
             var request = new QueuedCommand { Request = command.Request, Callback = callback,
                                                RestoreModelHash = command.RestoreModelHash };
-            if (command.Request.GetPayloadValue<string>("mod_id", "") == "nib_batman")
+            if (command.Request.GetPayloadValue<string>("mod_id", "") == BatmanAdapter.ModId)
                 batman.Enqueue(request);
             else if (mods.ContainsKey(command.Request.GetPayloadValue<string>("mod_id", "")))
                 mods[command.Request.GetPayloadValue<string>("mod_id", "")].Enqueue(request);
