@@ -485,10 +485,10 @@ namespace TorlaTro
 
         private void Finish(QueuedCommand expected, BridgeResponse response)
         {
-            QueuedCommand callback;
+            QueuedCommand finished;
             lock (gate) {
                 if (operation != expected) return;
-                callback = operation;
+                finished = operation;
                 operation = null;
                 continuation = null;
                 retiring = null;
@@ -496,12 +496,12 @@ namespace TorlaTro
                 preparedPrevious = null;
                 held = null;
                 settleCount = 0;
-                if (response != null && response.success && IsTeardown(callback)) {
+                if (response != null && response.success && IsTeardown(finished)) {
                     teardownTick = pollTicks;
                     teardownAt = DateTime.UtcNow;
                 }
             }
-            if (callback != null && callback.Callback != null) callback.Callback(response);
+            if (finished != null && finished.Callback != null) finished.Callback(response);
         }
 
         public void Dispose()
@@ -509,9 +509,9 @@ namespace TorlaTro
             stopped = true;
             batman.Dispose();
             foreach (MultiModAdapter a in mods.Values) a.Dispose();
-            QueuedCommand callback;
-            lock (gate) { callback = operation; }
-            if (callback != null) Finish(callback, BridgeResponse.Fail(callback.Request.id, "BRIDGE_CLOSED"));
+            QueuedCommand running;
+            lock (gate) { running = operation; }
+            if (running != null) Finish(running, BridgeResponse.Fail(running.Request.id, "BRIDGE_CLOSED"));
         }
     }
 }
