@@ -23,7 +23,7 @@ namespace TorlaTro
             if (p == null) return null;
             _spawnedEnemyHandles.Add(p.Handle);
             RegisterPedIntoModAi(modScript, p, 1); // role 1 = enemy
-            Function.Call(unchecked((Hash)(-1051902207227935612L)), p.Handle, Game.Player.Character.Handle, 0, 16);
+            Function.Call(Hash.TASK_COMBAT_PED, p.Handle, Game.Player.Character.Handle, 0, 16);
             return p;
         }
 
@@ -33,9 +33,9 @@ namespace TorlaTro
             if (p == null) return null;
             _spawnedKillerHandles.Add(p.Handle);
             RegisterPedIntoModAi(modScript, p, 2); // role 2 = killer
-            Function.Call(unchecked((Hash)(-4079649877180351064L)), p.Handle, 2);
-            Function.Call(unchecked((Hash)(-6955927877681029095L)), p.Handle, 5, true);
-            Function.Call(unchecked((Hash)(-1051902207227935612L)), p.Handle, Game.Player.Character.Handle, 0, 16);
+            Function.Call(Hash.SET_PED_COMBAT_ABILITY, p.Handle, 2);
+            Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p.Handle, 5, true);
+            Function.Call(Hash.TASK_COMBAT_PED, p.Handle, Game.Player.Character.Handle, 0, 16);
             return p;
         }
 
@@ -46,8 +46,8 @@ namespace TorlaTro
             _spawnedAllyHandles.Add(p.Handle);
             RegisterPedIntoModAi(modScript, p, 3); // role 3 = ally
             Ped player = Game.Player.Character;
-            int playerGroup = Function.Call<int>((Hash)941944490316279983L, Game.Player.Handle);
-            Function.Call(unchecked((Hash)(-6974808092771143243L)), p.Handle, playerGroup);
+            int playerGroup = Function.Call<int>(Hash.GET_PLAYER_GROUP, Game.Player.Handle);
+            Function.Call(Hash.SET_PED_AS_GROUP_MEMBER, p.Handle, playerGroup);
             return p;
         }
 
@@ -57,9 +57,9 @@ namespace TorlaTro
             for (int i = _spawnedEnemyHandles.Count - 1; i >= 0; i--)
             {
                 int h = _spawnedEnemyHandles[i];
-                if (Function.Call<bool>((Hash)0x7239B21A38F536BA, h))
+                if (Function.Call<bool>(Hash.DOES_ENTITY_EXIST, h))
                 {
-                    Function.Call(unchecked((Hash)(-7632429710788270773L)), h);
+                    Function.Call(Hash.DELETE_PED, h);
                     count++;
                 }
             }
@@ -73,9 +73,9 @@ namespace TorlaTro
             for (int i = _spawnedKillerHandles.Count - 1; i >= 0; i--)
             {
                 int h = _spawnedKillerHandles[i];
-                if (Function.Call<bool>((Hash)0x7239B21A38F536BA, h))
+                if (Function.Call<bool>(Hash.DOES_ENTITY_EXIST, h))
                 {
-                    Function.Call(unchecked((Hash)(-7632429710788270773L)), h);
+                    Function.Call(Hash.DELETE_PED, h);
                     count++;
                 }
             }
@@ -109,8 +109,8 @@ namespace TorlaTro
             for (int i = handles.Count - 1; i >= 0; i--)
             {
                 int h = handles[i];
-                bool exists = Function.Call<bool>((Hash)0x7239B21A38F536BA, h);
-                bool isDead = !exists || Function.Call<bool>((Hash)6887467227441538385L, h);
+                bool exists = Function.Call<bool>(Hash.DOES_ENTITY_EXIST, h);
+                bool isDead = !exists || Function.Call<bool>(Hash.IS_ENTITY_DEAD, h);
                 if (isDead) handles.RemoveAt(i);
             }
         }
@@ -121,32 +121,32 @@ namespace TorlaTro
             Vector3 spawnPos = player.Position + (player.ForwardVector * distance);
             spawnPos.Z = World.GetGroundHeight(spawnPos);
 
-            int modelHash = Function.Call<int>(unchecked((Hash)(-3292914402564945716L)), modelName);
-            Function.Call(unchecked((Hash)(-7620891402436058964L)), modelHash);
+            int modelHash = Function.Call<int>(Hash.GET_HASH_KEY, modelName);
+            Function.Call(Hash.REQUEST_MODEL, modelHash);
 
             DateTime end = DateTime.Now.AddSeconds(2);
-            while (!Function.Call<bool>(unchecked((Hash)(-7447569096790455982L)), modelHash) && DateTime.Now < end)
+            while (!Function.Call<bool>(Hash.HAS_MODEL_LOADED, modelHash) && DateTime.Now < end)
             {
                 Script.Yield();
             }
 
-            if (!Function.Call<bool>(unchecked((Hash)(-7447569096790455982L)), modelHash)) return null;
+            if (!Function.Call<bool>(Hash.HAS_MODEL_LOADED, modelHash)) return null;
 
-            int handle = Function.Call<int>(unchecked((Hash)(-3125609151975954466L)), 26, modelHash,
+            int handle = Function.Call<int>(Hash.CREATE_PED, 26, modelHash,
                 spawnPos.X, spawnPos.Y, spawnPos.Z, player.Heading + 180f, true, true);
 
-            Function.Call(unchecked((Hash)(-1931210984146806101L)), modelHash);
+            Function.Call(Hash.SET_MODEL_AS_NO_LONGER_NEEDED, modelHash);
 
-            if (handle == 0 || !Function.Call<bool>((Hash)0x7239B21A38F536BA, handle)) return null;
+            if (handle == 0 || !Function.Call<bool>(Hash.DOES_ENTITY_EXIST, handle)) return null;
 
-            Function.Call((Hash)1616366714517706933L, handle, health);
-            Function.Call((Hash)7743618636000454307L, handle, health);
-            Function.Call(unchecked((Hash)(-3557758480262470452L)), handle, armor);
+            Function.Call(Hash.SET_ENTITY_MAX_HEALTH, handle, health);
+            Function.Call(Hash.SET_ENTITY_HEALTH, handle, health);
+            Function.Call(Hash.SET_PED_ARMOUR, handle, armor);
 
             if (!string.IsNullOrEmpty(weaponName))
             {
-                int wHash = Function.Call<int>(unchecked((Hash)(-3292914402564945716L)), weaponName);
-                Function.Call((Hash)0xBF0FD6E56C964FCBL, handle, wHash, 999, true, true);
+                int wHash = Function.Call<int>(Hash.GET_HASH_KEY, weaponName);
+                Function.Call(Hash.GIVE_WEAPON_TO_PED, handle, wHash, 999, true, true);
             }
             return new Ped(handle);
         }
