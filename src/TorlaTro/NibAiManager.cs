@@ -89,7 +89,7 @@ namespace TorlaTro
             Type aiMgrType;
             object aiMgr = NibReflectionHelper.FindAiManager(modScript, out aiMgrType);
             if (aiMgr == null && aiMgrType == null) return false;
-            object target = aiMgr ?? (object)modScript;
+            object target = aiMgr ?? modScript;
             Type t = aiMgrType ?? modScript.GetType();
             bool anyChanged = false;
             if (enemyIgnoresPlayer.HasValue) anyChanged |= SetPropertyOrField(target, t, "bEnemyIgnoresPlayer", enemyIgnoresPlayer.Value);
