@@ -36,7 +36,7 @@ namespace TorlaTro {
       return NumericModel(name, out numeric) ? numeric : new GTA.Model(name).Hash;
     }
     private static bool Available(int hash) {
-      return Function.Call<bool>((Hash)3871372195910563393L, hash) && Function.Call<bool>(unchecked((Hash)(-4600028794834362734L)), hash) && Function.Call<bool>((Hash)8467160340481104597L, hash);
+      return Function.Call<bool>(Hash.IS_MODEL_IN_CDIMAGE, hash) && Function.Call<bool>(Hash.IS_MODEL_VALID, hash) && Function.Call<bool>(Hash.IS_MODEL_A_PED, hash);
     }
     private static IList Catalog(object script) {
       object context = Read(script, "̆̒");
