@@ -118,8 +118,8 @@ namespace TorlaTro {
       if (Convert.ToInt32(Read(script, "̎̆")) != 0) throw new InvalidOperationException("BATMAN_TRANSITION_BUSY");
       object source = Selected(script, suitFile);
       string playerModel = ModelName(source);
-      int initialPlayerHash = ModelHash(playerModel);
-      if (!Available(initialPlayerHash)) throw new InvalidOperationException("PED_NOT_AVAILABLE");
+      int suitModelHash = ModelHash(playerModel);
+      if (!Available(suitModelHash)) throw new InvalidOperationException("PED_NOT_AVAILABLE");
       object menu = Read(script, "̆̒");
       IList flyings = Catalog(script);
       int count = flyings.Count;
@@ -135,13 +135,13 @@ namespace TorlaTro {
         flying = summon.Invoke(menu, new object[] { Read(source, "̗̉̍"), false });
         if (flying == null || flying.GetType() != source.GetType() || flying == source || ModelName(flying) != playerModel || Read(flying, "̗̉̍").ToString() != Read(source, "̗̉̍").ToString() || flyings.Count != count) throw new InvalidOperationException("BATMAN_AI_UNVERIFIED");
         MethodInfo create = script.GetType().GetMethod("̂̐", Flags, null, new[] { flying.GetType(), typeof(bool), typeof(bool), typeof(bool) }, null);
-        if (!ReferenceEquals(Selected(script, suitFile), source) || !Available(initialPlayerHash)) throw new InvalidOperationException("PED_NOT_AVAILABLE");
+        if (!ReferenceEquals(Selected(script, suitFile), source) || !Available(suitModelHash)) throw new InvalidOperationException("PED_NOT_AVAILABLE");
         result = create.Invoke(script, new object[] { flying, id == "ai:enemy", id == "ai:killer", false });
       }
       if (!(Read(script, "̆̓") == sourceFlying && Read(script, "̒̈") == originalMenu && Game.Player.Character.Handle == originalPlayerHandle && Game.Player.Character.Model.Hash == initialPlayerModel && (sourceFlying == null || Read(sourceFlying, "̖̗̉") == initialPreview) && flyings.Count == count)) throw new InvalidOperationException("BATMAN_AI_UNVERIFIED");
       if (result == null) throw new InvalidOperationException("BATMAN_AI_REFUSED");
       Ped ped = Read(result, "̘̄̏") as Ped;
-      if (ped == null || !ped.Exists() || ped.Handle == Game.Player.Character.Handle || ped.Model.Hash != initialPlayerHash || Read(result, "̘̄̍") != flying) throw new InvalidOperationException("BATMAN_AI_UNVERIFIED");
+      if (ped == null || !ped.Exists() || ped.Handle == Game.Player.Character.Handle || ped.Model.Hash != suitModelHash || Read(result, "̘̄̍") != flying) throw new InvalidOperationException("BATMAN_AI_UNVERIFIED");
       bool tracked = false;
       foreach (object spawned in (IList)Read(script, id == "ai:ally" ? "̍̑" : "̍̒")) if (spawned == result) tracked = true;
       if (!tracked) throw new InvalidOperationException("BATMAN_AI_UNVERIFIED");
