@@ -17,7 +17,7 @@ namespace TorlaTro {
     }
     private static string ModelName(object suit) {
       object config = Read(suit, "̗̉̅");
-      if (config == null || config.GetType().FullName != "̂̑̋.̂̑̊") throw new InvalidOperationException("SUIT_MODEL_INVALID");
+      if (config == null || config.GetType().FullName != BatmanMenuPersistence.IniType) throw new InvalidOperationException("SUIT_MODEL_INVALID");
       string name = Read(suit, "̗̉̍") as string, configName = Read(config, "̂̒̋") as string;
       if (string.IsNullOrWhiteSpace(name) || name != configName) throw new InvalidOperationException("SUIT_MODEL_INVALID");
       string model = config.GetType().GetMethod("̂̒̆", Flags, null, new[]{ typeof(string), typeof(string), typeof(string), typeof(string) }, null).Invoke(config, new object[]{ "model", "general", "__LANLEFEN_MISSING__", name }) as string;

@@ -51,6 +51,6 @@ namespace TorlaTro
             string path=config.GetType().GetField("̂̒̋",Flags).GetValue(config) as string;
             config.GetType().GetMethod("̂̒̇",Flags,null,new[]{typeof(string),typeof(string),typeof(string),typeof(string)},null).Invoke(config,new object[]{independent,external,value.ToString(CultureInfo.InvariantCulture),path});
         }
-        private static readonly NibConfigPersistence.Schema Persistence=new NibConfigPersistence.Schema{iniType="̂̑̋.̂̑̊",pathField="̂̒̋",read="̂̒̆",write="̂̒̇",externalPath=true};
+        private static readonly NibConfigPersistence.Schema Persistence=new NibConfigPersistence.Schema{iniType=BatmanMenuPersistence.IniType,pathField="̂̒̋",read="̂̒̆",write="̂̒̇",externalPath=true};
     }
 }

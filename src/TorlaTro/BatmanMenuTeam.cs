@@ -82,7 +82,7 @@ namespace TorlaTro
                 config != Read(script, "̇̀"))
                 throw new InvalidOperationException("BATMAN_TEAM_SCHEMA_CHANGED");
 
-            var iniType = menu.GetType().Assembly.GetType("̂̑̋.̂̑̊", true);
+            var iniType = menu.GetType().Assembly.GetType(BatmanMenuPersistence.IniType, true);
             var path = Read(menu, "̊̉̄") as string;
             var constructor = iniType.GetConstructor(Flags, null,
                 new[] { typeof(string), typeof(string), typeof(bool) }, null);
