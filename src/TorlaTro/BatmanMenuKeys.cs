@@ -52,7 +52,7 @@ namespace TorlaTro
                         {"kind","keybind"},
                         {"enabled",true},
                         {"valueKnown",true},
-                        {"value",Read(e,gamepad?"̌̉̄":"̌̉̃").ToString()},
+                        {"value",Read(e,gamepad?BatmanWheelHotkeys.ControllerField:BatmanWheelHotkeys.KeyboardField).ToString()},
                         {"applyMode","live"}
                     });
                     list.Add(new Dictionary<string,object>{
@@ -62,7 +62,7 @@ namespace TorlaTro
                         {"kind","bool"},
                         {"enabled",true},
                         {"valueKnown",true},
-                        {"value",Read(e,gamepad?"̌̉̍":"̌̉̌")},
+                        {"value",Read(e,gamepad?BatmanWheelHotkeys.ControllerSuppress:BatmanWheelHotkeys.KeyboardSuppress)},
                         {"applyMode","live"}
                     });
                 }
@@ -86,7 +86,7 @@ namespace TorlaTro
 
         internal static object Apply(object entry, bool gamepad, object value)
         {
-            FieldInfo field = entry.GetType().GetField(gamepad ? "̌̉̄" : "̌̉̃", Flags);
+            FieldInfo field = entry.GetType().GetField(gamepad ? BatmanWheelHotkeys.ControllerField : BatmanWheelHotkeys.KeyboardField, Flags);
             MethodInfo save = entry.GetType().GetMethod("̌̈̉", Flags, null, Type.EmptyTypes, null);
             if (field == null || save == null) throw new InvalidOperationException("BATMAN_KEYS_SCHEMA_CHANGED");
             object next = BatmanMenuNested.NormalizeKey(field.FieldType, value);
@@ -112,7 +112,7 @@ namespace TorlaTro
         internal static object ApplySuppression(object entry, bool gamepad, object value)
         {
             if (!(value is bool)) throw new InvalidOperationException("OPTION_VALUE_INVALID");
-            FieldInfo field = entry.GetType().GetField(gamepad ? "̌̉̍" : "̌̉̌", Flags);
+            FieldInfo field = entry.GetType().GetField(gamepad ? BatmanWheelHotkeys.ControllerSuppress : BatmanWheelHotkeys.KeyboardSuppress, Flags);
             MethodInfo save = entry.GetType().GetMethod("̌̈̉", Flags, null, Type.EmptyTypes, null);
             if (field == null || save == null) throw new InvalidOperationException("BATMAN_KEYS_SCHEMA_CHANGED");
             object before = field.GetValue(entry);
