@@ -198,7 +198,7 @@ namespace TorlaTro
             }
             catch
             {
-                bool restored = false;
+                bool rollbackFailed = false;
                 foreach (Action undo in new Action[]
                 {
                     delegate { r.Setter.Invoke(r.Owner, new[] { before }); },
@@ -218,9 +218,9 @@ namespace TorlaTro
                     }
                 })
                 {
-                    try { undo(); } catch { restored = true; }
+                    try { undo(); } catch { rollbackFailed = true; }
                 }
-                if (restored) throw new InvalidOperationException("OPTION_ROLLBACK_FAILED");
+                if (rollbackFailed) throw new InvalidOperationException("OPTION_ROLLBACK_FAILED");
                 throw;
             }
         }
