@@ -74,8 +74,8 @@ namespace TorlaTro
             if (vehicles != null)
                 foreach (var vehicle in vehicles)
                 {
-                    var def = Read(vehicle, "̄̆̋");
-                    if (def == null) continue;
+                    var spawned = Read(vehicle, "̄̆̋");
+                    if (spawned == null) continue;
                     var name = Label(Read(vehicle, "̄̆̊"));
                     foreach (var action in new[] { "call", "send_back", "self_destruct", "bodyguard", "delete" })
                     {
@@ -84,7 +84,7 @@ namespace TorlaTro
                             action == "self_destruct" ? "Tự hủy" : action == "bodyguard" ? "Chế độ vệ sĩ" : "Xóa xe",
                             name, ready);
                         row["valueKnown"] = true;
-                        row["value"] = action == "bodyguard" ? Read(Read(def, "̄̂̏"), "̊̍̇") :
+                        row["value"] = action == "bodyguard" ? Read(Read(spawned, "̄̂̏"), "̊̍̇") :
                             Read(vehicle, "̄̆̈");
                         if (action == "bodyguard") row["kind"] = "bool";
                         result.Add(row);
@@ -127,9 +127,9 @@ namespace TorlaTro
                 found = c;
             }
             if (found == null) throw new InvalidOperationException("BATMAN_VEHICLE_NOT_READY");
-            var def = Read(found, "̄̆̋");
-            if (def == null) throw new InvalidOperationException("BATMAN_VEHICLE_NOT_READY");
-            var vehicle = Read(def, "̄́̌") as Vehicle;
+            var spawned = Read(found, "̄̆̋");
+            if (spawned == null) throw new InvalidOperationException("BATMAN_VEHICLE_NOT_READY");
+            var vehicle = Read(spawned, "̄́̌") as Vehicle;
             if (vehicle == null || !vehicle.Exists()) throw new InvalidOperationException("BATMAN_VEHICLE_NOT_READY");
             var player = GTA.Game.Player.Character.CurrentVehicle;
             if (parts[1] == "call" || parts[1] == "send_back" || parts[1] == "delete")
@@ -139,7 +139,7 @@ namespace TorlaTro
             if (parts[1] == "bodyguard")
             {
                 if (!(value is bool)) throw new InvalidOperationException("OPTION_VALUE_INVALID");
-                var runtime = Read(def, "̄̂̏");
+                var runtime = Read(spawned, "̄̂̏");
                 var field = runtime.GetType().GetField("̊̍̇", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
                 field.SetValue(runtime, value);
                 if (!object.Equals(field.GetValue(runtime), value)) throw new InvalidOperationException("BATMAN_VEHICLE_UNVERIFIED");
