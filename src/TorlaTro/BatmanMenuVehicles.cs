@@ -131,9 +131,9 @@ namespace TorlaTro
             if (spawned == null) throw new InvalidOperationException("BATMAN_VEHICLE_NOT_READY");
             var vehicle = Read(spawned, "̄́̌") as Vehicle;
             if (vehicle == null || !vehicle.Exists()) throw new InvalidOperationException("BATMAN_VEHICLE_NOT_READY");
-            var player = GTA.Game.Player.Character.CurrentVehicle;
+            var playerVehicle = GTA.Game.Player.Character.CurrentVehicle;
             if (parts[1] == "call" || parts[1] == "send_back" || parts[1] == "delete")
-                if (player != null && player.Handle == vehicle.Handle) throw new InvalidOperationException("BATMAN_VEHICLE_OCCUPIED");
+                if (playerVehicle != null && playerVehicle.Handle == vehicle.Handle) throw new InvalidOperationException("BATMAN_VEHICLE_OCCUPIED");
             string action;
             int expected;
             if (parts[1] == "bodyguard")
