@@ -254,7 +254,7 @@ namespace TorlaTro
         internal static bool HasRange(object item)
         {
             if (item == null) return false;
-            foreach (string name in new[] { "̉̌̏", "̉̌̐" }) { var field = item.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic); if (field != null && (bool)field.GetValue(item)) return true; }
+            foreach (string name in new[] { "̉̌̏", "̉̌̐" }) { var field = item.GetType().GetField(name, Flags); if (field != null && (bool)field.GetValue(item)) return true; }
             return false;
         }
         internal static object Normalize(object value, Type type, string kind, object item)

@@ -140,7 +140,7 @@ namespace TorlaTro
             {
                 if (!(value is bool)) throw new InvalidOperationException("OPTION_VALUE_INVALID");
                 var runtime = Read(spawned, "̄̂̏");
-                var field = runtime.GetType().GetField("̊̍̇", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+                var field = runtime.GetType().GetField("̊̍̇", Flags);
                 field.SetValue(runtime, value);
                 if (!object.Equals(field.GetValue(runtime), value)) throw new InvalidOperationException("BATMAN_VEHICLE_UNVERIFIED");
                 return new { ok = true, current = value };
