@@ -157,12 +157,12 @@ namespace TorlaTro
             foreach (var entry in Entries)
             {
                 var key = Convert.ToInt32(module.GetType().GetField(entry.MaskField, All).GetValue(module));
-                var field = resolver.DynamicInvoke(entry.Mask ^ key) as string;
+                var configKey = resolver.DynamicInvoke(entry.Mask ^ key) as string;
                 var target = entry.Owner == null ? script : script.GetType().GetField(entry.Owner, All).GetValue(script);
                 if (target == null) continue;
                 var info = target.GetType().GetField(entry.Field, All);
-                if (String.IsNullOrEmpty(field) || info == null) throw new InvalidOperationException("BATMAN_OPTION_SCHEMA_CHANGED");
-                result.Add(new Binding { Field = info, Target = target, Kind = entry.Kind, Key = field });
+                if (String.IsNullOrEmpty(configKey) || info == null) throw new InvalidOperationException("BATMAN_OPTION_SCHEMA_CHANGED");
+                result.Add(new Binding { Field = info, Target = target, Kind = entry.Kind, Key = configKey });
             }
             return result;
         }
