@@ -245,8 +245,8 @@ namespace TorlaTro
             controlList.AddRange(BatmanMenuAi.Controls(script)); controlList.AddRange(BatmanMenuKeys.Controls(script)); controlList.AddRange(BatmanMenuEnums.Controls(script)); controlList.AddRange(BatmanMenuModes.Controls(script)); controlList.AddRange(BatmanMenuNested.Controls(script)); controlList.AddRange(BatmanMenuTeam.Controls(script));
             if (AuthorControls != null) controlList.AddRange(AuthorControls(script));
             NibSkillTree.Annotate(controlList);
-            var options = Read(script, "̒̈"); var text = Read(script, "̆̓");
-            string fingerprint = ":" + RuntimeHelpers.GetHashCode(script) + ":" + (options == null ? 0 : RuntimeHelpers.GetHashCode(options)) + ":" + (text == null ? 0 : RuntimeHelpers.GetHashCode(text)) + ":" + Read(script, "̎̆");
+            var controller = Read(script, "̒̈"); var suit = Read(script, "̆̓");
+            string fingerprint = ":" + RuntimeHelpers.GetHashCode(script) + ":" + (controller == null ? 0 : RuntimeHelpers.GetHashCode(controller)) + ":" + (suit == null ? 0 : RuntimeHelpers.GetHashCode(suit)) + ":" + Read(script, "̎̆");
             string revision = "batman-1f72-v1-" + BitConverter.ToString(NibMenuPaging.DigestControls(controlList, fingerprint)).Replace("-", "").Substring(0, 24).ToLowerInvariant();
             return new Dictionary<string, object>() { { "modId", "nib_batman" }, { "revision", revision }, { "available", true }, { "controls", controlList } };
         }
