@@ -67,10 +67,10 @@ namespace TorlaTro
                 foreach (object item in items) {
                     string itemName = Text(Read(item, "̉̍̅"));
                     if (Sensitive(itemName)) itemName = "Batman";
-                    var items2 = Read(item, "̉̍̃") as IList;
-                    if (items2 == null) continue;
+                    var options = Read(item, "̉̍̃") as IList;
+                    if (options == null) continue;
                     var seenPath = new Dictionary<string, int>();
-                    foreach (object o in items2) {
+                    foreach (object o in options) {
                         if (o == null || o.GetType().FullName != ItemType) continue;
                         string type = Text(Read(o, "̉̋̄")), label = Text(Read(o, "̉̌̉"));
                         if (Sensitive(type) || Sensitive(label)) continue;
