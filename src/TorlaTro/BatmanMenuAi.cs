@@ -90,9 +90,9 @@ namespace TorlaTro {
     }
     private static object Suit(object script) {
       if (Convert.ToInt32(Read(script, "̎̆")) != 0) return null;
-      object active = Read(script, "̆̓"), menu = Read(script, "̒̈");
-      if (active == null || menu == null || active != Read(menu, "̘̄̍")) return null;
-      Ped spawned = Read(menu, "̘̄̏") as Ped;
+      object active = Read(script, "̆̓"), controller = Read(script, "̒̈");
+      if (active == null || controller == null || active != Read(controller, "̘̄̍")) return null;
+      Ped spawned = Read(controller, "̘̄̏") as Ped;
       if (spawned == null || !spawned.Exists() || spawned.Handle != Game.Player.Character.Handle) return null;
       return active;
     }
@@ -124,7 +124,7 @@ namespace TorlaTro {
       IList flyings = Catalog(script);
       int count = flyings.Count;
       object sourceFlying = Read(script, "̆̓");
-      object originalMenu = Read(script, "̒̈");
+      object originalController = Read(script, "̒̈");
       int originalPlayerHandle = Game.Player.Character.Handle;
       int initialPlayerModel = Game.Player.Character.Model.Hash;
       object initialPreview = sourceFlying == null ? null : Read(sourceFlying, "̖̗̉");
@@ -138,7 +138,7 @@ namespace TorlaTro {
         if (!ReferenceEquals(Selected(script, suitFile), source) || !Available(suitModelHash)) throw new InvalidOperationException("PED_NOT_AVAILABLE");
         result = create.Invoke(script, new object[] { flying, id == "ai:enemy", id == "ai:killer", false });
       }
-      if (!(Read(script, "̆̓") == sourceFlying && Read(script, "̒̈") == originalMenu && Game.Player.Character.Handle == originalPlayerHandle && Game.Player.Character.Model.Hash == initialPlayerModel && (sourceFlying == null || Read(sourceFlying, "̖̗̉") == initialPreview) && flyings.Count == count)) throw new InvalidOperationException("BATMAN_AI_UNVERIFIED");
+      if (!(Read(script, "̆̓") == sourceFlying && Read(script, "̒̈") == originalController && Game.Player.Character.Handle == originalPlayerHandle && Game.Player.Character.Model.Hash == initialPlayerModel && (sourceFlying == null || Read(sourceFlying, "̖̗̉") == initialPreview) && flyings.Count == count)) throw new InvalidOperationException("BATMAN_AI_UNVERIFIED");
       if (result == null) throw new InvalidOperationException("BATMAN_AI_REFUSED");
       Ped ped = Read(result, "̘̄̏") as Ped;
       if (ped == null || !ped.Exists() || ped.Handle == Game.Player.Character.Handle || ped.Model.Hash != suitModelHash || Read(result, "̘̄̍") != flying) throw new InvalidOperationException("BATMAN_AI_UNVERIFIED");
@@ -161,10 +161,10 @@ namespace TorlaTro {
         IList records = Read(script, "̒̌") as IList;
         if (records == null) return false;
         foreach (object record in records) {
-          object flying = Read(record, "̖̅̇");
-          if (!(Read(flying, "̅̀̓") is bool)) return false;
-          Ped ped = Read(flying, "̘̄̏") as Ped;
-          if (flying == Read(script, "̒̈") || (ped != null && ped.Handle == Game.Player.Character.Handle)) return false;
+          object controller = Read(record, "̖̅̇");
+          if (!(Read(controller, "̅̀̓") is bool)) return false;
+          Ped ped = Read(controller, "̘̄̏") as Ped;
+          if (controller == Read(script, "̒̈") || (ped != null && ped.Handle == Game.Player.Character.Handle)) return false;
         }
         return true;
       }
