@@ -17,7 +17,7 @@ namespace TorlaTro {
     }
     private static string ModelName(object suit) {
       object config = Read(suit, "̗̉̅");
-      if (config == null || config.GetType().FullName != "̂̑̋.̂̑̊") throw new InvalidOperationException("SUIT_MODEL_INVALID");
+      if (config == null || config.GetType().FullName != BatmanMenuPersistence.IniType) throw new InvalidOperationException("SUIT_MODEL_INVALID");
       string name = Read(suit, "̗̉̍") as string, configName = Read(config, "̂̒̋") as string;
       if (string.IsNullOrWhiteSpace(name) || name != configName) throw new InvalidOperationException("SUIT_MODEL_INVALID");
       string model = config.GetType().GetMethod("̂̒̆", Flags, null, new[]{ typeof(string), typeof(string), typeof(string), typeof(string) }, null).Invoke(config, new object[]{ "model", "general", "__LANLEFEN_MISSING__", name }) as string;
@@ -36,7 +36,7 @@ namespace TorlaTro {
       return NumericModel(name, out numeric) ? numeric : new GTA.Model(name).Hash;
     }
     private static bool Available(int hash) {
-      return Function.Call<bool>((Hash)3871372195910563393L, hash) && Function.Call<bool>(unchecked((Hash)(-4600028794834362734L)), hash) && Function.Call<bool>((Hash)8467160340481104597L, hash);
+      return Function.Call<bool>(Hash.IS_MODEL_IN_CDIMAGE, hash) && Function.Call<bool>(Hash.IS_MODEL_VALID, hash) && Function.Call<bool>(Hash.IS_MODEL_A_PED, hash);
     }
     private static IList Catalog(object script) {
       object context = Read(script, "̆̒");
@@ -90,9 +90,9 @@ namespace TorlaTro {
     }
     private static object Suit(object script) {
       if (Convert.ToInt32(Read(script, "̎̆")) != 0) return null;
-      object active = Read(script, "̆̓"), menu = Read(script, "̒̈");
-      if (active == null || menu == null || active != Read(menu, "̘̄̍")) return null;
-      Ped spawned = Read(menu, "̘̄̏") as Ped;
+      object active = Read(script, "̆̓"), controller = Read(script, "̒̈");
+      if (active == null || controller == null || active != Read(controller, "̘̄̍")) return null;
+      Ped spawned = Read(controller, "̘̄̏") as Ped;
       if (spawned == null || !spawned.Exists() || spawned.Handle != Game.Player.Character.Handle) return null;
       return active;
     }
@@ -118,13 +118,13 @@ namespace TorlaTro {
       if (Convert.ToInt32(Read(script, "̎̆")) != 0) throw new InvalidOperationException("BATMAN_TRANSITION_BUSY");
       object source = Selected(script, suitFile);
       string playerModel = ModelName(source);
-      int initialPlayerHash = ModelHash(playerModel);
-      if (!Available(initialPlayerHash)) throw new InvalidOperationException("PED_NOT_AVAILABLE");
+      int suitModelHash = ModelHash(playerModel);
+      if (!Available(suitModelHash)) throw new InvalidOperationException("PED_NOT_AVAILABLE");
       object menu = Read(script, "̆̒");
       IList flyings = Catalog(script);
       int count = flyings.Count;
       object sourceFlying = Read(script, "̆̓");
-      object originalMenu = Read(script, "̒̈");
+      object originalController = Read(script, "̒̈");
       int originalPlayerHandle = Game.Player.Character.Handle;
       int initialPlayerModel = Game.Player.Character.Model.Hash;
       object initialPreview = sourceFlying == null ? null : Read(sourceFlying, "̖̗̉");
@@ -135,13 +135,13 @@ namespace TorlaTro {
         flying = summon.Invoke(menu, new object[] { Read(source, "̗̉̍"), false });
         if (flying == null || flying.GetType() != source.GetType() || flying == source || ModelName(flying) != playerModel || Read(flying, "̗̉̍").ToString() != Read(source, "̗̉̍").ToString() || flyings.Count != count) throw new InvalidOperationException("BATMAN_AI_UNVERIFIED");
         MethodInfo create = script.GetType().GetMethod("̂̐", Flags, null, new[] { flying.GetType(), typeof(bool), typeof(bool), typeof(bool) }, null);
-        if (!ReferenceEquals(Selected(script, suitFile), source) || !Available(initialPlayerHash)) throw new InvalidOperationException("PED_NOT_AVAILABLE");
+        if (!ReferenceEquals(Selected(script, suitFile), source) || !Available(suitModelHash)) throw new InvalidOperationException("PED_NOT_AVAILABLE");
         result = create.Invoke(script, new object[] { flying, id == "ai:enemy", id == "ai:killer", false });
       }
-      if (!(Read(script, "̆̓") == sourceFlying && Read(script, "̒̈") == originalMenu && Game.Player.Character.Handle == originalPlayerHandle && Game.Player.Character.Model.Hash == initialPlayerModel && (sourceFlying == null || Read(sourceFlying, "̖̗̉") == initialPreview) && flyings.Count == count)) throw new InvalidOperationException("BATMAN_AI_UNVERIFIED");
+      if (!(Read(script, "̆̓") == sourceFlying && Read(script, "̒̈") == originalController && Game.Player.Character.Handle == originalPlayerHandle && Game.Player.Character.Model.Hash == initialPlayerModel && (sourceFlying == null || Read(sourceFlying, "̖̗̉") == initialPreview) && flyings.Count == count)) throw new InvalidOperationException("BATMAN_AI_UNVERIFIED");
       if (result == null) throw new InvalidOperationException("BATMAN_AI_REFUSED");
       Ped ped = Read(result, "̘̄̏") as Ped;
-      if (ped == null || !ped.Exists() || ped.Handle == Game.Player.Character.Handle || ped.Model.Hash != initialPlayerHash || Read(result, "̘̄̍") != flying) throw new InvalidOperationException("BATMAN_AI_UNVERIFIED");
+      if (ped == null || !ped.Exists() || ped.Handle == Game.Player.Character.Handle || ped.Model.Hash != suitModelHash || Read(result, "̘̄̍") != flying) throw new InvalidOperationException("BATMAN_AI_UNVERIFIED");
       bool tracked = false;
       foreach (object spawned in (IList)Read(script, id == "ai:ally" ? "̍̑" : "̍̒")) if (spawned == result) tracked = true;
       if (!tracked) throw new InvalidOperationException("BATMAN_AI_UNVERIFIED");
@@ -161,10 +161,10 @@ namespace TorlaTro {
         IList records = Read(script, "̒̌") as IList;
         if (records == null) return false;
         foreach (object record in records) {
-          object flying = Read(record, "̖̅̇");
-          if (!(Read(flying, "̅̀̓") is bool)) return false;
-          Ped ped = Read(flying, "̘̄̏") as Ped;
-          if (flying == Read(script, "̒̈") || (ped != null && ped.Handle == Game.Player.Character.Handle)) return false;
+          object controller = Read(record, "̖̅̇");
+          if (!(Read(controller, "̅̀̓") is bool)) return false;
+          Ped ped = Read(controller, "̘̄̏") as Ped;
+          if (controller == Read(script, "̒̈") || (ped != null && ped.Handle == Game.Player.Character.Handle)) return false;
         }
         return true;
       }

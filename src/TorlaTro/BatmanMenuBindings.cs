@@ -157,12 +157,12 @@ namespace TorlaTro
             foreach (var entry in Entries)
             {
                 var key = Convert.ToInt32(module.GetType().GetField(entry.MaskField, All).GetValue(module));
-                var field = resolver.DynamicInvoke(entry.Mask ^ key) as string;
+                var configKey = resolver.DynamicInvoke(entry.Mask ^ key) as string;
                 var target = entry.Owner == null ? script : script.GetType().GetField(entry.Owner, All).GetValue(script);
                 if (target == null) continue;
                 var info = target.GetType().GetField(entry.Field, All);
-                if (String.IsNullOrEmpty(field) || info == null) throw new InvalidOperationException("BATMAN_OPTION_SCHEMA_CHANGED");
-                result.Add(new Binding { Field = info, Target = target, Kind = entry.Kind, Key = field });
+                if (String.IsNullOrEmpty(configKey) || info == null) throw new InvalidOperationException("BATMAN_OPTION_SCHEMA_CHANGED");
+                result.Add(new Binding { Field = info, Target = target, Kind = entry.Kind, Key = configKey });
             }
             return result;
         }
@@ -245,8 +245,8 @@ namespace TorlaTro
             controlList.AddRange(BatmanMenuAi.Controls(script)); controlList.AddRange(BatmanMenuKeys.Controls(script)); controlList.AddRange(BatmanMenuEnums.Controls(script)); controlList.AddRange(BatmanMenuModes.Controls(script)); controlList.AddRange(BatmanMenuNested.Controls(script)); controlList.AddRange(BatmanMenuTeam.Controls(script));
             if (AuthorControls != null) controlList.AddRange(AuthorControls(script));
             NibSkillTree.Annotate(controlList);
-            var options = Read(script, "̒̈"); var text = Read(script, "̆̓");
-            string fingerprint = ":" + RuntimeHelpers.GetHashCode(script) + ":" + (options == null ? 0 : RuntimeHelpers.GetHashCode(options)) + ":" + (text == null ? 0 : RuntimeHelpers.GetHashCode(text)) + ":" + Read(script, "̎̆");
+            var controller = Read(script, "̒̈"); var suit = Read(script, "̆̓");
+            string fingerprint = ":" + RuntimeHelpers.GetHashCode(script) + ":" + (controller == null ? 0 : RuntimeHelpers.GetHashCode(controller)) + ":" + (suit == null ? 0 : RuntimeHelpers.GetHashCode(suit)) + ":" + Read(script, "̎̆");
             string revision = "batman-1f72-v1-" + BitConverter.ToString(NibMenuPaging.DigestControls(controlList, fingerprint)).Replace("-", "").Substring(0, 24).ToLowerInvariant();
             return new Dictionary<string, object>() { { "modId", "nib_batman" }, { "revision", revision }, { "available", true }, { "controls", controlList } };
         }
@@ -254,7 +254,7 @@ namespace TorlaTro
         internal static bool HasRange(object item)
         {
             if (item == null) return false;
-            foreach (string name in new[] { "̉̌̏", "̉̌̐" }) { var field = item.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic); if (field != null && (bool)field.GetValue(item)) return true; }
+            foreach (string name in new[] { "̉̌̏", "̉̌̐" }) { var field = item.GetType().GetField(name, Flags); if (field != null && (bool)field.GetValue(item)) return true; }
             return false;
         }
         internal static object Normalize(object value, Type type, string kind, object item)

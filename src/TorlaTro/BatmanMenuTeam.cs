@@ -82,7 +82,7 @@ namespace TorlaTro
                 config != Read(script, "̇̀"))
                 throw new InvalidOperationException("BATMAN_TEAM_SCHEMA_CHANGED");
 
-            var iniType = menu.GetType().Assembly.GetType("̂̑̋.̂̑̊", true);
+            var iniType = menu.GetType().Assembly.GetType(BatmanMenuPersistence.IniType, true);
             var path = Read(menu, "̊̉̄") as string;
             var constructor = iniType.GetConstructor(Flags, null,
                 new[] { typeof(string), typeof(string), typeof(bool) }, null);
@@ -198,7 +198,7 @@ namespace TorlaTro
             }
             catch
             {
-                bool restored = false;
+                bool rollbackFailed = false;
                 foreach (Action undo in new Action[]
                 {
                     delegate { r.Setter.Invoke(r.Owner, new[] { before }); },
@@ -218,9 +218,9 @@ namespace TorlaTro
                     }
                 })
                 {
-                    try { undo(); } catch { restored = true; }
+                    try { undo(); } catch { rollbackFailed = true; }
                 }
-                if (restored) throw new InvalidOperationException("OPTION_ROLLBACK_FAILED");
+                if (rollbackFailed) throw new InvalidOperationException("OPTION_ROLLBACK_FAILED");
                 throw;
             }
         }
