@@ -309,7 +309,7 @@ namespace TorlaTro
                     Id = (string)control["id"]
                 });
                 if (splits != null) result.AddRange(splits); else result.Add(control);
-                if (result.Count > 32768)
+                if (result.Count > NibMenuPaging.MaxItems)
                     throw new InvalidOperationException("LEGACY_MENU_LIMIT");
             }
         }

@@ -25,8 +25,8 @@ namespace TorlaTro {
         void Poll() {
             if (DateTime.UtcNow < nextFind) return;
             nextFind = DateTime.UtcNow.AddSeconds(2);
-            if (Hash(Path.Combine(folder, "ScriptHookVDotNet2.dll")) != "F94FB3B268E75A2806656F3CA747D1100EA8A5DF9EFE44A659C3EC8FD0BDE918"
-                || Hash(Path.Combine(folder, "ScriptHookVDotNet.asi")) != "1B4942A09E743411DD53F5D7AFFFF356C3A298EE0DA8C3EB2DB46C149A14FE2E") { DetachAll(); return; }
+            if (Hash(Path.Combine(folder, "ScriptHookVDotNet2.dll")) != LegacyBindings.ApiHash
+                || Hash(Path.Combine(folder, "ScriptHookVDotNet.asi")) != LegacyBindings.HostHash) { DetachAll(); return; }
             Assembly shvdn = null;
             foreach (Assembly item in AppDomain.CurrentDomain.GetAssemblies()) {
                 if (!item.IsDynamic && string.Equals(Path.GetFileName(item.Location), "ScriptHookVDotNet.asi", StringComparison.OrdinalIgnoreCase)) { shvdn = item; break; }
@@ -174,7 +174,7 @@ namespace TorlaTro {
                 foreach (Dictionary<string, object> control in LegacyWatchContext.Controls(Script, binding.ModId)) controls.Add(control);
                 foreach (Dictionary<string, object> control in LegacyCriminalGarage.Controls(Script, binding.ModId)) controls.Add(control);
                 if (binding.ModId == "nib_simple_meter") { var point = LegacyInlineControls.MeterPointInfo(Script); if (point != null) controls.Add(point); }
-                if (controls.Count > 32768) throw new InvalidOperationException("LEGACY_MENU_LIMIT");
+                if (controls.Count > NibMenuPaging.MaxItems) throw new InvalidOperationException("LEGACY_MENU_LIMIT");
                 foreach (object value in controls) {
                     var entry = value as Dictionary<string, object>; object id;
                     if (entry != null && !entry.ContainsKey("quickGroup") && entry.TryGetValue("id", out id)) {
