@@ -101,7 +101,7 @@ namespace TorlaTro {
             readonly Dictionary<string, FieldInfo> fields = new Dictionary<string, FieldInfo>();
             readonly Dictionary<string, MethodInfo> toggles = new Dictionary<string, MethodInfo>();
             DateTime sampled;
-            DateTime queued;
+            DateTime queuedAt;
             bool known;
             bool disposed;
             QueuedCommand pending;
@@ -138,9 +138,9 @@ namespace TorlaTro {
                 Script.Tick += Tick; Script.Aborted += Abort;
             }
 
-            internal void Enqueue(QueuedCommand command, Action done) { pending = command; queued = DateTime.UtcNow; completed = done; }
+            internal void Enqueue(QueuedCommand command, Action done) { pending = command; queuedAt = DateTime.UtcNow; completed = done; }
             internal void Expire() {
-                if (pending == null || (DateTime.UtcNow - queued).TotalSeconds <= 3) return;
+                if (pending == null || (DateTime.UtcNow - queuedAt).TotalSeconds <= 3) return;
                 QueuedCommand expired = pending; pending = null;
                 expired.Callback(BridgeResponse.Fail(expired.Request.id, "ADAPTER_UNVERIFIED"));
                 Action done = completed; completed = null; if (done != null) done();
@@ -197,10 +197,10 @@ namespace TorlaTro {
                 if (control.Minimum.HasValue) data.Add("min", control.Minimum.Value);
                 if (control.Maximum.HasValue) data.Add("max", control.Maximum.Value);
                 if (control.Kind == "enum") {
-                    Type field = fields[control.Id].FieldType;
-                    if (field.IsEnum) {
+                    Type fieldType = fields[control.Id].FieldType;
+                    if (fieldType.IsEnum) {
                         var options = new List<object>();
-                        foreach (object value in Enum.GetValues(field)) options.Add(new { value = Convert.ToInt32(value), label = Enum.GetName(field, value) });
+                        foreach (object value in Enum.GetValues(fieldType)) options.Add(new { value = Convert.ToInt32(value), label = Enum.GetName(fieldType, value) });
                         data.Add("options", options);
                     } else {
                         data.Add("options", new[] { new { value = 0.1, label = "0.1" }, new { value = 0.2, label = "0.2" } });
@@ -216,7 +216,7 @@ namespace TorlaTro {
                 if (pending == null) return;
                 QueuedCommand queued = pending; pending = null;
                 try {
-                    if (!Fresh || DateTime.UtcNow.Subtract(this.queued).TotalSeconds > 3) throw new InvalidOperationException("ADAPTER_UNVERIFIED");
+                    if (!Fresh || DateTime.UtcNow.Subtract(queuedAt).TotalSeconds > 3) throw new InvalidOperationException("ADAPTER_UNVERIFIED");
                     if (queued.Request.cmd == "invoke_menu") {
                         BridgeRequest request = queued.Request; NibMenuPaging.ValidateSnapshotPage(Snapshot(), request);
                         if (request.GetPayloadValue<string>("revision", "") != Revision()) throw new InvalidOperationException("MENU_STALE");
