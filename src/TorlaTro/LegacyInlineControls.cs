@@ -211,18 +211,18 @@ namespace TorlaTro
                 return;
             }
             FieldInfo field = Field(script, control.Field);
-            object next2;
+            object newValue;
             if (control.Kind == "bool") {
                 if (!(value is bool)) throw new InvalidOperationException("OPTION_VALUE_INVALID");
-                next2 = value;
+                newValue = value;
             } else {
                 if (!(value is double || value is float || value is int || value is long || value is decimal)) throw new InvalidOperationException("OPTION_VALUE_INVALID");
                 double raw = Convert.ToDouble(value);
                 if (double.IsNaN(raw) || double.IsInfinity(raw) || (control.Id == "time.scale" && raw != 0.1 && raw != 0.2)) throw new InvalidOperationException("OPTION_VALUE_INVALID");
-                next2 = raw;
+                newValue = raw;
             }
-            object old2 = field.GetValue(script);
-            if (object.Equals(old2, next2)) return;
+            object oldValue = field.GetValue(script);
+            if (object.Equals(oldValue, newValue)) return;
             string key;
             switch (control.Id) {
                 case "mod.enabled": key = "bEnabled"; break;
@@ -237,13 +237,13 @@ namespace TorlaTro
             object config = Read(script, mod.ModId == "nib_quantum_break" ? "71AA1" : "1HAA1");
             if (config == null) throw new InvalidOperationException("ADAPTER_UNVERIFIED");
             try {
-                field.SetValue(script, next2);
+                field.SetValue(script, newValue);
                 if (mod.ModId == "nib_quantum_break" && control.Id == "mod.enabled" && object.Equals(Read(script, "31AA1"), true)) Call(script, "70AA1", Type.EmptyTypes, null);
-                Save(config, key, next2);
-                if (!object.Equals(field.GetValue(script), next2)) throw new InvalidOperationException("RESULT_UNVERIFIED");
+                Save(config, key, newValue);
+                if (!object.Equals(field.GetValue(script), newValue)) throw new InvalidOperationException("RESULT_UNVERIFIED");
             } catch {
-                field.SetValue(script, old2);
-                try { Save(config, key, old2); } catch { }
+                field.SetValue(script, oldValue);
+                try { Save(config, key, oldValue); } catch { }
                 throw;
             }
         }
@@ -324,8 +324,8 @@ namespace TorlaTro
             if (ctor == null || ground == null || !ground.IsStatic || ground.ReturnType != vectorType || position == null || !position.CanWrite || position.PropertyType != vectorType)
                 throw new InvalidOperationException("LEGACY_SCHEMA");
             object raised = ctor.Invoke(new object[] { (float)Coordinate(playerPosition, "X"), (float)Coordinate(playerPosition, "Y"), (float)(Coordinate(playerPosition, "Z") + 200d) });
-            object local = ground.Invoke(null, new[] { raised });
-            object target = ctor.Invoke(new object[] { (float)Coordinate(local, "X"), (float)Coordinate(local, "Y"), (float)(Coordinate(local, "Z") + 25d) });
+            object groundPosition = ground.Invoke(null, new[] { raised });
+            object target = ctor.Invoke(new object[] { (float)Coordinate(groundPosition, "X"), (float)Coordinate(groundPosition, "Y"), (float)(Coordinate(groundPosition, "Z") + 25d) });
             position.SetValue(drone, target, null);
             object actual = position.GetValue(drone, null);
             foreach (string axis in new[] { "X", "Y", "Z" }) if (Math.Abs(Coordinate(actual, axis) - Coordinate(target, axis)) > 0.01) throw new InvalidOperationException("RESULT_UNVERIFIED");
