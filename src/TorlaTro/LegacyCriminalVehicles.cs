@@ -35,24 +35,24 @@ namespace TorlaTro
 
             public bool Exists(object entity)
             {
-                var entity2 = entity as Entity;
-                return entity2 != null && entity2.Exists();
+                var gameEntity = entity as Entity;
+                return gameEntity != null && gameEntity.Exists();
             }
 
             public VehicleState Vehicle(object vehicle)
             {
-                var vehicle2 = vehicle as GTA.Vehicle;
-                if (vehicle2 == null || !vehicle2.Exists())
+                var car = vehicle as GTA.Vehicle;
+                if (car == null || !car.Exists())
                 {
                     return new VehicleState();
                 }
                 return new VehicleState
                 {
                     Exists = true,
-                    Driveable = vehicle2.IsDriveable,
-                    Handle = vehicle2.Handle,
-                    Occupied = Game.Player.Character.IsSittingInVehicle(vehicle2),
-                    Distance = vehicle2.Position.DistanceTo(Game.Player.Character.Position),
+                    Driveable = car.IsDriveable,
+                    Handle = car.Handle,
+                    Occupied = Game.Player.Character.IsSittingInVehicle(car),
+                    Distance = car.Position.DistanceTo(Game.Player.Character.Position),
                 };
             }
 
@@ -171,7 +171,7 @@ namespace TorlaTro
             {
                 throw new InvalidOperationException("OPTION_VALUE_INVALID");
             }
-            object exact = null;
+            object profile = null;
             schema.InspectDetailed(script, item =>
             {
                 var rows = Map(script, mod, schema, item);
@@ -181,24 +181,24 @@ namespace TorlaTro
                     {
                         if (object.Equals(row["id"], id))
                         {
-                            if (exact != null)
+                            if (profile != null)
                             {
                                 throw new InvalidOperationException("LEGACY_SCHEMA");
                             }
-                            exact = schema.Profile(item);
+                            profile = schema.Profile(item);
                         }
                     }
                 }
                 return rows;
             });
-            if (exact == null)
+            if (profile == null)
             {
                 throw new InvalidOperationException("MENU_CONTROL_UNAVAILABLE");
             }
             var marker = id.IndexOf(":delete:", StringComparison.Ordinal);
             if (marker >= 0)
             {
-                Delete(script, exact, confirmed, id.Substring(marker + 8));
+                Delete(script, profile, confirmed, id.Substring(marker + 8));
                 return;
             }
             if (Operations == null)
@@ -209,7 +209,7 @@ namespace TorlaTro
             {
                 throw new InvalidOperationException("MENU_CONTROL_UNAVAILABLE");
             }
-            var oldVehicle = Read(exact, "ᝥ");
+            var oldVehicle = Read(profile, "ᝥ");
             var oldState = Operations.Vehicle(oldVehicle);
             if (oldState.Exists && oldState.Driveable)
             {
@@ -221,15 +221,15 @@ namespace TorlaTro
             var selected = oldState.Exists && oldState.Driveable && oldState.Distance < 200;
             if (!selected)
             {
-                Operations.ValidateModels(script, Convert.ToInt32(Read(exact, "ភ")), !oldState.Exists || !oldState.Driveable);
+                Operations.ValidateModels(script, Convert.ToInt32(Read(profile, "ភ")), !oldState.Exists || !oldState.Driveable);
             }
-            var apply = script.GetType().GetMethod("ឧᙉ", Flags, null, new[] { exact.GetType() }, null);
+            var apply = script.GetType().GetMethod("ឧᙉ", Flags, null, new[] { profile.GetType() }, null);
             if (apply == null || apply.ReturnType != typeof(void))
             {
                 throw new InvalidOperationException("LEGACY_SCHEMA");
             }
-            apply.Invoke(script, new object[] { exact });
-            var newVehicle = Read(exact, "ᝥ");
+            apply.Invoke(script, new object[] { profile });
+            var newVehicle = Read(profile, "ᝥ");
             var newState = Operations.Vehicle(newVehicle);
             if (!newState.Exists || !newState.Driveable)
             {
@@ -243,7 +243,7 @@ namespace TorlaTro
                 }
                 return;
             }
-            if (!object.ReferenceEquals(Read(script, "\u181Eᙉ"), exact) || !object.ReferenceEquals(Read(script, "\u187Eᙉ"), newVehicle) || Convert.ToInt32(Read(exact, "ឫ")) != newState.Handle || !Operations.Exists(Read(script, "ᡎᙉ")) || !Operations.Exists(Read(script, "ᡏᙉ")) || !object.Equals(Read(script, "ᡒᙉ"), true))
+            if (!object.ReferenceEquals(Read(script, "\u181Eᙉ"), profile) || !object.ReferenceEquals(Read(script, "\u187Eᙉ"), newVehicle) || Convert.ToInt32(Read(profile, "ឫ")) != newState.Handle || !Operations.Exists(Read(script, "ᡎᙉ")) || !Operations.Exists(Read(script, "ᡏᙉ")) || !object.Equals(Read(script, "ᡒᙉ"), true))
             {
                 throw new InvalidOperationException("RESULT_UNVERIFIED");
             }
