@@ -62,8 +62,7 @@ namespace TorlaTro
         static string ModelName(object profile, string mod)
         {
             if (profile == null) return null;
-            object value = Read(profile, ModelField(mod));
-            string name = value as string;
+            string name = Read(profile, ModelField(mod)) as string;
             if (name == null || name.Length > 160) throw new InvalidOperationException("LEGACY_SCHEMA");
             foreach (char ch in name)
                 if (char.IsControl(ch)) throw new InvalidOperationException("LEGACY_SCHEMA");
@@ -74,8 +73,7 @@ namespace TorlaTro
         {
             string name = ModelName(profile, mod);
             if (string.IsNullOrEmpty(name)) {
-                object fallback = Read(script, ActorFallbackField(mod));
-                name = fallback as string;
+                name = Read(script, ActorFallbackField(mod)) as string;
             }
             if (string.IsNullOrEmpty(name) || name.Length > 160)
                 throw new InvalidOperationException("LEGACY_SCHEMA");
