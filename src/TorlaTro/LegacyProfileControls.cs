@@ -216,17 +216,17 @@ namespace TorlaTro
                     (desired == null && controller != null))
                     throw new InvalidOperationException("RESULT_UNVERIFIED");
             } else {
-                IList before = Read(script, binding.Actors) as IList;
-                if (before == null || before.Count >= 1024) throw new InvalidOperationException("LEGACY_SCHEMA");
-                ArrayList oldHandles = new ArrayList(before);
+                IList actors = Read(script, binding.Actors) as IList;
+                if (actors == null || actors.Count >= 1024) throw new InvalidOperationException("LEGACY_SCHEMA");
+                ArrayList originals = new ArrayList(actors);
                 LegacyModelGuard.Validate(ActorModel(script, profile, mod));
                 method.Invoke(script, new[] { profile });
                 object spawned = null;
-                foreach (object actor in before) if (!oldHandles.Contains(actor)) {
+                foreach (object actor in actors) if (!originals.Contains(actor)) {
                     if (spawned != null) throw new InvalidOperationException("RESULT_UNVERIFIED");
                     spawned = actor;
                 }
-                if (before.Count != oldHandles.Count + 1 || spawned == null ||
+                if (actors.Count != originals.Count + 1 || spawned == null ||
                     !object.Equals(Read(spawned, binding.ActorOk), true))
                     throw new InvalidOperationException("RESULT_UNVERIFIED");
             }
