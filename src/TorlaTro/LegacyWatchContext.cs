@@ -144,17 +144,17 @@ namespace TorlaTro
                 return controls;
             });
             if (category == null) throw new InvalidOperationException("MENU_CONTROL_UNAVAILABLE");
-            FieldInfo refs = script.GetType().GetField("ᡈᙉ", Flags);
-            IList before = refs == null ? null : refs.GetValue(script) as IList;
-            if (before == null) throw new InvalidOperationException("LEGACY_SCHEMA");
-            if (before.Count != 0) throw new InvalidOperationException("MENU_CONTROL_UNAVAILABLE");
+            FieldInfo listField = script.GetType().GetField("ᡈᙉ", Flags);
+            IList list = listField == null ? null : listField.GetValue(script) as IList;
+            if (list == null) throw new InvalidOperationException("LEGACY_SCHEMA");
+            if (list.Count != 0) throw new InvalidOperationException("MENU_CONTROL_UNAVAILABLE");
             MethodInfo method = script.GetType().GetMethod("មᙉ", Flags, null, new[] { typeof(string) }, null);
             if (method == null || method.ReturnType != typeof(void))
                 throw new InvalidOperationException("LEGACY_SCHEMA");
             method.Invoke(script, new object[] { category });
-            if (before.Count != 1) throw new InvalidOperationException("RESULT_UNVERIFIED");
-            FieldInfo actual = before[0].GetType().GetField("ᝅ", Flags);
-            if (actual == null || actual.FieldType != typeof(string) || !object.Equals(actual.GetValue(before[0]), category))
+            if (list.Count != 1) throw new InvalidOperationException("RESULT_UNVERIFIED");
+            FieldInfo actual = list[0].GetType().GetField("ᝅ", Flags);
+            if (actual == null || actual.FieldType != typeof(string) || !object.Equals(actual.GetValue(list[0]), category))
                 throw new InvalidOperationException("RESULT_UNVERIFIED");
         }
     }
