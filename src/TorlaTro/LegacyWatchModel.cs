@@ -204,10 +204,10 @@ namespace TorlaTro
             string model = Read(script, "ᠪᙋ") as string;
             int current = Operations.CurrentHash();
             int target;
-            if (Restore.TryGetValue(script, out RestoreState generated))
+            if (Restore.TryGetValue(script, out RestoreState restoreState))
             {
-                if (current != generated.Applied && current != generated.Original) return Disabled(item);
-                target = generated.Original;
+                if (current != restoreState.Applied && current != restoreState.Original) return Disabled(item);
+                target = restoreState.Original;
             }
             else
             {
@@ -220,7 +220,7 @@ namespace TorlaTro
                 { "id", Id(item, target) }, { "label", item.Label }, { "path", item.Path },
                 { "kind", "action" }, { "enabled", true }, { "readOnly", false },
                 { "valueKnown", false }, { "applyMode", "live" }, { "requiresPowersOff", true } };
-            if (generated == null) action.Add("playerModel", model);
+            if (restoreState == null) action.Add("playerModel", model);
             else action.Add("playerModelHash", target);
             return new List<Dictionary<string, object>> { action };
         }
