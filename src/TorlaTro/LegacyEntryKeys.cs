@@ -64,13 +64,13 @@ namespace TorlaTro {
             object selected=null;
             LegacyMenuSchema.ItemContext context=null;
             schema.InspectDetailed(script, delegate(LegacyMenuSchema.ItemContext item) {
-                var entry=Map(script, mod, schema, item);
-                if(entry!=null && (string)entry[0]["id"]==id) {
+                var rows=Map(script, mod, schema, item);
+                if(rows!=null && (string)rows[0]["id"]==id) {
                     if(selected!=null) throw new InvalidOperationException("LEGACY_SCHEMA");
                     selected=schema.Profile(item);
                     context=item;
                 }
-                return entry;
+                return rows;
             });
             if(selected==null) throw new InvalidOperationException("MENU_CONTROL_UNAVAILABLE");
             var binding=For(mod);
