@@ -14,8 +14,8 @@ namespace TorlaTro {
             return new LegacyControlBinding(id, null, field, kind, null) { MenuKey=menu, ConfigField="᠊ᙉ", ConfigKey=key, ConfigSection=section, BoolWriter="៳", TextWriter="ៗ", Reader="៓", BoolReader="៉", ConfigPath="\u176Dᙉ", RawReader="ះ", Minimum=min };
         }
         internal static LegacyControlBinding[] Criminals() {
-            LegacyControlBinding lockdownActors=Criminal("mod.enabled","\u180Fᙉ","bool","ᥕ","ᥗ","ᥳ",null); lockdownActors.Cleanup="ពᙉ";
-            return new LegacyControlBinding[] { lockdownActors, Criminal("option.a","ᠮᙉ","bool","ᥛ","ᥝ","ᥟ",null), Criminal("option.b","ᠯᙉ","bool","ᥡ","ᥣ","ᥥ",null), Criminal("option.interval","ᠫᙉ","int","ᥱ","ᙅᙂ","ᙇᙂ",20), Criminal("option.multiplier","ᡚᙉ","float","ᙉᙂ","ᙏᙂ","ᙑᙂ",0.01), new LegacyControlBinding("crime.random",null,null,"action",null){MenuKey="ᥫ",Action="crime.random"}, new LegacyControlBinding("crime.clear",null,null,"action",null){MenuKey="ᙓᙂ",Action="crime.clear"}, new LegacyControlBinding("crime.end",null,null,"action",null){MenuKey="ᙗᙂ",Action="crime.end"} };
+            LegacyControlBinding modEnabled=Criminal("mod.enabled","\u180Fᙉ","bool","ᥕ","ᥗ","ᥳ",null); modEnabled.Cleanup="ពᙉ";
+            return new LegacyControlBinding[] { modEnabled, Criminal("option.a","ᠮᙉ","bool","ᥛ","ᥝ","ᥟ",null), Criminal("option.b","ᠯᙉ","bool","ᥡ","ᥣ","ᥥ",null), Criminal("option.interval","ᠫᙉ","int","ᥱ","ᙅᙂ","ᙇᙂ",20), Criminal("option.multiplier","ᡚᙉ","float","ᙉᙂ","ᙏᙂ","ᙑᙂ",0.01), new LegacyControlBinding("crime.random",null,null,"action",null){MenuKey="ᥫ",Action="crime.random"}, new LegacyControlBinding("crime.clear",null,null,"action",null){MenuKey="ᙓᙂ",Action="crime.clear"}, new LegacyControlBinding("crime.end",null,null,"action",null){MenuKey="ᙗᙂ",Action="crime.end"} };
         }
         private static LegacyControlBinding Cam(string id, string field, string menu, string key, string section) {
             return new LegacyControlBinding(id,null,field,"bool",null){ MenuKey=menu, ConfigField="ᥖᙈ", ConfigKey=key, ConfigSection=section, BoolWriter="ᙝ", Reader="ᙗ", BoolReader="ᙍ", ConfigPath="ᡗᙈ", RawReader="ᙋ" };
