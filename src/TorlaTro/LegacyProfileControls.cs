@@ -62,8 +62,7 @@ namespace TorlaTro
         static string ModelName(object profile, string mod)
         {
             if (profile == null) return null;
-            object value = Read(profile, ModelField(mod));
-            string name = value as string;
+            string name = Read(profile, ModelField(mod)) as string;
             if (name == null || name.Length > 160) throw new InvalidOperationException("LEGACY_SCHEMA");
             foreach (char ch in name)
                 if (char.IsControl(ch)) throw new InvalidOperationException("LEGACY_SCHEMA");
@@ -74,8 +73,7 @@ namespace TorlaTro
         {
             string name = ModelName(profile, mod);
             if (string.IsNullOrEmpty(name)) {
-                object fallback = Read(script, ActorFallbackField(mod));
-                name = fallback as string;
+                name = Read(script, ActorFallbackField(mod)) as string;
             }
             if (string.IsNullOrEmpty(name) || name.Length > 160)
                 throw new InvalidOperationException("LEGACY_SCHEMA");
@@ -218,17 +216,17 @@ namespace TorlaTro
                     (desired == null && controller != null))
                     throw new InvalidOperationException("RESULT_UNVERIFIED");
             } else {
-                IList before = Read(script, binding.Actors) as IList;
-                if (before == null || before.Count >= 1024) throw new InvalidOperationException("LEGACY_SCHEMA");
-                ArrayList oldHandles = new ArrayList(before);
+                IList actors = Read(script, binding.Actors) as IList;
+                if (actors == null || actors.Count >= 1024) throw new InvalidOperationException("LEGACY_SCHEMA");
+                ArrayList originals = new ArrayList(actors);
                 LegacyModelGuard.Validate(ActorModel(script, profile, mod));
                 method.Invoke(script, new[] { profile });
                 object spawned = null;
-                foreach (object actor in before) if (!oldHandles.Contains(actor)) {
+                foreach (object actor in actors) if (!originals.Contains(actor)) {
                     if (spawned != null) throw new InvalidOperationException("RESULT_UNVERIFIED");
                     spawned = actor;
                 }
-                if (before.Count != oldHandles.Count + 1 || spawned == null ||
+                if (actors.Count != originals.Count + 1 || spawned == null ||
                     !object.Equals(Read(spawned, binding.ActorOk), true))
                     throw new InvalidOperationException("RESULT_UNVERIFIED");
             }
