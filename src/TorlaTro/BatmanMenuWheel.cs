@@ -61,10 +61,10 @@ namespace TorlaTro
 
         static string KeyLabel(object wheel)
         {
-            object input = Read(wheel, "\u0308\u0308\u0306");
+            object input = Read(wheel, BatmanWheelHotkeys.EntryField);
             if (input == null)
                 throw new InvalidOperationException("NIB_MENU_KEY_UNAVAILABLE");
-            object key = Read(input, "\u030C\u0309\u0303");
+            object key = Read(input, BatmanWheelHotkeys.KeyboardField);
             var type = wheel.GetType().Assembly.GetType("\u0318\u0306.\u0318\u0305", true);
             MethodInfo method = type.GetMethod(
                 "\u0301\u0300\u0314", BindingFlags.Static | BindingFlags.Public |

@@ -154,7 +154,7 @@ namespace TorlaTro
                     {
                         Prop(script, "ᡂᙋ", entry, Bone.SkelHead, new Vector3(0.1f, 0, 0));
                         Prop(script, "ᡃᙋ", exit, Bone.SkelSpine3, new Vector3(0.09f, 0.1f, 0));
-                        Function.Call(unchecked((Hash)(-7838678542154536097L)), Game.Player.Character, 0, 0, 1, true);
+                        Function.Call(Hash.SET_PED_PROP_INDEX, Game.Player.Character, 0, 0, 1, true);
                     }
                 }
                 finally { Game.Player.WantedLevel = wanted; }
