@@ -248,7 +248,7 @@ namespace TorlaTro
             var controller = Read(script, "̒̈"); var suit = Read(script, "̆̓");
             string fingerprint = ":" + RuntimeHelpers.GetHashCode(script) + ":" + (controller == null ? 0 : RuntimeHelpers.GetHashCode(controller)) + ":" + (suit == null ? 0 : RuntimeHelpers.GetHashCode(suit)) + ":" + Read(script, "̎̆");
             string revision = "batman-1f72-v1-" + BitConverter.ToString(NibMenuPaging.DigestControls(controlList, fingerprint)).Replace("-", "").Substring(0, 24).ToLowerInvariant();
-            return new Dictionary<string, object>() { { "modId", "nib_batman" }, { "revision", revision }, { "available", true }, { "controls", controlList } };
+            return new Dictionary<string, object>() { { "modId", BatmanAdapter.ModId }, { "revision", revision }, { "available", true }, { "controls", controlList } };
         }
 
         internal static bool HasRange(object item)

@@ -100,7 +100,7 @@ namespace TorlaTro
                     }
                 }
             }
-            return new { game="nib_batman", version=Digest(version.ToString()), semantic=controls.Count>0, controls=controls, groups=groups, mappings=BatmanMenuBindings.Snapshot(script), diagnostics=BatmanMenuDiagnostics.Snapshot(script) };
+            return new { game=BatmanAdapter.ModId, version=Digest(version.ToString()), semantic=controls.Count>0, controls=controls, groups=groups, mappings=BatmanMenuBindings.Snapshot(script), diagnostics=BatmanMenuDiagnostics.Snapshot(script) };
         }
     }
 }
