@@ -323,7 +323,7 @@ namespace TorlaTro
             error = null;
             if (runningNibs == null || runningNibs.Count == 0)
             {
-                error = "No Kestrel mod scripts are currently running in memory.";
+                error = "No NIB mod scripts are currently running in memory.";
                 return null;
             }
 
@@ -397,7 +397,7 @@ namespace TorlaTro
                 return runningNibs[0];
             }
 
-            error = "Multiple Kestrel mods are running (" + runningNibs.Count + "). Cannot safely determine target mod. Please provide 'mod_id'.";
+            error = "Multiple NIB mods are running (" + runningNibs.Count + "). Cannot safely determine target mod. Please provide 'mod_id'.";
             return null;
         }
 
