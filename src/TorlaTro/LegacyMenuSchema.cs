@@ -229,7 +229,7 @@ namespace TorlaTro
                         var info = item.GetType().GetField(ItemValue, Fields);
                         if (info == null || info.FieldType != typeof(string))
                             throw new InvalidOperationException("LEGACY_MENU_SCHEMA");
-                        info.SetValue(item, Convert.ToString(value, CultureInfo.CurrentCulture));
+                        info.SetValue(item, Convert.ToString(value, CultureInfo.InvariantCulture));
                     }
                 }
             }

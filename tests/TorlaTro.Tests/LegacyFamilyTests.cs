@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -88,7 +89,12 @@ namespace TorlaTro.Tests
             Assert.Equal("float", rows[0]["kind"]);
             Assert.Equal(1.5, rows[0]["value"]);
             schema.UpdateValue(mod, "speed", 2.5);
-            Assert.Equal(2.5.ToString(), ((TItem)mod.mMenu.itens[0]).value);
+            Assert.Equal("2.5", ((TItem)mod.mMenu.itens[0]).value);
+            // A decimal written under a comma culture reads back as the same number.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { schema.UpdateValue(mod, "speed", 0.75); } finally { CultureInfo.CurrentCulture = culture; }
+            Assert.Equal(0.75, schema.Inspect(mod)[0]["value"]);
             Assert.Equal("LEGACY_MENU_SCHEMA", Refused(() => schema.UpdateValue(mod, "count", 3)));
         }
 
