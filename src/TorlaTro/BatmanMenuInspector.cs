@@ -64,17 +64,17 @@ namespace TorlaTro
                 if (items == null) continue;
                 string groupId = Code(rootField.Name);
                 groups.Add(new { id=groupId, label=menuName, count=items.Count });
+                var seenPath = new Dictionary<string, int>();
                 foreach (object item in items) {
                     string itemName = Text(Read(item, "̉̍̅"));
                     if (Sensitive(itemName)) itemName = "Batman";
                     var options = Read(item, "̉̍̃") as IList;
                     if (options == null) continue;
-                    var seenPath = new Dictionary<string, int>();
                     foreach (object o in options) {
                         if (o == null || o.GetType().FullName != ItemType) continue;
                         string type = Text(Read(o, "̉̋̄")), label = Text(Read(o, "̉̌̉"));
                         if (Sensitive(type) || Sensitive(label)) continue;
-                        int duplicate; seenPath.TryGetValue(type, out duplicate); seenPath[type] = duplicate + 1;
+                        int duplicate; seenPath.TryGetValue(itemName + "\n" + type, out duplicate); seenPath[itemName + "\n" + type] = duplicate + 1;
                         string id = groupId + ":" + Digest(itemName + "\n" + type) + ":" + duplicate;
                         version.Append("\n").Append(id);
                         bool range = (bool)Read(o, "̉̌̏"), floating = (bool)Read(o, "̉̌̐");

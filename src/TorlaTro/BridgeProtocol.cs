@@ -70,7 +70,7 @@ namespace TorlaTro
             }
             catch (Exception ex)
             {
-                return "{\"success\":false,\"error\":\"JSON serialization failed: " + ex.Message.Replace("\"", "\\\"") + "\"}";
+                return "{\"success\":false,\"error\":" + Serializer.Serialize("JSON serialization failed: " + ex.Message) + "}";
             }
         }
 

@@ -507,7 +507,7 @@ namespace TorlaTro
             {
                 // A position is dropped, not counted, once something outside this guard
                 // replaced its object: the mod activating is what produces that.
-                swaps.RemoveAll(delegate(Swap s)
+                before -= swaps.RemoveAll(delegate(Swap s)
                 {
                     try { return !ReferenceEquals(Current(s), s.Clone); }
                     catch (Exception) { return true; }

@@ -56,6 +56,20 @@ namespace TorlaTro.Tests
             Assert.Equal("BRIDGE_CLOSED", Enqueue(coordinator, "get_menu").error);
         }
 
+        [Fact]
+        public void SerializeFailureStillAnswersOneParseableLine()
+        {
+            // Past the serializer's recursion limit; its message holds a line break.
+            var top = new List<object>();
+            var deep = top;
+            for (int i = 0; i < 200; i++) { var next = new List<object>(); deep.Add(next); deep = next; }
+            string line = JsonHelper.Serialize(top);
+            Assert.DoesNotContain("\n", line);
+            var answer = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(line);
+            Assert.False((bool)answer["success"]);
+            Assert.StartsWith("JSON serialization failed: Recursion limit", (string)answer["error"]);
+        }
+
         public static IEnumerable<object[]> BadModels()
         {
             yield return new object[] { "adder" };

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading;
 using Xunit;
@@ -94,6 +95,12 @@ namespace TorlaTro.Tests
 
         private static int Player => GTA.Game.Player.Character.Model.Hash;
 
+        // A hotkey entry of the shape NibHotkeyGuard masks, bound to V, and a script holding one.
+        public enum controls { None = -1, V = 0 }
+        public enum controllerControls { None = -1, A = 0 }
+        public sealed class Hotkey { public controls Key; public controllerControls Pad; }
+        public sealed class GuardedScript { public Hotkey Entry = new Hotkey(); }
+
         [Fact]
         public void SetSuitMenuInvokeAndRemovePowerRunOnTheModTick()
         {
@@ -152,6 +159,25 @@ namespace TorlaTro.Tests
                 Assert.Equal(handle, GTA.Game.Player.Character.Handle);
                 Assert.Equal(model, Player);
             }
+        }
+
+        [Fact]
+        public void HotkeyGuardScansAtItsFloorAgainOnceAReplacedEntryIsMaskedAnew()
+        {
+            var script = new GuardedScript();
+            var guard = new NibHotkeyGuard("test", _ => { }) { ScanIntervalMs = 1 };
+            FieldInfo interval = typeof(NibHotkeyGuard).GetField("interval", BindingFlags.Instance | BindingFlags.NonPublic);
+            guard.Mask(script);
+            Assert.Equal(1, guard.MaskedCount);
+            Thread.Sleep(20);
+            guard.Mask(script);
+            Assert.Equal(2, interval.GetValue(guard));
+            // The mod puts a new V entry where the masked one stood.
+            script.Entry = new Hotkey();
+            Thread.Sleep(20);
+            guard.Mask(script);
+            Assert.Equal(1, guard.MaskedCount);
+            Assert.Equal(1, interval.GetValue(guard));
         }
 
         [Fact]
